@@ -1,0 +1,40 @@
+using Rhino;
+using Rhino.Commands;
+using Rhino.FileIO;
+using Rhino.Geometry;
+using Rhino.Input;
+using Rhino.Render;
+using Pseudorandom.Plugin.Utilities;
+using Pseudorandom.Common.InstanceRecords;
+using Pseudorandom.Common.Storage;
+using Rhino.DocObjects;
+using Pseudorandom.Common.Hypothesis;
+using Pseudorandom.Plugin;
+using Pseudorandom.Common.Jobs;
+
+namespace Pseudorandom.Plugin.Commands
+{
+    /// <summary>
+    /// Kept hidden, so it runs only when invoked by name, such as from a button macro.
+    /// </summary>
+    [CommandStyle(Style.Hidden)]
+    public class PseudorandomCommandFromButton : Command
+    {
+        public PseudorandomCommandFromButton()
+        {
+            // Records the single instance Rhino creates when loading the plug-in.
+            Instance = this;
+        }
+        public static PseudorandomCommandFromButton Instance { get; private set; }
+        public override string EnglishName => "PseudorandomCommandFromButton";
+
+        /// <summary>
+        /// Only echoes its own name, which shows that the button reached the command.
+        /// </summary>
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            RhinoApp.WriteLine("The {0} command has run.", EnglishName);
+            return Result.Success;
+        }
+    }
+}
