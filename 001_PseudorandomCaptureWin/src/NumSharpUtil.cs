@@ -79,8 +79,8 @@ internal class NumSharpUtil
 		{
 			return maskArray;
 		}
-		int originalHeight = maskArray.shape[0];
-		int originalWidth = maskArray.shape[1];
+		int originalHeight = (int)maskArray.shape[0];
+		int originalWidth = (int)maskArray.shape[1];
 		int newHeight = (int)Math.Round((double)((float)originalHeight * scaleFactor));
 		int newWidth = (int)Math.Round((double)((float)originalWidth * scaleFactor));
 		NDArray floatArray = maskArray.astype(np.float32, copy: true);
@@ -148,8 +148,8 @@ internal class NumSharpUtil
 		{
 			throw new ArgumentException("Mask array must be 2-dimensional", "maskArray");
 		}
-		int height = maskArray.shape[0];
-		int width = maskArray.shape[1];
+		int height = (int)maskArray.shape[0];
+		int width = (int)maskArray.shape[1];
 		SKBitmap bitmap = new SKBitmap(width, height, isOpaque: false);
 		ArraySlice<float> data = maskArray.astype(np.float32, copy: true).Data<float>();
 		for (int y = 0; y < height; y++)

@@ -180,7 +180,7 @@ namespace Pseudorandom.Capture.Win
             }
             NDArray arr = NumSharpUtil.ConvertBitmapToNdArray(semanticBitmap);
             // The area fraction is measured against the resized mask, not the original view size.
-            int numpixels = arr.shape[0] * arr.shape[1];
+            int numpixels = (int)(arr.shape[0] * arr.shape[1]);
 
             // Convert NDArray to Base64 representation of compressed NDArray.
             // Feed to our construct.

@@ -4,13 +4,8 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Render;
-using Pseudorandom.Plugin.Utilities;
-using Pseudorandom.Common.InstanceRecords;
-using Pseudorandom.Common.Storage;
 using Rhino.DocObjects;
-using Pseudorandom.Common.Hypothesis;
 using Pseudorandom.Plugin;
-using Pseudorandom.Common.Jobs;
 
 namespace Pseudorandom.Plugin.Commands
 {

@@ -50,7 +50,7 @@ namespace Pseudorandom.Plugin.Commands
           try
           {
             // A forced refresh always runs, so needsForceRefresh only changes the message shown.
-            bool success = await libraryManager.RefreshLibraryAsync(currentLibrary.Id, forceRefresh: true); // Always force refresh for manual refresh
+            bool success = await libraryManager.RefreshLibraryAsync(currentLibrary.Id, forceDownload: true); // Always force refresh for manual refresh
             if (success)
             {
               // Reload workflows to pick up any changes

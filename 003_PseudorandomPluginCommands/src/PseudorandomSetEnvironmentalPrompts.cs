@@ -4,14 +4,9 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Render;
-using Pseudorandom.Plugin.Utilities;
-using Pseudorandom.Common.InstanceRecords;
-using Pseudorandom.Common.Storage;
 using Rhino.DocObjects;
-using Pseudorandom.Common.Hypothesis;
 using Pseudorandom.Plugin;
 using static Pseudorandom.Common.PromptManagement.PromptManager;
-using Pseudorandom.Common.ImageStorage;
 using Pseudorandom.Common.PromptManagement;
 
 namespace Pseudorandom.Plugin.Commands

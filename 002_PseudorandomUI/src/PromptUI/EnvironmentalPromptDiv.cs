@@ -3,7 +3,6 @@ using Rhino;
 using Eto.Forms;
 using Eto.Drawing;
 using Pseudorandom.UI.Util;
-using PseudorandomUI;
 using Rhino.DocObjects.Custom;
 using Pseudorandom.Common.PromptManagement;
 

@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Eto.Forms;
-using Pseudorandom.UI.NetworkUI;
 using Pseudorandom.UI.RenderUI;
 using Pseudorandom.UI.ResultUI;
 using Pseudorandom.UI.SpatialPackageUI;

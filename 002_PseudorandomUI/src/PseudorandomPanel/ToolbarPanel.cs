@@ -1,5 +1,4 @@
 using Pseudorandom.UI.Util;
-using PseudorandomUI;
 using Rhino;
 using System;
 using System.Runtime.InteropServices;

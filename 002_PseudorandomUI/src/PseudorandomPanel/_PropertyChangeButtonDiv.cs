@@ -1,16 +1,12 @@
 using Pseudorandom.Common;
 using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.PromptManagement;
-using Pseudorandom.Common.RenderManagement;
 using Pseudorandom.Common.WorkflowManagement;
-using Pseudorandom.UI.CreditUI;
 using Pseudorandom.UI.EndpointUI;
-using Pseudorandom.UI.MaterialUI;
 using Pseudorandom.UI.PromptUI;
 using Pseudorandom.UI.RenderUI;
 using Pseudorandom.UI.SpatialPackageUI;
 using Pseudorandom.UI.Util;
-using PseudorandomUI;
 using Rhino.UI;
 using System.ComponentModel;
 using Eto.Forms;

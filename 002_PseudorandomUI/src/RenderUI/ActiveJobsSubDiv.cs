@@ -1,12 +1,9 @@
 using Eto.Forms;
 using Eto.Drawing;
 using Pseudorandom.UI.Util;
-using Pseudorandom.Common.Credentials;
 using Pseudorandom.Common.EndpointManagement;
-using Pseudorandom.Common.ChatManagement;
 using System.ComponentModel;
 using Rhino.Display;
-using Pseudorandom.Common.ServiceLocatorNs;
 
 namespace Pseudorandom.UI.RenderUI
 {

@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.ResultManagement;
-using Pseudorandom.Common.ServiceLocatorNs;
 using Pseudorandom.Common.SpatialPackageManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.Util;

@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
 using Pseudorandom.Common.EndpointManagement;
-using Pseudorandom.Common.ServiceLocatorNs;
 using Pseudorandom.Common.SpatialPackageManagement;
 using Pseudorandom.UI.Util;
 using Rhino;

@@ -1,6 +1,5 @@
 using Eto.Forms;
 using Pseudorandom.Common.EndpointManagement;
-using Pseudorandom.Common.ServiceLocatorNs;
 using Pseudorandom.Common.SpatialPackageManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.Util;

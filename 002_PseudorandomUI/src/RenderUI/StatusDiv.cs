@@ -2,12 +2,9 @@ using System;
 using Eto.Forms;
 using Eto.Drawing;
 using Pseudorandom.UI.Util;
-using Pseudorandom.Common.Credentials;
 using Pseudorandom.Common.EndpointManagement;
-using Pseudorandom.Common.ChatManagement;
 using System.ComponentModel;
 using Rhino.Display;
-using Pseudorandom.Common.ServiceLocatorNs;
 using Pseudorandom.Common.WorkflowManagement;
 
 namespace Pseudorandom.UI.RenderUI

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Eto.Forms;
 using Pseudorandom.Common.ResultManagement;
-using Pseudorandom.Common.ServiceLocatorNs;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.Util;
 using Eto.Drawing;

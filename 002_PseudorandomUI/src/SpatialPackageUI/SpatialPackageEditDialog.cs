@@ -1,10 +1,8 @@
 using Eto.Drawing;
 using Eto.Forms;
-using Pseudorandom.Common.IntegratedDepth;
 using Pseudorandom.Common.PromptManagement;
 using Pseudorandom.Common.SpatialPackageManagement;
 using Pseudorandom.UI.PromptUI;
-using Pseudorandom.UI.TaskUI.TaskFunctionUI;
 using Pseudorandom.UI.Util;
 using Rhino.UI;
 using SkiaSharp;

@@ -2,7 +2,6 @@ using System.Linq;
 using Eto.Forms;
 using Pseudorandom.UI.Util;
 using Pseudorandom.Common.WorkflowManagement;
-using Pseudorandom.UI.Util.Controls;
 using System.ComponentModel;
 
 namespace Pseudorandom.UI.WorkflowUI

@@ -817,15 +817,15 @@ namespace Pseudorandom.Common.EndpointManagement
                 // Only a server that is healthy, has a workflow with requirements, and does not
                 // afford all workflows gets an actual affordance comparison.
                 var result = await ActiveEndpoint.ProvidesRequiredAffordances(_workflowManager.CurrentWorkflow);
-                if (result.Success)
+                if (result.present)
                 {
-                    HealthOfWorkflow = WorkflowHealth.Compatible(result.Message);
+                    HealthOfWorkflow = WorkflowHealth.Compatible(result.message);
                 }
                 else
                 {
-                    HealthOfWorkflow = WorkflowHealth.Incompatible(result.Message);
+                    HealthOfWorkflow = WorkflowHealth.Incompatible(result.message);
                 }
-                _log.LogDebug($"CheckWorkflowCompatibility checked affordances and found workflow to be {(result.Success ? "Compatible" : "Incompatible")} with endpoint. ActiveEndpoint: '{(ActiveEndpoint == null ? "null" : ActiveEndpoint.Name.ToString())}', CurrentWorkflow: '{(_workflowManager.CurrentWorkflow == null ? "null" : _workflowManager.CurrentWorkflow.Name.ToString())}', HealthOfServer.IsHealthy: {HealthOfServer.IsHealthy}");
+                _log.LogDebug($"CheckWorkflowCompatibility checked affordances and found workflow to be {(result.present ? "Compatible" : "Incompatible")} with endpoint. ActiveEndpoint: '{(ActiveEndpoint == null ? "null" : ActiveEndpoint.Name.ToString())}', CurrentWorkflow: '{(_workflowManager.CurrentWorkflow == null ? "null" : _workflowManager.CurrentWorkflow.Name.ToString())}', HealthOfServer.IsHealthy: {HealthOfServer.IsHealthy}");
             }
 
         }

@@ -255,7 +255,7 @@ namespace Pseudorandom.Common.EndpointManagement
             string comfyWorkflowJSON = workflow.ToComfyWorkflowJsonString(url, seed);
             // Serialized with variable state included, and sent as a JSON string inside the
             // payload rather than as a nested object.
-            string pseudorandomWorkflowJson = WorkflowSerializer.Serialize(workflow, variableStateMode: VariableStateMode.IncludeState);
+            string pseudorandomWorkflowJson = WorkflowSerializer.Serialize(workflow, mode: VariableStateMode.IncludeState);
             
             // Add signatures to payload
             JObject userApiSignature = BaseManagerSingleton<CentralManager>.Instance.UserAPISignature;

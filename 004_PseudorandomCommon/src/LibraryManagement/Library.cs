@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static Pseudorandom.Common.LibraryManagement.IO.PromptManifestSyntax;
 
 namespace Pseudorandom.Common.LibraryManagement
 {

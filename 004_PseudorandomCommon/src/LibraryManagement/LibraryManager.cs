@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Pseudorandom.Common.LibraryManagement.IO;
 using Pseudorandom.Common.CentralManagement;
-using Pseudorandom.Common.Classes;
 using Pseudorandom.Common.PromptManagement;
 using Pseudorandom.Common.Util;
 using Pseudorandom.Common.WorkflowManagement;
@@ -221,8 +220,8 @@ namespace Pseudorandom.Common.LibraryManagement
             {
                 _configuration = LibraryConfiguration.CreateDefault();
                 var essentialLibrary = LibraryDefaults.CreateEmptyEssentialWorkflowsLibrary(
-                    Path.Combine(FileSystemHelper.ManagedWorkflowsDirectory, LibraryDefaults.EssentialPreseededWorkflowsLibraryId));
-                _libraries[LibraryDefaults.EssentialPreseededWorkflowsLibraryId] = essentialLibrary;
+                    Path.Combine(FileSystemHelper.ManagedWorkflowsDirectory, LibraryDefaults.EssentialWorkflows.Id));
+                _libraries[LibraryDefaults.EssentialWorkflows.Id] = essentialLibrary;
                 CurrentLibraryId = LibraryDefaults.DefaultCurrentLibraryId;
                 // Persisted right away so the next start reads a valid configuration instead of
                 // failing again.
@@ -328,11 +327,11 @@ namespace Pseudorandom.Common.LibraryManagement
 
         private void CreateEmptyPermanentLibrary()
         {
-            var permanentPath = Path.Combine(FileSystemHelper.ManagedWorkflowsDirectory, LibraryDefaults.EssentialPreseededWorkflowsLibraryId);
+            var permanentPath = Path.Combine(FileSystemHelper.ManagedWorkflowsDirectory, LibraryDefaults.EssentialWorkflows.Id);
             FilesysUtil.EnsureDirectoryExists(permanentPath);
             
             var permanentLibrary = LibraryDefaults.CreateEmptyEssentialWorkflowsLibrary(permanentPath);
-            _libraries[LibraryDefaults.EssentialPreseededWorkflowsLibraryId] = permanentLibrary;
+            _libraries[LibraryDefaults.EssentialWorkflows.Id] = permanentLibrary;
             
             _log?.LogDebug("Created empty permanent library at " + permanentPath);
         }
@@ -392,8 +391,8 @@ namespace Pseudorandom.Common.LibraryManagement
             {
                 var parseResult = GitHubClient.ParseGitHubUrl(url);
                 // An empty normalized URL means parsing failed; repoId is then not used.
-                var gitHubUrl = parseResult.normalizedUrl;
-                var repoId = parseResult.extractedId;
+                var gitHubUrl = parseResult.gitHubUrl;
+                var repoId = parseResult.repoId;
                 
                 if (string.IsNullOrEmpty(gitHubUrl))
                 {

@@ -4,7 +4,6 @@ using Pseudorandom.Common.LibraryManagement.IO;
 using System.Collections.Generic;
 using System;
 using System.IO;
-using static Pseudorandom.Common.LibraryManagement.LibraryDialog;
 using System.Net.WebSockets;
 using Pseudorandom.Common.PromptManagement;
 using SkiaSharp;

@@ -33,7 +33,7 @@ namespace Pseudorandom.Common.PromptManagement
             // A missing image prompt gives null; a present value is always decoded as base64.
             var imagePrompt = jsonObject["pmt_img"] != null ? ImageUtil.Base64ToBitmap(jsonObject["pmt_img"].ToString()) : null;
 
-            return new MaterialPrompt(textPrompt, imagePrompt);
+            return MaterialPrompt.CreateTentative(textPrompt, 0, imagePrompt);
         }
 
         internal static string Serialize(MaterialPrompt prompt)

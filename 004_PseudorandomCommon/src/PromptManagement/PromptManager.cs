@@ -1,6 +1,4 @@
 using Pseudorandom.Common.CentralManagement;
-using Pseudorandom.Common.Capturing.Util;
-using Pseudorandom.Common.Structures;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using Pseudorandom.Common.CentralManagement;
-using Pseudorandom.Common.UI;
 using Pseudorandom.Common.Util;
 
 using Rhino;

@@ -10,12 +10,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Pseudorandom.Common.CentralManagement;
 using Pseudorandom.Common.EndpointManagement;
-using Pseudorandom.Common.ImageComparisonManagement;
-using Pseudorandom.Common.Prompts;
 using Pseudorandom.Common.SnapshotManagement;
-using Pseudorandom.Common.Stats;
 using Pseudorandom.Common.Util;
-using Pseudorandom.Common.Util.Calculation;
 using Pseudorandom.Common.WorkflowManagement;
 using SkiaSharp;
 
@@ -332,7 +328,7 @@ namespace Pseudorandom.Common.ResultManagement
             var metadata = new PngMetadataUtil.Metadata
             {
                 Snapshot = SnapshotSerializer.Serialize(Snapshot),
-                Workflow = WorkflowSerializer.Serialize(Workflow, context: null, VariableStateMode.IncludeState),
+                Workflow = WorkflowSerializer.Serialize(Workflow, logger: null, VariableStateMode.IncludeState),
                 Seed = Seed,
                 Timings = timingsJson,
                 Environmental = environmentalJson

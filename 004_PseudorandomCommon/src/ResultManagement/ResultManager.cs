@@ -10,14 +10,10 @@ using Pseudorandom.Common.ResultManagement;
 using Eto.Forms;
 using Newtonsoft.Json;
 using Pseudorandom.Common.CentralManagement;
-using Pseudorandom.Common.ImageComparisonManagement;
-using Pseudorandom.Common.Prompts;
 using Pseudorandom.Common.SnapshotManagement;
-using Pseudorandom.Common.Stats;
 using Pseudorandom.Common.Util;
-using Pseudorandom.Common.Util.Calculation;
-using Pseudorandom.Common.Util.Threading;
 using Pseudorandom.Common.WorkflowManagement;
+using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.Properties;
 using SkiaSharp;
 

@@ -143,7 +143,7 @@ namespace Pseudorandom.Common.SnapshotManagement
         /// <summary>
         /// Returns the snapshot for rendering, capturing the current 3D model state first when required.
         /// </summary>
-        internal (bool success, Snapshot snapshot) GetPackageForRender()
+        internal (bool Success, Snapshot Snapshot) GetPackageForRender()
         {
             try
             {
@@ -334,7 +334,7 @@ namespace Pseudorandom.Common.SnapshotManagement
         /// </summary>
         /// <param name="jsonFilePath">Path to the JSON file to load.</param>
         /// <returns>A success flag and the loaded snapshot, or null on failure.</returns>
-        public (bool success, Snapshot? snapshot) LoadSnapshotFromJSONFile(string jsonFilePath)
+        public (bool Success, Snapshot? Snapshot) LoadSnapshotFromJSONFile(string jsonFilePath)
         {
             try
             {

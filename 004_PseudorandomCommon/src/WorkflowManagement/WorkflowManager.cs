@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Rhino;
 using Pseudorandom.Common.CentralManagement;
 using Pseudorandom.Common.LibraryManagement;
-using Pseudorandom.Common.Extensions;
 using System.Threading.Tasks;
 
 namespace Pseudorandom.Common.WorkflowManagement
@@ -136,7 +135,7 @@ namespace Pseudorandom.Common.WorkflowManagement
                         // This library was just initialized and might need content
                         Task.Run(async () =>
                         {
-                            if (await libraryManager.RefreshLibraryAsync(library.Id, isUserPush: false))
+                            if (await libraryManager.RefreshLibraryAsync(library.Id, forceDownload: false))
                             {
                                 LoadWorkflowsFromCurrentLibrary();
                                 RestoreSavedCurrentWorkflow();

@@ -18,6 +18,9 @@ namespace Pseudorandom.Common.WorkflowManagement
         public int? step;
         public Dictionary<string, string> enum_options; // key = display name, value = internal name
         public bool? is_basic;
+        public string key;
+        public List<object> range;
+        public List<object> options;
 
         public WorkflowVariable CreateWorkflowVariable(string workflowId)
         {

@@ -18,7 +18,7 @@ using Rhino.DocObjects;
 using System.Threading;
 using Eto.Forms;
 
-namespace Calleria.Capture.Win;
+namespace Pseudorandom.Capture.Win;
 
 public class CaptureManager
 {

@@ -6,9 +6,8 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Calleria.Common.Analytics;
 
-namespace Calleria.Common.CentralManagement
+namespace Pseudorandom.Common.CentralManagement
 {
     // Class relating to reporting that the package has been used or
     // errored.

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
-using Calleria.Capture.Win;
-using Calleria.Common.SnapshotManagement;
-using Calleria.Common.WorkflowManagement;
+using Pseudorandom.Capture.Win;
+using Pseudorandom.Common.SnapshotManagement;
+using Pseudorandom.Common.WorkflowManagement;
 using Rhino.Geometry;
 using System.Threading.Tasks;
 using System.Net.Http;
@@ -13,7 +13,7 @@ using Newtonsoft.Json;
 using Rhino;
 using Microsoft.Extensions.Logging.Abstractions;
 
-namespace Calleria.Common.EndpointManagement
+namespace Pseudorandom.Common.EndpointManagement
 {
     public class CompatibilityData
     {
@@ -72,14 +72,14 @@ namespace Calleria.Common.EndpointManagement
 
         // Abstract methods
         public abstract Task<bool> Ping();
-        public abstract Task<(bool doesProvide, string errorMessage)> ProvidesRequiredAffordances(Workflow workflow);
-        public abstract Task<(EndpointResponse response, StringContent endpointPayload)> PrepareEndpointPayload(Snapshot snapshot, Workflow workflow, int seed);
+        public abstract Task<(bool present, string message)> ProvidesRequiredAffordances(Workflow workflow);
+        public abstract Task<(EndpointResponse response, StringContent content)> PrepareEndpointPayload(Snapshot snapshot, Workflow workflow, int seed);
         public abstract Task<(EndpointResponse response, string endpointTaskId)> InitializeEndpointTask(StringContent endpointPayload);
         /// <summary>
         /// The returned retrieve id feeds RetrieveEndpointTaskResult and may differ from the task
         /// id.
         /// </summary>
-        public abstract Task<(EndpointResponse response, string endpointRetrieveId)> AwaitEndpointTaskCompletion(string endpointTaskId, Job job);
+        public abstract Task<(EndpointResponse response, string endpointTaskId)> AwaitEndpointTaskCompletion(string endpointTaskId, Job job);
         public abstract Task<EndpointResponse> RetrieveEndpointTaskResult(string endpointRetrieveId);
 
         public virtual bool IsPackageExportEndpoint { get; }

@@ -5,10 +5,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
 using Microsoft.Extensions.Logging;
-using Calleria.Common.CentralManagement;
+using Pseudorandom.Common.CentralManagement;
 using Newtonsoft.Json;
 
-namespace Calleria.Common.EndpointManagement.Comfy
+namespace Pseudorandom.Common.EndpointManagement.Comfy
 {
     // Shared validator for custom endpoint configuration
     public static class ComfyCustomEndpointConfigValidator

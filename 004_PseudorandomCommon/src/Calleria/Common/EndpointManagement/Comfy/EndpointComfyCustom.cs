@@ -6,11 +6,11 @@ using System.Text;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.IO;
-using Calleria.Common.CentralManagement;
-using Calleria.Common.SnapshotManagement;
+using Pseudorandom.Common.CentralManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using SkiaSharp;
 
-namespace Calleria.Common.EndpointManagement.Comfy
+namespace Pseudorandom.Common.EndpointManagement.Comfy
 {
     /// <summary>
     /// ComfyUI endpoint for connecting to user-managed remote servers.

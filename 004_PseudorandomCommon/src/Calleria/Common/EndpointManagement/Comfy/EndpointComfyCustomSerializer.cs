@@ -3,9 +3,9 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Calleria.Common.CentralManagement;
+using Pseudorandom.Common.CentralManagement;
 
-namespace Calleria.Common.EndpointManagement.Comfy
+namespace Pseudorandom.Common.EndpointManagement.Comfy
 {
     /// <summary>
     /// Schema version for custom ComfyUI endpoint serialization format

@@ -3,11 +3,11 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.IO;
-using Calleria.Common.CentralManagement;
-using Calleria.Common.SnapshotManagement;
+using Pseudorandom.Common.CentralManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using SkiaSharp;
 
-namespace Calleria.Common.EndpointManagement.Comfy
+namespace Pseudorandom.Common.EndpointManagement.Comfy
 {
     /// <summary>
     /// A service for handling image import API endpoint and any necessary core API information.

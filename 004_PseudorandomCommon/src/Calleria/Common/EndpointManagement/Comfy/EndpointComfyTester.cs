@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Calleria.Common.CentralManagement;
+using Pseudorandom.Common.CentralManagement;
 using System;
 using System.Diagnostics;
 using System.Net;
@@ -7,7 +7,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 
-namespace Calleria.Common.EndpointManagement.Comfy
+namespace Pseudorandom.Common.EndpointManagement.Comfy
 {
     /// <summary>
     /// Contains results of a ComfyUI connection test

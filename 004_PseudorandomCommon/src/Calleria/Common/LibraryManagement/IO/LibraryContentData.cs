@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Calleria.Common.LibraryManagement.IO
+namespace Pseudorandom.Common.LibraryManagement.IO
 {
     internal class LibraryContentData
     {
