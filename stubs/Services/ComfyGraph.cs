@@ -179,6 +179,8 @@ internal static class ComfyGraph
 
         if (outputs.Count == 0)
             return new GraphValidation { Message = "Prompt has no outputs", Details = "The graph needs a SaveImage or PreviewImage node." };
+        foreach (var ne in nodeErrors.Properties())
+            ne.Value["dependent_outputs"] = new JArray(outputs);
         if (nodeErrors.HasValues)
             return new GraphValidation { Message = "Prompt outputs failed validation", Details = string.Join("; ", detailLines), NodeErrors = nodeErrors };
         return new GraphValidation { OutputNodeIds = outputs };

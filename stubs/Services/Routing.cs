@@ -48,7 +48,8 @@ internal static class Routing
             byte[] body = Array.Empty<byte>();
             if (ctx.Request.ContentLength is > 0 || ctx.Request.Headers.TransferEncoding.Count > 0)
             {
-                if (!ctx.Request.HasFormContentType)
+                // Multipart uploads (/upload/image) are left to ReadFormAsync.
+                if (ctx.Request.ContentType?.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) != true)
                 {
                     using var ms = new MemoryStream();
                     await ctx.Request.Body.CopyToAsync(ms);
