@@ -26,7 +26,7 @@ namespace Pseudorandom.Plugin.Commands
         {
             // Reads the path held by the plug-in's result manager at run time, so it reflects any
             // change made earlier in the session.
-            RhinoApp.WriteLine("Result path is set to: " +  PseudorandomPlugin.Instance.ResultMgnr.ResultPath);
+            RhinoApp.WriteLine("Result path is set to: " +  PseudorandomPlugin.Instance.GetResultManager().ResultPath);
             return Result.Success;
         }
     }

@@ -35,10 +35,9 @@ namespace Pseudorandom.Plugin.Commands
 
             // Prepare a generic error report payload with logs embedded
             var errorData = LogReporter.PrepareErrorReportPayload(
-                title: errorTitle,
-                errorId: null,
-                operation: $"{typeof(PseudorandomReportProblem)}",
-                exception: null,
+                errorMessage: errorTitle,
+                errorDetails: null,
+                errorContext: $"{typeof(PseudorandomReportProblem)}",
                 logs: allLogs);
 
             // Success is returned whatever the user does in the dialog.

@@ -23,7 +23,7 @@ namespace Pseudorandom.Plugin.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            PromptManager promptMgnr = PseudorandomPlugin.Instance.PromptMgnr;
+            PromptManager promptMgnr = PseudorandomPlugin.Instance.GetPromptManager();
             // Shows the current values first, so the user can see what the new text will replace.
             RhinoApp.WriteLine("scene: '" + promptMgnr.ScenePrompt + "'  style: '" + promptMgnr.StylePrompt + "'  negative: '" + promptMgnr.NegativePrompt + "'");
             // Prompt the user for input

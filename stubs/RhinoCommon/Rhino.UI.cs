@@ -153,6 +153,24 @@ namespace Rhino.UI
         }
     }
 
+    public enum ShowMessageButton { OK = 0, OKCancel = 1, YesNo = 4 }
+    public enum ShowMessageIcon { None = 0, Error = 16, Warning = 48, Information = 64 }
+    public enum ShowMessageResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+
+    public static class Dialogs
+    {
+        /// <summary>Prints the message; with a choice, takes the answer ("y"/"yes"/"ok") from the queue.</summary>
+        public static ShowMessageResult ShowMessage(string message, string title, ShowMessageButton buttons, ShowMessageIcon icon)
+        {
+            RhinoApp.WriteLine($"{title}: {message}");
+            if (buttons == ShowMessageButton.OK) return ShowMessageResult.OK;
+            bool agreed = RhinoInputQueue.Next(buttons == ShowMessageButton.YesNo ? "Yes/No" : "OK/Cancel", out var answer)
+                && (answer.StartsWith("y", StringComparison.OrdinalIgnoreCase) || answer.Equals("ok", StringComparison.OrdinalIgnoreCase));
+            if (buttons == ShowMessageButton.YesNo) return agreed ? ShowMessageResult.Yes : ShowMessageResult.No;
+            return agreed ? ShowMessageResult.OK : ShowMessageResult.Cancel;
+        }
+    }
+
     public class SaveFileDialog
     {
         public string Title { get; set; }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Microsoft.Extensions.Logging;
-using Pseudorandom.Common;
 using Pseudorandom.Common.CentralManagement;
 using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.LibraryManagement;
@@ -9,6 +8,11 @@ using Pseudorandom.Common.PromptManagement;
 using Pseudorandom.Common.ResultManagement;
 using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.Common.WorkflowManagement;
+using Pseudorandom.Common.Properties;
+using Pseudorandom.Plugin;
+using Pseudorandom.UI;
+using Rhino.Commands;
+using Rhino.Input;
 using Rhino;
 using Rhino.PlugIns;
 using Xunit;
@@ -24,6 +28,9 @@ namespace Pseudorandom.Tests
         public static readonly string Home = Directory.CreateTempSubdirectory("pseudorandom-home-").FullName;
 
         public StartupOrchestrator Orchestrator { get; }
+        public PseudorandomPlugin Plugin { get; }
+        public LoadReturnCode UnlicensedLoadResult { get; }
+        public string UnlicensedLoadError { get; }
         public RhinoDoc Doc => RhinoDoc.ActiveDoc;
 
         public HostFixture()
@@ -35,22 +42,40 @@ namespace Pseudorandom.Tests
                 new Eto.Forms.Application(new Rhino.UI.HeadlessEtoPlatform());
             }
             RhinoDoc.Create();
+            Settings.Default.UsageReporterPingHost = "127.0.0.1";
 
-            var loggerFactory = LoggerFactory.Create(builder => builder
-                .SetMinimumLevel(LogLevel.Trace)
-                .AddProvider(new PseudorandomLoggerProvider(LogLevel.Trace)));
-            CentralManager.Initialize(AppContext.BaseDirectory, "1.0.0.0", loggerFactory);
-            LibraryManager.Initialize();
-            PromptManager.Initialize();
-            WorkflowManager.Initialize();
-            SnapshotManager.Initialize();
-            ResultManager.Initialize();
-            EndpointManager.Initialize();
+            // The host loads the plug-in; its licence request is refused.
+            Plugin = new PseudorandomPlugin();
+            UnlicensedLoadResult = Plugin.HostLoad(out string error);
+            UnlicensedLoadError = error;
 
+            // Behind the licence: the test's lease, then the rest of OnLoad.
             CentralManager.Instance.SetLicenseFromLease(TestLease("ENTERPRISE"));
-            Orchestrator = new StartupOrchestrator(CentralManager.Instance, loggerFactory.CreateLogger<StartupOrchestrator>());
+            Orchestrator = new StartupOrchestrator(CentralManager.Instance, CentralManager.Instance.loggerFactory.CreateLogger<StartupOrchestrator>());
             Orchestrator.RegisterAllServices();
             Orchestrator.InitializeAll();
+            AppUtil.OnLoad(Plugin);
+            RhinoDoc.EndOpenDocument += (EventHandler<DocumentOpenEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<DocumentOpenEventArgs>), Plugin, "OnEndOpenDocument");
+            RhinoDoc.NewDocument += (EventHandler<DocumentEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<DocumentEventArgs>), Plugin, "OnNewDocument");
+        }
+
+        /// <summary>Runs a typed command as the host does and returns what it printed.</summary>
+        public static (Result result, string output) Run(string command, params string[] answers)
+        {
+            RhinoInputQueue.Enqueue(answers);
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.True(RhinoApp.RunScript(command, false));
+            }
+            finally
+            {
+                Console.SetOut(console);
+                while (RhinoInputQueue.Answers.TryDequeue(out _)) { }
+            }
+            return (RhinoApp.LastCommandResult, output.ToString());
         }
 
         public static LicenseLease TestLease(string edition) => new LicenseLease(

@@ -136,7 +136,7 @@ namespace Pseudorandom.Common.CentralManagement
                 {
                     // A blocking ping with a 3000 ms timeout; networks that drop ICMP report no
                     // connection even when online.
-                    var reply = ping.Send("8.8.8.8", 3000); // Ping Google's public DNS
+                    var reply = ping.Send(Properties.Settings.Default.UsageReporterPingHost, 3000); // Google's public DNS unless set otherwise
                     return reply != null && reply.Status == System.Net.NetworkInformation.IPStatus.Success;
                 }
             }

@@ -705,6 +705,18 @@ namespace Pseudorandom.Common.EndpointManagement
         }
 
         /// <summary>
+        /// Sets the available endpoint with this name as the active one; its ping runs in the
+        /// background.
+        /// </summary>
+        /// <exception cref="ArgumentException">Thrown if no available endpoint has that name</exception>
+        public void SetActiveEndpointByName(string endpointName)
+        {
+            var endpoint = AvailableEndpoints.FirstOrDefault(e => e.Name == endpointName)
+                ?? throw new ArgumentException($"No available endpoint is named '{endpointName}'.", nameof(endpointName));
+            _ = SetActiveEndpoint(endpoint);
+        }
+
+        /// <summary>
         /// Sets the specified endpoint as the active endpoint. If the endpoint is already active, the operation
         /// returns immediately. The specified endpoint must exist within the current available endpoints; otherwise,
         /// an exception is thrown.

@@ -177,5 +177,17 @@ namespace Pseudorandom.Common.Properties {
                 this["GitHubPersonalAccessToken"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("8.8.8.8")]
+        public string UsageReporterPingHost {
+            get {
+                return ((string)(this["UsageReporterPingHost"]));
+            }
+            set {
+                this["UsageReporterPingHost"] = value;
+            }
+        }
     }
 }

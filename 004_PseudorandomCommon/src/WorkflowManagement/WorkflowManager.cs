@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Microsoft.Extensions.Logging;
 using Rhino;
@@ -337,6 +338,27 @@ namespace Pseudorandom.Common.WorkflowManagement
                 _workflows = new Dictionary<string, Workflow>();
                 CurrentWorkflow = null;
                 OnPropertyChanged(nameof(Workflows));
+            }
+        }
+
+        /// <summary>
+        /// Loads a workflow from a JSON file, adds it to the available workflows and makes it the
+        /// current one. Failures come back as (false, null).
+        /// </summary>
+        public (bool Success, Workflow? Workflow) LoadWorkflowSchemeFromJSONFile(string jsonFilePath)
+        {
+            try
+            {
+                var workflow = WorkflowSerializer.Deserialize(File.ReadAllText(jsonFilePath), _log, "file", Path.GetFileNameWithoutExtension(jsonFilePath), VariableStateMode.LoadState);
+                _workflows[workflow.UniqueId] = workflow;
+                OnPropertyChanged(nameof(Workflows));
+                SetCurrentWorkflow(workflow.UniqueId);
+                return (true, workflow);
+            }
+            catch (Exception ex)
+            {
+                _log.LogError(ex, "Workflow could not be loaded from file: {jsonFilePath}", jsonFilePath);
+                return (false, null);
             }
         }
 

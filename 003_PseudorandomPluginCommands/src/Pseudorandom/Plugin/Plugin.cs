@@ -258,7 +258,7 @@ namespace Pseudorandom.Plugin
             // initialize rhino-specific license handling
             bool enabled = GetLicense(Capabilities, null, OnValidateProductKey, OnLeaseChanged);
             // With no license the central manager is put into an unlicensed state; the
-            // orchestrator then reports DisabledNoValidLicense.
+            // orchestrator then reports LicenseRequired.
             if (!enabled)
             {
                 // Initialize with AED disabled state since we can't use plugin features without valid license
@@ -280,7 +280,7 @@ namespace Pseudorandom.Plugin
                 {
                     // Only the license case shows a dialog; other startup failures return an error
                     // without one.
-                    if (startupOrchestrator.Result == Common.CentralManagement.StartupResult.DisabledNoValidLicense)
+                    if (startupOrchestrator.Result == Common.CentralManagement.StartupResult.LicenseRequired)
                     {
                         errorMessage = "Plugin requires a valid license";
                         return LoadReturnCode.ErrorShowDialog;
