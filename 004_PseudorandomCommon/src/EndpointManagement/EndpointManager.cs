@@ -122,6 +122,25 @@ namespace Pseudorandom.Common.EndpointManagement
             }
         }
 
+        /// <summary>
+        /// Names of AvailableEndpoints, in the same order.
+        /// </summary>
+        public List<string> AvailableEndpointNames => AvailableEndpoints.Select(e => e.Name).ToList();
+
+        /// <summary>
+        /// Name of ActiveEndpoint, or null. Setting the name of an available endpoint makes it active
+        /// through SetActiveEndpoint (not awaited); other names are ignored.
+        /// </summary>
+        public string ActiveEndpointName
+        {
+            get => ActiveEndpoint?.Name;
+            set
+            {
+                var endpoint = _availableEndpoints.Values.FirstOrDefault(e => e.Name == value);
+                if (endpoint != null) _ = SetActiveEndpoint(endpoint);
+            }
+        }
+
         private ServerHealth _healthOfServer = new ServerHealth();
         public ServerHealth HealthOfServer
         {

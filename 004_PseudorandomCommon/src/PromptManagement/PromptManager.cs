@@ -519,6 +519,61 @@ namespace Pseudorandom.Common.PromptManagement
             Rhino.RhinoDoc.ActiveDoc.Modified = true;
         }
 
+        /// <summary>
+        /// Attaches a prompt to a document object by giving the object the prompt's managed
+        /// RenderMaterial. Unknown objects or prompts are ignored.
+        /// </summary>
+        public void AttachMaterialPromptToObject(Guid objectId, Guid promptId)
+        {
+            var obj = Rhino.RhinoDoc.ActiveDoc.Objects.Find(objectId);
+            var material = RhinoRenderMaterialUtil.GetRenderMaterial(GetMaterialIdForPrompt(promptId), _utilLog);
+            if (obj == null || material == null) return;
+            obj.RenderMaterial = material;
+            obj.CommitChanges();
+            OnPropertyChanged(nameof(MaterialPrompts));
+        }
+
+        /// <summary>
+        /// Detaches the prompt an object shows by clearing the object's own RenderMaterial, so it
+        /// shows its layer's material. Objects showing no prompt are left alone.
+        /// </summary>
+        public void DetachMaterialPromptFromObject(Guid objectId)
+        {
+            var obj = Rhino.RhinoDoc.ActiveDoc.Objects.Find(objectId);
+            if (obj == null || MaterialPromptGuidFromObjectGuid(objectId) == Guid.Empty) return;
+            obj.RenderMaterial = null;
+            obj.CommitChanges();
+            OnPropertyChanged(nameof(MaterialPrompts));
+        }
+
+        /// <summary>
+        /// ID of the prompt whose managed RenderMaterial the object shows, or Guid.Empty.
+        /// </summary>
+        public Guid MaterialPromptGuidFromObjectGuid(Guid objectId)
+        {
+            var materialId = Rhino.RhinoDoc.ActiveDoc.Objects.Find(objectId)?.RenderMaterial?.Id;
+            return _materialPromptMapping.FirstOrDefault(kvp => kvp.Value.renderMaterialGuid == materialId).Key;
+        }
+
+        /// <summary>
+        /// Distinct IDs of the prompts the objects show; objects without a prompt add nothing.
+        /// </summary>
+        public List<Guid> MaterialPromptGuidsFromObjectGuids(List<Guid> objectIds)
+        {
+            return objectIds.Select(MaterialPromptGuidFromObjectGuid).Where(id => id != Guid.Empty).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// Selects every document object that shows the prompt.
+        /// </summary>
+        public void SelectThisPromptObjs(Guid promptId)
+        {
+            foreach (var obj in Rhino.RhinoDoc.ActiveDoc.Objects)
+            {
+                if (MaterialPromptGuidFromObjectGuid(obj.Id) == promptId) obj.Select(true);
+            }
+        }
+
         // Runtime-configurable bounds (user editable)
         public static int MinSeed = 0;
         /// <summary>

@@ -411,6 +411,16 @@ namespace Pseudorandom.Common.ResultManagement
 
 
         /// <summary>
+        /// Loads the image of the PNG file at the current Path into this instance, off the calling
+        /// thread; it stays null if the file cannot be decoded.
+        /// </summary>
+        public async Task LoadImageFromPath()
+        {
+            _img = await Task.Run(() => SKBitmap.Decode(_path));
+            OnPropertyChanged(nameof(Img));
+        }
+
+        /// <summary>
         /// Ensures that metadata (snapshot and workflow) is loaded. Loads it lazily if not already loaded.
         /// </summary>
         public async Task<bool> EnsureMetadataLoadedAsync()

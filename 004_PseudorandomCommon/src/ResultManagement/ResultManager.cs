@@ -54,6 +54,22 @@ namespace Pseudorandom.Common.ResultManagement
         public IReadOnlyList<string> FileRegistry => _fileRegistry?.AsReadOnly() ?? new List<string>().AsReadOnly();
         
         /// <summary>
+        /// RenderResults of the files in FileRegistry, in the same order. Built on the first read
+        /// after each registry change, so the same instances (and their loaded metadata) are
+        /// returned until then.
+        /// </summary>
+        public List<RenderResult> RenderResultsList => _renderResultsList ??= _fileRegistry.Select(f => RenderResult.FromFilePath(f)).ToList();
+        private List<RenderResult> _renderResultsList;
+
+        /// <summary>
+        /// Every folder ResultPath was set to, oldest first; a folder reached by stepping back or
+        /// forward through this list (PreviousDirectoryClickNum steps back from the newest entry)
+        /// is not added again.
+        /// </summary>
+        public List<string> ResultPathHistory { get; } = new List<string>();
+        public int PreviousDirectoryClickNum { get; set; }
+
+        /// <summary>
         /// True if currently loading results from file system.
         /// </summary>
         public bool IsLoadingResults 
@@ -126,6 +142,8 @@ namespace Pseudorandom.Common.ResultManagement
                     // ResultPath. The settings are saved last, so a new folder persists only if it
                     // got this far.
                     _resultPath = trimmedValue;
+                    if (ResultPathHistory.ElementAtOrDefault(ResultPathHistory.Count - PreviousDirectoryClickNum - 1) != trimmedValue)
+                        ResultPathHistory.Add(trimmedValue);
                     LoadFileRegistry();
                     OnPropertyChanged(nameof(ResultPath));
                     _log.LogTrace("ResultPath changed to '"+_resultPath+"'");
@@ -279,7 +297,9 @@ namespace Pseudorandom.Common.ResultManagement
             // newest-first order of the registry. A later rescan orders files by last-write time
             // instead.
             _fileRegistry.Insert(0, filePath); // Add at the beginning (newest first)
+            _renderResultsList = null;
             OnPropertyChanged(nameof(FileRegistry));
+            OnPropertyChanged(nameof(RenderResultsList));
             _log.LogTrace($"Added new result to registry: {Path.GetFileName(filePath)}");
         }
         
@@ -359,7 +379,9 @@ namespace Pseudorandom.Common.ResultManagement
                 
                 // The notification is only raised after a successful scan; the error path does not
                 // raise it.
+                _renderResultsList = null;
                 OnPropertyChanged(nameof(FileRegistry));
+                OnPropertyChanged(nameof(RenderResultsList));
             }
             catch (Exception ex)
             {

@@ -400,6 +400,20 @@ namespace Pseudorandom.Common.SnapshotManagement
 
 
         /// <summary>
+        /// Replaces the current snapshot with a copy holding the given prompts: one material prompt
+        /// per regional guidance entry, in order (its mask and coverage are kept), and the scene,
+        /// style and negative prompts. Does nothing without a current snapshot.
+        /// </summary>
+        public void EditCurrentSnapshotPrompts(IList<MaterialPrompt> regionalPrompts, string scenePrompt, string stylePrompt, string negativePrompt)
+        {
+            if (_snapshot == null) return;
+            var regionalGuidance = _snapshot.RegionalGuidance.Select((entry, i) => new SemanticMapEntry(regionalPrompts[i].TextPrompt, regionalPrompts[i].ImagePrompt, entry.Mask, entry.CoveragePercent)).ToList();
+            var environmentalPrompts = new Dictionary<string, string> { { "pmt_scene", scenePrompt }, { "pmt_style", stylePrompt }, { "pmt_negative", negativePrompt } };
+            _snapshot = new Snapshot(regionalGuidance, _snapshot.DepthMap, _snapshot.EdgeMap, environmentalPrompts, _snapshot.Width, _snapshot.Height, _snapshot.StyleImage, _snapshot.Metadata);
+            OnPropertyChanged(nameof(CurrentSnapshot));
+        }
+
+        /// <summary>
         /// Serializes the current snapshot to JSON string.
         /// </summary>
         /// <returns>JSON string representation of the current snapshot.</returns>

@@ -5,6 +5,8 @@ using Microsoft.Extensions.Logging;
 using Rhino;
 using Pseudorandom.Common.CentralManagement;
 using Pseudorandom.Common.LibraryManagement;
+using Pseudorandom.Common.PromptManagement;
+using Pseudorandom.Common.ResultManagement;
 using System.Threading.Tasks;
 
 namespace Pseudorandom.Common.WorkflowManagement
@@ -74,6 +76,25 @@ namespace Pseudorandom.Common.WorkflowManagement
             }
         }
 
+
+        /// <summary>
+        /// Names of Workflows, in the same order.
+        /// </summary>
+        public List<string> AvailableWorkflowNames => _workflows.Values.Select(w => w.Name).ToList();
+
+        /// <summary>
+        /// Name of CurrentWorkflow, or null. Setting the name of a loaded workflow selects it through
+        /// SetCurrentWorkflow; other names are ignored.
+        /// </summary>
+        public string CurrentWorkflowName
+        {
+            get => CurrentWorkflow?.Name;
+            set
+            {
+                var workflow = _workflows.Values.FirstOrDefault(w => w.Name == value);
+                if (workflow != null) SetCurrentWorkflow(workflow.UniqueId);
+            }
+        }
 
         public static void Initialize()
         {
@@ -222,6 +243,20 @@ namespace Pseudorandom.Common.WorkflowManagement
                 _log.LogWarning("Workflow with UniqueId {WorkflowUniqueId} not found in current workflow collection",
                     workflowUniqueId);
             }
+        }
+
+        /// <summary>
+        /// Makes the workflow of a render result (with the variable values it was rendered with) the
+        /// current one, in place of the loaded workflow with the same UniqueId, and its seed the
+        /// PromptManager's seed. The result's metadata must be loaded.
+        /// </summary>
+        public void LoadWorkflowAndSeedFromRenderResult(RenderResult rr)
+        {
+            _workflows[rr.Workflow.UniqueId] = rr.Workflow;
+            // Cleared first so the selection always raises CurrentWorkflow, also for the same id.
+            _currentWorkflowId = null;
+            SetCurrentWorkflow(rr.Workflow.UniqueId);
+            PromptManager.Instance.Seed = rr.Seed;
         }
 
         /// <summary>
