@@ -179,6 +179,9 @@ namespace Rhino.UI.Controls
         public LabelSeparator() { Content = _label; }
         public string Text { get => _label.Text; set => _label.Text = value; }
     }
+
+    /// <summary>A rule separating controls.</summary>
+    public class Divider : Eto.Forms.Panel { }
 }
 
 namespace Rhino.NodeInCode
