@@ -4,6 +4,7 @@ namespace Pseudorandom.UI.EndpointUI
     using Eto.Forms;
     using Pseudorandom.Common;
     using Pseudorandom.Common.EndpointManagement;
+    using Pseudorandom.Common.EndpointManagement.PackageExport;
     using Pseudorandom.Common.Util;
     using Pseudorandom.UI.Util;
     using Rhino.UI.Controls;
@@ -16,9 +17,9 @@ namespace Pseudorandom.UI.EndpointUI
     /// </summary>
     internal class EndpointPackageDetailsDiv : Div
     {
-        private readonly EndpointPackageExporter _endpoint;
+        private readonly EndpointBasePackageExporter _endpoint;
 
-        public EndpointPackageDetailsDiv(EndpointPackageExporter ept)
+        public EndpointPackageDetailsDiv(EndpointBasePackageExporter ept)
         {
             this._endpoint = ept;
             // The page subscribes to the exporter itself, not to the manager, so it follows

@@ -24,7 +24,7 @@ namespace Pseudorandom.UI.EndpointUI
 
             // The dropdown is disabled while the server reports Offline, and enabled for every
             // other status.
-            if (this._endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.Offline)
+            if (this._endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.OFFLINE)
             {
                 this.Enabled = false;
             }
@@ -60,9 +60,9 @@ namespace Pseudorandom.UI.EndpointUI
             ddl.SelectedKeyBinding
                 .BindDataContext(
                     Binding.Property((EndpointManager m) => m.ActiveEndpointName),
-                    DualBindingMode.OneWay,
+                    DualBindingMode.TwoWay,
                     null,
-                    this._endpointManager.AvailableEndpointNames.First());
+                    this._endpointManager.AvailableEndpointNames.FirstOrDefault());
             return ddl;
         }
     }

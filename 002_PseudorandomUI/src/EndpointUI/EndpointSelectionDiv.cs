@@ -3,6 +3,7 @@ namespace Pseudorandom.UI.EndpointUI
     using Eto.Drawing;
     using Eto.Forms;
     using Pseudorandom.Common.EndpointManagement;
+    using Pseudorandom.Common.EndpointManagement.PackageExport;
     using Pseudorandom.UI.Util;
     using System.ComponentModel;
 
@@ -29,7 +30,7 @@ namespace Pseudorandom.UI.EndpointUI
 
             // The whole section is disabled while the server is Offline, including the nested
             // selection control.
-            if (this._endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.Offline)
+            if (this._endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.OFFLINE)
             {
                 this.Enabled = false;
             }
@@ -77,9 +78,9 @@ namespace Pseudorandom.UI.EndpointUI
                 if (this._endpointManager.ActiveEndpoint.IsPackageExportEndpoint)
                 {
                     // The cast depends on IsPackageExportEndpoint being true only for
-                    // EndpointPackageExporter instances. It throws if the flag and the type
+                    // EndpointBasePackageExporter instances. It throws if the flag and the type
                     // disagree.
-                    layout.AddRow(new EndpointPackageDetailsDiv((EndpointPackageExporter)this._endpointManager.ActiveEndpoint));
+                    layout.AddRow(new EndpointPackageDetailsDiv((EndpointBasePackageExporter)this._endpointManager.ActiveEndpoint));
                 }
                 else
                 {

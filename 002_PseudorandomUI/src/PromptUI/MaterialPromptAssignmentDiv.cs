@@ -50,9 +50,9 @@ namespace Pseudorandom.UI.PromptUI
 
         internal override void OnPseudorandomModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // The layout is rebuilt for every property change; a RhinoObject change also re-reads
-            // the selection first.
-            if (e.PropertyName == nameof(_promptManager.RhinoObject))
+            // The layout is rebuilt for every property change; a MaterialPrompts change (which
+            // attaching and detaching raise too) also re-reads the selection first.
+            if (e.PropertyName == nameof(_promptManager.MaterialPrompts))
             {
                 UpdateSelectedObjectInfo();
             }

@@ -73,7 +73,7 @@ namespace Pseudorandom.UI.PromptUI
         {
             // The dialog is modal and nothing here rebuilds the list afterwards; any refresh is
             // left to the prompt manager's change events.
-            var dialog = new MaterialPromptDetailsDialog();
+            var dialog = new MaterialPromptDetailsDialog(null, null);
             dialog.ShowModal();
         }
     }

@@ -153,7 +153,7 @@ namespace Pseudorandom.UI.PromptUI
             if (!foundSelectedPrompt)
             {
                 RhinoApp.WriteLine("Error: MaterialPromptAssignmentSubDivC could not find the prompt associated with the selected objects.");
-                selectedPrompt = new MaterialPrompt("");
+                selectedPrompt = MaterialPrompt.CreateTentative("", 0);
             }
 
             Panel materialPromptItem = new MaterialPromptItemSubDiv(selectedPrompt, _selectedPromptGuid, selIcon, removeIcon);

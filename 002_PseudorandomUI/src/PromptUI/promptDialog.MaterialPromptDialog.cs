@@ -126,7 +126,7 @@ namespace Pseudorandom.UI.PromptUI
             {
                 // The edited prompt is a fresh object built from the cached text and image, not
                 // the instance shown in the dialog.
-                _promptManager.EditMaterialPrompt(_id.Value, _layout.GetNewMaterialPrompt());
+                _promptManager.UpdateMaterialPrompt(_id.Value, _layout.GetNewMaterialPrompt());
             }
             if (objectsToAssignIDs != null)
             {
@@ -166,7 +166,7 @@ namespace Pseudorandom.UI.PromptUI
             if (_prompt == null)
             {
                 _doCreateNewPrompt = true;
-                _prompt = new MaterialPrompt(String.Empty);
+                _prompt = MaterialPrompt.CreateTentative(String.Empty, 0);
             }
             _prompt.PropertyChanged += OnPseudorandomModelPropertyChanged;
             _drawableWidth = drawableWidth;
@@ -321,7 +321,7 @@ namespace Pseudorandom.UI.PromptUI
 
         private void OnLoadImageButtonClick()
         {
-            var openFileDialog = new OpenFileDialog();
+            var openFileDialog = new Eto.Forms.OpenFileDialog();
             openFileDialog.Filters.Add(new FileFilter("Image Files", ".png", ".jpg", ".jpeg", ".bmp"));
             openFileDialog.MultiSelect = false;
             openFileDialog.CheckFileExists = true;
@@ -364,7 +364,7 @@ namespace Pseudorandom.UI.PromptUI
         {
             // A new instance is returned on each call, so the manager never receives the object
             // this subdivision subscribes to.
-            _prompt = new MaterialPrompt(string.Empty);
+            _prompt = MaterialPrompt.CreateTentative(string.Empty, _prompt.PromptIndex);
             _prompt.TextPrompt = _textPrompt;
             _prompt.ImagePrompt = _imagePrompt;
             return _prompt;

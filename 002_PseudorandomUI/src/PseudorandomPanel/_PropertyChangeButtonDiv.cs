@@ -91,7 +91,7 @@ namespace Pseudorandom.UI.PseudorandomPanel
         internal override void OnPseudorandomModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             DataContext = _twoManagers;
-            if (e.PropertyName == nameof(_workflowManager.HealthOfWorkflow)
+            if (e.PropertyName == nameof(_endpointManager.HealthOfWorkflow)
                 || e.PropertyName == nameof(_endpointManager.HealthOfServer)
                 || (e.PropertyName == nameof(_workflowManager.CurrentWorkflow)))
             {
@@ -195,7 +195,7 @@ namespace Pseudorandom.UI.PseudorandomPanel
         {
             // The endpoint tab shows "! " when the status is not Ok, no endpoint is active, or the
             // server reports unhealthy.
-            if (_endpointManager.HealthOfServer.Status != ServerHealth.HealthStatus.Ok
+            if (_endpointManager.HealthOfServer.Status != ServerHealth.HealthStatus.ONLINE
                 || _endpointManager.ActiveEndpoint == null
                 || _endpointManager.HealthOfServer.IsHealthy == false)
             {

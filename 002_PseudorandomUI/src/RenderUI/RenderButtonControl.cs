@@ -2,7 +2,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.ResultManagement;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.Util;
 using Rhino;
@@ -18,7 +18,7 @@ namespace Pseudorandom.UI.RenderUI
         // Mangers accessed via Service Locator
         private readonly EndpointManager _endpointManager;
         private readonly WorkflowManager _workflowManager;
-        private readonly SpatialPackageManager _spatialPackageManager;
+        private readonly SnapshotManager _spatialPackageManager;
         private readonly ResultManager _resultManager;
 
         // instance members
@@ -39,7 +39,7 @@ namespace Pseudorandom.UI.RenderUI
             _workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
             _workflowManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
-            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
+            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
             _resultManager = ServiceLocatorProvider.ServiceLocator.GetResultManager();
 
             buttonHeight = height;
@@ -132,7 +132,7 @@ namespace Pseudorandom.UI.RenderUI
 
         private void HandleEnabledButtonClick(object sender, EventArgs e)
         {
-            _endpointManager.RenderToActiveEndpoint(_spatialPackageManager, _resultManager);
+            _endpointManager.RenderToActiveEndpoint();
         }
 
         private void HandleDisabledButtonClick(object sender, EventArgs e)
@@ -154,7 +154,7 @@ namespace Pseudorandom.UI.RenderUI
             }
 
             // if not ready, disable the button
-            if (_endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.NoEndpointSelected || _endpointManager.ActiveEndpoint == null)
+            if (_endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.PENDING || _endpointManager.ActiveEndpoint == null)
             {
                 disabledMessage = "no endpoint selected.";
             }

@@ -1,7 +1,7 @@
 using Eto.Drawing;
 using Eto.Forms;
 using Pseudorandom.Common.EndpointManagement;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.UI.Util;
 using Rhino;
 using System;
@@ -10,12 +10,12 @@ using System.ComponentModel;
 namespace Pseudorandom.UI.RenderUI
 {
     // when a render job is in progress, show an animated spinner, otherwise show a still pseudorandom icon
-    // This class holds the two main managers: EndpointManager and SpatialPackageManager
+    // This class holds the two main managers: EndpointManager and SnapshotManager
     internal class RenderSpinnerControl : ManagedControl
     {
         // managers
         private readonly EndpointManager _endpointManager;
-        private readonly SpatialPackageManager _spatialPackageManager;
+        private readonly SnapshotManager _spatialPackageManager;
 
         // instance properties
         private bool isRunning; // whether to show the spinner or the still idle image
@@ -28,7 +28,7 @@ namespace Pseudorandom.UI.RenderUI
             // loading dependency injection
             _endpointManager = ServiceLocatorProvider.ServiceLocator.GetEndpointManager();
             _endpointManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
-            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
+            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
             _spatialPackageManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
             // set up spinner

@@ -1,6 +1,6 @@
 using Eto.Forms;
 using Pseudorandom.Common.EndpointManagement;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.Util;
 using Rhino;
@@ -17,7 +17,7 @@ namespace Pseudorandom.UI.RenderUI
         // instance properties
         private readonly EndpointManager _endpointManager;
         private readonly WorkflowManager _workflowManager;
-        private readonly SpatialPackageManager _spatialPackageManager;
+        private readonly SnapshotManager _spatialPackageManager;
 
         public RenderStatusControl()
         {
@@ -26,7 +26,7 @@ namespace Pseudorandom.UI.RenderUI
             _endpointManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
             _workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
             _workflowManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
-            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
+            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
             _spatialPackageManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
 
@@ -83,7 +83,7 @@ namespace Pseudorandom.UI.RenderUI
                 
             }
             // if not ready
-            else if (_endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.NoEndpointSelected || _endpointManager.ActiveEndpoint == null)
+            else if (_endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.PENDING || _endpointManager.ActiveEndpoint == null)
             {
                 text = "not ready: no endpoint selected.";
             }

@@ -100,7 +100,7 @@ namespace Pseudorandom.UI.RenderUI
         private void CheckAndUpdateStatus()
         {
             // Endpoint Health
-            if (_endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.NoEndpointSelected || _endpointManager.ActiveEndpoint == null)
+            if (_endpointManager.HealthOfServer.Status == ServerHealth.HealthStatus.PENDING || _endpointManager.ActiveEndpoint == null)
             {
                 endpointHealthLabel.Text = "no server selected.";
             }

@@ -1,6 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.UI.SpatialPackageUI;
 using Rhino.UI;
 using System;
@@ -21,7 +21,7 @@ namespace Pseudorandom.UI.ResultUI
     public class RenderResultDetailsDialog : Dialog
     {
         WorkflowManager _workflowManager;
-        SpatialPackageManager _spatialPackageManager;
+        SnapshotManager _spatialPackageManager;
         ResultManager _resultManager;
         /// <summary>
         /// initialIndex must be a valid index into RenderResultsList; the constructor indexes the
@@ -33,9 +33,9 @@ namespace Pseudorandom.UI.ResultUI
             ShowInTaskbar = true;
             WindowState = WindowState.Maximized;
             Resizable = false;
-            Bounds = (Rhino.UI.RhinoEtoApp.MainWindow.Screen.Bounds);
+            Bounds = (Rectangle)(Rhino.UI.RhinoEtoApp.MainWindow.Screen.Bounds);
             _workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
-            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
+            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
             _resultManager = ServiceLocatorProvider.ServiceLocator.GetResultManager();
             currentIndex = initialIndex;
             imageView = new ImageView();
@@ -48,7 +48,7 @@ namespace Pseudorandom.UI.ResultUI
             spatialPackageImageViewSubDiv = null;
             // The side panel is built here as well as in UpdateResult because UpdateResult
             // finishes asynchronously, and MainLayout below needs a value on first show.
-            var pkg = _resultManager.RenderResultsList[currentIndex].SpatialPackage;
+            var pkg = _resultManager.RenderResultsList[currentIndex].Snapshot;
             if (pkg != null)
             {
                 spatialPackageImageViewSubDiv = new SpatialPackageImageViewSubDiv(pkg, controlsWidth - padding * 2);
@@ -107,7 +107,7 @@ namespace Pseudorandom.UI.ResultUI
                 // The workflow and seed are loaded before the spatial package, and the snapshot
                 // panel opens only after both, so it sees the restored state.
                 _workflowManager.LoadWorkflowAndSeedFromRenderResult(_resultManager.RenderResultsList[currentIndex]);
-                _spatialPackageManager.LoadSpatialPackageFromRenderResult(_resultManager.RenderResultsList[currentIndex]);
+                _spatialPackageManager.LoadSnapshotFromRenderResult(_resultManager.RenderResultsList[currentIndex]);
                 ControlUtil.OpenPanel(typeof(SnapshotPanel));
                 Close();
             };
@@ -187,7 +187,7 @@ namespace Pseudorandom.UI.ResultUI
                     spatialPackageImageViewSubDiv = null;
                     // The index is read again here, not taken from res, so the side panel follows
                     // currentIndex as it stands when this runs.
-                    var pkg = _resultManager.RenderResultsList[currentIndex].SpatialPackage;
+                    var pkg = _resultManager.RenderResultsList[currentIndex].Snapshot;
                     if (pkg != null)
                     {
                         spatialPackageImageViewSubDiv = new SpatialPackageImageViewSubDiv(pkg, controlsWidth - padding * 2);

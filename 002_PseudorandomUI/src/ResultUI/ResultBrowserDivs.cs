@@ -6,7 +6,7 @@ using Eto.Drawing;
 using Eto.Forms;
 using Pseudorandom.Common;
 using Pseudorandom.Common.ResultManagement;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.Util;
 
@@ -19,14 +19,14 @@ namespace Pseudorandom.UI.ResultUI
     {
         readonly ResultManager _resultManager;
         readonly WorkflowManager _workflowManager;
-        readonly SpatialPackageManager _spatialPackageManager;
+        readonly SnapshotManager _spatialPackageManager;
 
         public ResultBrowserDiv()
         {
             divTitle = "Result";
             _resultManager = ServiceLocatorProvider.ServiceLocator.GetResultManager();
             _workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
-            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
+            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
             _resultManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
             var layout = MainLayout();
             Content = WrapLayout(layout);
@@ -146,8 +146,8 @@ namespace Pseudorandom.UI.ResultUI
                 Orientation = Orientation.Vertical,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 Items = {
-                    new StackLayoutItem(savePathLayout, expand: true, horizontalAlignment: HorizontalAlignment.Stretch),
-                    new StackLayoutItem(previousNextParentLayout, expand: false, horizontalAlignment: HorizontalAlignment.Stretch)
+                    new StackLayoutItem(savePathLayout, expand: true, alignment: HorizontalAlignment.Stretch),
+                    new StackLayoutItem(previousNextParentLayout, expand: false, alignment: HorizontalAlignment.Stretch)
                 }
             };
         }
@@ -266,7 +266,7 @@ namespace Pseudorandom.UI.ResultUI
             thumbnailsize = thumbnailsizeSmall;
             // Loads the folder's results when the control is created; the property-change handler
             // then resets to page 1 whenever the list is replaced.
-            _resultManager.UpdateRenderResultsFromFolder();
+            _resultManager.RefreshFileRegistry();
             // Every resize rebuilds the grid, because the column count depends on the width.
             SizeChanged += (sender, e) =>
             {

@@ -5,7 +5,7 @@ using Pseudorandom.Common.ResultManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.Util;
 using Eto.Drawing;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 
 namespace Pseudorandom.UI.ResultUI
 {
@@ -16,7 +16,7 @@ namespace Pseudorandom.UI.ResultUI
 
         // manager
         private WorkflowManager _workflowManager;
-        private SpatialPackageManager _spatialPackageManager;
+        private SnapshotManager _spatialPackageManager;
         private ResultManager _resultManager;
 
         // thumbnail-specifc
@@ -26,21 +26,21 @@ namespace Pseudorandom.UI.ResultUI
 
         /// <summary>
         /// The thumbnail must belong to the ResultManager when built; the constructor throws if
-        /// FindRenderResultIndex returns -1, so add the result to the manager before creating this
+        /// RenderResultsList.IndexOf returns -1, so add the result to the manager before creating this
         /// control.
         /// </summary>
         public ResultThumbnailControl(RenderResult rr, int size)
         {
             // Load Managers
             _workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
-            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
+            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
             _resultManager = ServiceLocatorProvider.ServiceLocator.GetResultManager();
 
             _renderResult = rr;
             rr.PropertyChanged += OnPseudorandomModelPropertyChanged;
             // The index is captured once here and never refreshed, so the details dialog shows
             // whatever sits at this position later, even if the list has since been reordered.
-            _indexOfRenderInManager = _resultManager.FindRenderResultIndex(_renderResult);
+            _indexOfRenderInManager = _resultManager.RenderResultsList.IndexOf(_renderResult);
             if (_indexOfRenderInManager == -1)
             {
                 throw new Exception("RenderResult not found in ResultManager");
@@ -68,7 +68,7 @@ namespace Pseudorandom.UI.ResultUI
         internal override Panel MainLayout()
         {
             Control resultThumb;
-            var bitmap = this._renderResult.ThumbnailImage;
+            var bitmap = this._renderResult.Img;
             // With no thumbnail loaded, no click handlers are attached, so the details dialog can
             // only open once a bitmap exists.
             if (bitmap == null) // blank thumbnail prompting user that the jpg needs to be loaded

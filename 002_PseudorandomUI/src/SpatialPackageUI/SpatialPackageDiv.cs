@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Linq;
 using Eto.Forms;
 using Rhino;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.UI.Util;
 using SkiaSharp;
 using static Pseudorandom.UI.Util.ImageUtil;
@@ -15,7 +15,7 @@ namespace Pseudorandom.UI.SpatialPackageUI;
 /// </summary>
 internal class SpatialPackageDiv : Div
 {
-    private readonly SpatialPackageManager _spatialPackageManager;
+    private readonly SnapshotManager _spatialPackageManager;
     private Button captureButton;
     private Button detailsButton;
     private Button clearButton;
@@ -30,7 +30,7 @@ internal class SpatialPackageDiv : Div
         divTitle = "Snapshot";
 
         // Setup data and monitoring change events
-        _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
+        _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
         // Any manager property change rebuilds the whole layout, including after Clear or Capture.
         _spatialPackageManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
@@ -90,7 +90,7 @@ internal class SpatialPackageDiv : Div
                 viewSelectionDropDown.Items.Add(new ListItem { Text = viewName, Key = viewName });
             }
 
-            viewSelectionDropDown.SelectedKeyBinding.BindDataContext(Eto.Forms.Binding.Property((SpatialPackageManager spm) => spm.Viewname), DualBindingMode.TwoWay, null, _spatialPackageManager.Viewname);
+            viewSelectionDropDown.SelectedKeyBinding.BindDataContext(Eto.Forms.Binding.Property((SnapshotManager spm) => spm.Viewname), DualBindingMode.TwoWay, null, _spatialPackageManager.Viewname);
             // Set after the binding so that a null Viewname still shows an entry selected.
             viewSelectionDropDown.SelectedKey = _spatialPackageManager.Viewname ?? "PR_Current_View";
         }
@@ -113,13 +113,13 @@ internal class SpatialPackageDiv : Div
 
     private void UpdateSpatialPackagePanel()
     {
-        if (_spatialPackageManager.CurrentSpatialPackage != null)
+        if (_spatialPackageManager.CurrentSnapshot != null)
         {
             detailsButton = new Button { Text = "Details" };
             detailsButton.Click += (sender, e) => OnEditDialogClick();
 
             clearButton = new Button { Text = "Clear" };
-            clearButton.Click += (sender, e) => _spatialPackageManager.ClearSpatialPackage();
+            clearButton.Click += (sender, e) => _spatialPackageManager.ClearSnapshot();
 
             buttonLayout = new TableLayout();
             buttonLayout.Rows.Add(new TableRow(
@@ -132,7 +132,7 @@ internal class SpatialPackageDiv : Div
             // its own controls.
             instruction = null;
 
-            imageViewSubDiv = new SpatialPackageImageViewSubDiv(_spatialPackageManager.CurrentSpatialPackage);
+            imageViewSubDiv = new SpatialPackageImageViewSubDiv(_spatialPackageManager.CurrentSnapshot);
 
         }
         else

@@ -1,7 +1,7 @@
 using Eto.Drawing;
 using Eto.Forms;
 using Pseudorandom.Common.PromptManagement;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.UI.PromptUI;
 using Pseudorandom.UI.Util;
 using Rhino.UI;
@@ -18,10 +18,10 @@ namespace Pseudorandom.UI.SpatialPackageUI
     {
         /// <summary>
         /// Resolved once in the constructor; the package edited is whichever one is current when
-        /// the dialog opens, and saving writes back to that same object.
+        /// the dialog opens, and saving replaces it in the manager with an edited copy.
         /// </summary>
-        private readonly SpatialPackageManager _spatialPackageManager;
-        private SpatialPackage _spatialPackage;
+        private readonly SnapshotManager _spatialPackageManager;
+        private Snapshot _spatialPackage;
 
         /// <summary>
         /// Rebuilt every time a material channel is shown, so it only holds the channel at
@@ -71,17 +71,17 @@ namespace Pseudorandom.UI.SpatialPackageUI
             this.Height = dialogHeight;
 
             #region Data Setup
-            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSpatialPackageManager();
-            _spatialPackage = _spatialPackageManager.CurrentSpatialPackage;
+            _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
+            _spatialPackage = _spatialPackageManager.CurrentSnapshot;
 
             // A new MaterialPrompt is built per map so edits in the dialog never touch the
             // package's own prompt objects before Save. With zero maps the list stays empty and
             // only the depth view can be reached.
-            for (int i = 0; i < _spatialPackage.SemanticMapCount; i++)
+            for (int i = 0; i < _spatialPackage.RegionalGuidanceCount; i++)
             {
-                _tempMaterialPromptList.Add(new MaterialPrompt(
-                    _spatialPackage.GetSemanticMapObjectPrompt(i).TextPrompt,
-                    _spatialPackage.GetSemanticMapObjectPrompt(i).ImagePrompt));
+                _tempMaterialPromptList.Add(MaterialPrompt.CreateTentative(
+                    _spatialPackage.GetRegionalGuidanceEntry(i).TextPrompt, 0,
+                    _spatialPackage.GetRegionalGuidanceEntry(i).ImagePrompt));
             }
             // Environmental prompts are copied too, so the text areas edit the copies rather than
             // the package.
@@ -121,7 +121,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
         {
             // Shows the depth bitmap in the shared view; the Width is reset because a material
             // layout may have set it earlier.
-            _channelImageView.Image = _spatialPackage.DepthBitmap.SkBitmapToEtoImage();
+            _channelImageView.Image = ImageUtil.SkBitmapToEtoImage(_spatialPackage.DepthMap);
             _channelImageView.Width = this.Width;
 
             var channelNameTextBox = new TextBox()
@@ -195,7 +195,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             int scrollableWidth = this.Width-35;
             // Only valid for indices 0 to SemanticMapCount-1; UpdateChannelElements checks this
             // before calling.
-            _channelImageView.Image = _spatialPackage.GetSemanticMapMaskBitmap(channelIndexInWindow).SkBitmapToEtoImage();
+            _channelImageView.Image = ImageUtil.SkBitmapToEtoImage(_spatialPackage.GetRegionalGuidanceMaskBitmap(channelIndexInWindow));
             _channelImageView.Width = this.Width;
 
             // Starts from the copy, not from the package, so edits made earlier in this session
@@ -246,7 +246,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
                 // ends at -1 again.
                 if (channelIndexInWindow < -1)
                 {
-                    channelIndexInWindow = _spatialPackage.SemanticMapCount-1;
+                    channelIndexInWindow = _spatialPackage.RegionalGuidanceCount-1;
                 }
                 UpdateChannelElements();
             };
@@ -258,7 +258,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
                 }
                 channelIndexInWindow++;
                 // Stepping right past the last mask wraps back to the depth view at -1.
-                if (channelIndexInWindow >= _spatialPackage.SemanticMapCount)
+                if (channelIndexInWindow >= _spatialPackage.RegionalGuidanceCount)
                 {
                     channelIndexInWindow =-1;
                 }
@@ -299,13 +299,13 @@ namespace Pseudorandom.UI.SpatialPackageUI
         {
             // A second wrap check on the index, so any index out of range ends up between -1 and
             // SemanticMapCount-1.
-            if (channelIndexInWindow >= _spatialPackage.SemanticMapCount)
+            if (channelIndexInWindow >= _spatialPackage.RegionalGuidanceCount)
             {
                 channelIndexInWindow = -1;
             }
             if (channelIndexInWindow < -1)
             {
-                channelIndexInWindow = _spatialPackage.SemanticMapCount - 1;
+                channelIndexInWindow = _spatialPackage.RegionalGuidanceCount - 1;
             }
             
             if (channelIndexInWindow == -1)
@@ -315,7 +315,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
 
             // Exactly one of these branches runs once the index has been wrapped into range; the
             // Content is replaced each time, so the earlier layout and its subdiv are dropped.
-            if(channelIndexInWindow >= 0 && channelIndexInWindow < _spatialPackage.SemanticMapCount)
+            if(channelIndexInWindow >= 0 && channelIndexInWindow < _spatialPackage.RegionalGuidanceCount)
             {
                 this.Content = MaterialPromptDetailsLayout();
             }
@@ -373,13 +373,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
 
             // Writes every map back in order, even ones never visited; those get their unchanged
             // copies.
-            for (int i = 0; i < _spatialPackage.SemanticMapCount; i++)
-            {
-                _spatialPackage.SetSemanticMapObjectPrompt(i, _tempMaterialPromptList[i]);
-            }
-            _spatialPackage.NegativePrompt = _tempNegativePrompt;
-            _spatialPackage.ScenePrompt = _tempScenePrompt;
-            _spatialPackage.StylePrompt = _tempStylePrompt;
+            _spatialPackageManager.EditCurrentSnapshotPrompts(_tempMaterialPromptList, _tempScenePrompt, _tempStylePrompt, _tempNegativePrompt);
             // Result true tells the caller the package was changed.
             Close(true);
         }

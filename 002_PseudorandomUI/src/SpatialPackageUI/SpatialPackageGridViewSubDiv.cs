@@ -1,6 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.UI.Util;
 using System.ComponentModel;
 
@@ -14,13 +14,13 @@ namespace Pseudorandom.UI.SpatialPackageUI
         /// <summary>
         /// The spatial package being displayed in the grid view.
         /// </summary>
-        private SpatialPackage _spatialPackage;
+        private Snapshot _spatialPackage;
 
         /// <summary>
         /// Initializes a new instance of the SpatialPackageGridViewSubDiv class.
         /// </summary>
         /// <param name="spatialPackage">The spatial package to display</param>
-        public SpatialPackageGridViewSubDiv(SpatialPackage spatialPackage)
+        public SpatialPackageGridViewSubDiv(Snapshot spatialPackage)
         {
             divTitle = "Spatial Package Info";
             _spatialPackage = spatialPackage;

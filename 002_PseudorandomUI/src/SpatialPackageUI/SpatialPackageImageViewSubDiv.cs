@@ -1,6 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
-using Pseudorandom.Common.SpatialPackageManagement;
+using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.UI.Util;
 using System.ComponentModel;
 
@@ -14,7 +14,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
         /// <summary>
         /// The spatial package containing depth and semantic map images to display.
         /// </summary>
-        private SpatialPackage _spatialPackage;
+        private Snapshot _spatialPackage;
 
         /// <summary>
         /// Fixed width constraint for the display area, -1 for unconstrained.
@@ -31,7 +31,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
         /// </summary>
         /// <param name="spatialPackage">The spatial package to display</param>
         /// <param name="width">Optional fixed width for the display area</param>
-        public SpatialPackageImageViewSubDiv(SpatialPackage spatialPackage, int width = -1)
+        public SpatialPackageImageViewSubDiv(Snapshot spatialPackage, int width = -1)
         {
             divTitle = "Current depth map and masks";
             // Zero or negative widths leave the layout unconstrained at -1.
@@ -143,7 +143,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
 
             var infoLabel = new Label
             {
-                Text = $"This package has {_spatialPackage.SemanticMapCount} prompts",
+                Text = $"This package has {_spatialPackage.RegionalGuidanceCount} prompts",
                 VerticalAlignment = VerticalAlignment.Center
             };
 
@@ -170,14 +170,14 @@ namespace Pseudorandom.UI.SpatialPackageUI
                 // stays at -1.
                 if (channelIndex < -1)
                 {
-                    channelIndex = _spatialPackage.SemanticMapCount - 1;
+                    channelIndex = _spatialPackage.RegionalGuidanceCount - 1;
                 }
                 UpdateChannelView();
             }
             void RightButton_Click(object sender, System.EventArgs e)
             {
                 channelIndex += 1;
-                if (channelIndex >= _spatialPackage.SemanticMapCount)
+                if (channelIndex >= _spatialPackage.RegionalGuidanceCount)
                 {
                     channelIndex = -1;
                 }
@@ -187,18 +187,18 @@ namespace Pseudorandom.UI.SpatialPackageUI
             {
                 // Wraps an out-of-range index back into -1 to SemanticMapCount-1 before any bitmap
                 // is read.
-                if (channelIndex >= _spatialPackage.SemanticMapCount)
+                if (channelIndex >= _spatialPackage.RegionalGuidanceCount)
                 {
                     channelIndex = -1;
                 }
                 if (channelIndex < -1)
                 {
-                    channelIndex = _spatialPackage.SemanticMapCount - 1;
+                    channelIndex = _spatialPackage.RegionalGuidanceCount - 1;
                 }
                 if (channelIndex == -1)
                 {
                     // Depth Map
-                    channelImageView.Image = _spatialPackage.DepthBitmap.SkBitmapToEtoImage();
+                    channelImageView.Image = ImageUtil.SkBitmapToEtoImage(_spatialPackage.DepthMap);
                     channelLabel.Text = "Depth Map";
                     channelLabel.TextAlignment = TextAlignment.Center;
                     channelMaterialImage.Image = null;
@@ -207,19 +207,19 @@ namespace Pseudorandom.UI.SpatialPackageUI
                     channelMaterialImage.Width = 0;
                 }
 
-                if (channelIndex >= 0 && channelIndex < _spatialPackage.SemanticMapCount)
+                if (channelIndex >= 0 && channelIndex < _spatialPackage.RegionalGuidanceCount)
                 {
                     // Show the mask bitmap
-                    channelImageView.Image = _spatialPackage.GetSemanticMapMaskBitmap(channelIndex).SkBitmapToEtoImage();
+                    channelImageView.Image = ImageUtil.SkBitmapToEtoImage(_spatialPackage.GetRegionalGuidanceMaskBitmap(channelIndex));
                     // Show its text prompt
-                    channelLabel.Text = _spatialPackage.GetSemanticMapObjectPrompt(channelIndex).TextPrompt.CropString(40);
+                    channelLabel.Text = ControlUtil.CropString(_spatialPackage.GetRegionalGuidanceEntry(channelIndex).TextPrompt, 40);
                     channelLabel.TextAlignment = TextAlignment.Left;
                     // Restores the thumbnail width that the depth branch set to 0.
                     channelMaterialImage.Width = 32;
 
                     // A missing image prompt shows a built-in placeholder instead of an empty
                     // view.
-                    var materialImage = _spatialPackage.GetSemanticMapObjectPrompt(channelIndex).ImagePrompt == null ? ImageResources.EmptyImagePrompt.SysdrawBitmapToEtoImage() : _spatialPackage.GetSemanticMapObjectPrompt(channelIndex).ImagePrompt.SkBitmapToEtoImage();
+                    var materialImage = _spatialPackage.GetRegionalGuidanceEntry(channelIndex).ImagePrompt == null ? ImageUtil.SysdrawBitmapToEtoImage(ImageResources.EmptyImagePrompt) : ImageUtil.SkBitmapToEtoImage(_spatialPackage.GetRegionalGuidanceEntry(channelIndex).ImagePrompt);
                     channelMaterialImage.Image = materialImage;
                 }
             }

@@ -1,7 +1,7 @@
 using System;
 using Eto.Drawing;
 using Eto.Forms;
-using Pseudorandom.Common.WorkflowManagement;
+using Pseudorandom.Common.PromptManagement;
 using Pseudorandom.UI.Util;
 
 
@@ -13,9 +13,9 @@ namespace Pseudorandom.UI.WorkflowUI
     internal class SeedControl : ManagedControl
     {
         /// <summary>
-        /// Shared workflow manager; the stepper binds straight to its Seed property.
+        /// Shared prompt manager; the stepper binds straight to its Seed property.
         /// </summary>
-        private readonly WorkflowManager _workflowManager;
+        private readonly PromptManager _promptManager;
 
         /// <summary>
         /// Constructor that subscribes to the `OnPseudorandomModelPropertyChanged` event,
@@ -24,10 +24,10 @@ namespace Pseudorandom.UI.WorkflowUI
         public SeedControl()
         {
             // The service locator must already be set, or this line throws.
-            _workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
+            _promptManager = ServiceLocatorProvider.ServiceLocator.GetPromptManager();
             // The handler is never removed, so the manager keeps this control reachable for as
             // long as it lives.
-            _workflowManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
+            _promptManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
             Content = MainLayout();
         }
@@ -42,7 +42,7 @@ namespace Pseudorandom.UI.WorkflowUI
         {
             // Resetting the data context on every change makes context-bound values re-read the
             // manager.
-            DataContext = _workflowManager;
+            DataContext = _promptManager;
         }
         /// <summary>
         /// Create a numeric stepper with binding to the seed and a button that picks a random seed.
@@ -54,14 +54,14 @@ namespace Pseudorandom.UI.WorkflowUI
             // only offers whole seeds.
             var intStepper = new NumericStepper
             {
-                Value = _workflowManager.Seed,
-                MinValue = WorkflowManager.MinSeed,
-                MaxValue = WorkflowManager.MaxSeed,
+                Value = _promptManager.Seed,
+                MinValue = PromptManager.MinSeed,
+                MaxValue = PromptManager.MaxSeed,
                 DecimalPlaces = 0
             };
             // Two-way binding: typing into the stepper writes Seed, and changes to Seed update the
             // stepper.
-            intStepper.ValueBinding.Bind(_workflowManager, r=>r.Seed,DualBindingMode.TwoWay);
+            intStepper.ValueBinding.Bind(_promptManager, r=>r.Seed,DualBindingMode.TwoWay);
 
             var sButton = new Button
             {

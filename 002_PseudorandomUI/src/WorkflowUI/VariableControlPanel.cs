@@ -49,7 +49,7 @@ namespace Pseudorandom.UI.WorkflowUI
 
         /// <summary>
         /// Chooses the editor from the variable type: stepper for Int and Float, dropdown or text
-        /// box for EnumString. Any other type throws.
+        /// box for String, check box for Bool. Any other type throws.
         /// </summary>
         internal override Panel MainLayout()
         {
@@ -60,10 +60,8 @@ namespace Pseudorandom.UI.WorkflowUI
             {
                 case VariableType.Int:
                     int value = _variable.IntValue;
-                    // Range must hold at least two entries, the minimum first and the maximum
-                    // second, or the indexing throws.
-                    int min = (int)_variable.Range[0];
-                    int max = (int)_variable.Range[1];
+                    int min = _variable.MinInt;
+                    int max = _variable.MaxInt;
                     var intStepper = new NumericStepper
                     {
                         Value = value,
@@ -76,8 +74,8 @@ namespace Pseudorandom.UI.WorkflowUI
 
                 case VariableType.Float:
                     float fvalue = _variable.FloatValue;
-                    float fmin = (float)_variable.Range[0];
-                    float fmax = (float)_variable.Range[1];
+                    float fmin = _variable.MinFloat;
+                    float fmax = _variable.MaxFloat;
                     // Two decimal places with a 0.01 step, e.g. a range of 0 to 1 offers 101
                     // values.
                     var floatStepper = new NumericStepper
@@ -92,7 +90,7 @@ namespace Pseudorandom.UI.WorkflowUI
                     control = floatStepper;
                     break;
 
-                case VariableType.EnumString:
+                case VariableType.String:
                     // The dropdown is used only when there is at least one option; a null or empty
                     // list falls back to free text.
                     if (_variable.Options != null && _variable.Options.Count != 0)
@@ -102,7 +100,7 @@ namespace Pseudorandom.UI.WorkflowUI
                         enumDropdown.BindDataContext(c => c.DataStore, (WorkflowVariable v) => v.Options, DualBindingMode.TwoWay);
                         // Until the context supplies a value, the first option is shown as
                         // selected.
-                        enumDropdown.SelectedKeyBinding.BindDataContext((WorkflowVariable v) => v.StringValue, DualBindingMode.TwoWay, defaultContextValue: _variable.Options.First().ToString());
+                        enumDropdown.SelectedKeyBinding.BindDataContext(Binding.Property((WorkflowVariable v) => v.StringValue), DualBindingMode.TwoWay, defaultContextValue: _variable.Options.First().ToString());
                         control = enumDropdown;
                     }
                     else //In the case that there are no options, we can just have a textbox.
@@ -115,6 +113,15 @@ namespace Pseudorandom.UI.WorkflowUI
                         textBox.TextBinding.Bind(_variable, r => r.StringValue, DualBindingMode.TwoWay);
                         control = textBox;
                     }
+                    break;
+
+                case VariableType.Bool:
+                    var checkBox = new CheckBox
+                    {
+                        Checked = _variable.BoolValue
+                    };
+                    checkBox.CheckedBinding.Bind(_variable, r => r.BoolValue, DualBindingMode.TwoWay);
+                    control = checkBox;
                     break;
 
                 default:

@@ -119,7 +119,7 @@ namespace Pseudorandom.UI.WorkflowUI
                 Padding = new Padding(0)
             };
 
-            foreach (var key in _workflow.GetVariableKeys())
+            foreach (var key in _workflow.GetVariableBindingStrings())
             {
                 var variable = _workflow.GetVariable(key);
 

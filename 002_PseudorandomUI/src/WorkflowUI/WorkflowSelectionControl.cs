@@ -45,7 +45,7 @@ namespace Pseudorandom.UI.WorkflowUI
             DataContext = _workflowManager;
 
             // If   refreshing the workflow library, disable the control
-            if (_workflowManager.IsRefreshingWorkflowLibrary)
+            if (ServiceLocatorProvider.ServiceLocator.GetLibraryManager().IsRefreshingLibraries)
             {
                 Enabled = false;
             }
@@ -90,9 +90,9 @@ namespace Pseudorandom.UI.WorkflowUI
             var dropdown = new DropDown();
             dropdown.DataContext = _workflowManager;
             dropdown.BindDataContext(c=> c.DataStore,(WorkflowManager m) => m.AvailableWorkflowNames,DualBindingMode.TwoWay);
-            // First() throws when no workflow names are available, so at least one is expected
-            // whenever the dropdown is built.
-            dropdown.SelectedKeyBinding.BindDataContext((WorkflowManager m) => m.CurrentWorkflowName, DualBindingMode.TwoWay, defaultContextValue: _workflowManager.AvailableWorkflowNames.First());
+            // With no workflow names available (e.g. before the library is downloaded) the default
+            // is null.
+            dropdown.SelectedKeyBinding.BindDataContext(Binding.Property((WorkflowManager m) => m.CurrentWorkflowName), DualBindingMode.TwoWay, defaultContextValue: _workflowManager.AvailableWorkflowNames.FirstOrDefault());
             
             return dropdown;
         }
