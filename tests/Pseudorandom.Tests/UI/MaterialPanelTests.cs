@@ -45,7 +45,8 @@ namespace Pseudorandom.Tests.UI
             foreach (var id in ids)
                 doc.Objects.Find(id).Select(true);
 
-            var dialog = UiFixture.Created<MaterialPromptDetailsDialog>(() => UiFixture.ButtonWithText(assignment, "assign to new prompt").PerformClick());
+            var dialog = UiFixture.Created(() => UiFixture.ButtonWithText(assignment, "assign to new prompt").PerformClick())
+                .OfType<MaterialPromptDetailsDialog>().Single();
             dialog.Children.OfType<TextArea>().Single().Text = "ui test brick";
             dialog.PositiveButtons.Single().PerformClick();
 

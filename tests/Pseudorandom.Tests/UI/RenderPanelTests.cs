@@ -49,9 +49,11 @@ namespace Pseudorandom.Tests.UI
 
             // A click on the first thumbnail opens its details dialog, as a native mouse press would.
             var thumbnail = thumbnails[0].Children.OfType<ImageView>().Single();
-            var dialog = UiFixture.Created<RenderResultDetailsDialog>(() =>
+            var created = UiFixture.Created(() =>
                 ((Control.ICallback)((ICallbackSource)thumbnail).Callback).OnMouseDown(thumbnail, new MouseEventArgs(MouseButtons.Primary, Keys.None, PointF.Empty)));
-            var spinner = dialog.Children.OfType<Spinner>().Single();
+            var dialog = created.OfType<RenderResultDetailsDialog>().Single();
+            // The dialog loads the result in the background and hides its spinner when it is shown.
+            var spinner = created.OfType<Spinner>().Single();
             SpinWait.SpinUntil(() => !spinner.Visible, TimeSpan.FromSeconds(20));
             Assert.False(spinner.Visible);
             PromptManager.Instance.Seed = 5;

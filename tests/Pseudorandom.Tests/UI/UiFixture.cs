@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Eto.Forms;
@@ -78,15 +79,15 @@ namespace Pseudorandom.Tests.UI
 
         public static Button ButtonWithText(Container root, string text) => root.Children.OfType<Button>().Single(b => b.Text == text);
 
-        /// <summary>Runs the action and returns the last widget of type T it created (e.g. a dialog it shows).</summary>
-        public static T Created<T>(Action action) where T : Eto.Widget
+        /// <summary>Runs the action and returns the widgets it created (e.g. a dialog it shows and its controls).</summary>
+        public static List<Eto.Widget> Created(Action action)
         {
-            T created = null;
-            EventHandler<Eto.WidgetCreatedEventArgs> handler = (s, e) => created = e.Instance as T ?? created;
+            var created = new List<Eto.Widget>();
+            EventHandler<Eto.WidgetCreatedEventArgs> handler = (s, e) => { lock (created) created.Add(e.Instance); };
             Eto.Platform.Instance.WidgetCreated += handler;
             try { action(); }
             finally { Eto.Platform.Instance.WidgetCreated -= handler; }
-            return created;
+            lock (created) return created.ToList();
         }
 
         /// <summary>Hands the UI the manager singletons, as the plug-in does.</summary>
