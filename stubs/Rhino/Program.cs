@@ -15,7 +15,8 @@ namespace RhinoHost
     {
         public static int Main(string[] args)
         {
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create));
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
             new Eto.Forms.Application(new Rhino.UI.HeadlessEtoPlatform());
             RhinoDoc.Create();
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Extensions.Logging;
 using Pseudorandom.Common.CentralManagement;
 using Pseudorandom.Common.EndpointManagement;
@@ -37,6 +38,7 @@ namespace Pseudorandom.Tests
         {
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName);
+            Directory.CreateDirectory(Path.Combine(Home, "Documents"));
             if (Eto.Forms.Application.Instance == null)
             {
                 new Eto.Forms.Application(new Rhino.UI.HeadlessEtoPlatform());
@@ -55,6 +57,12 @@ namespace Pseudorandom.Tests
             Orchestrator.RegisterAllServices();
             Orchestrator.InitializeAll();
             AppUtil.OnLoad(Plugin);
+            // The library download at start has no network here; the stand-in library's workflows
+            // are loaded as the library manager hands them on.
+            var library = Path.Combine(AppContext.BaseDirectory, "library", "Pridefen", "pt-library-essential");
+            WorkflowManager.Instance.LoadWorkflowsFromJsons(Directory.GetFiles(library, "*.json")
+                .Where(f => Path.GetFileName(f) != "LIBRARY.json")
+                .Select(f => (File.ReadAllText(f), "pt-library-essential", Path.GetFileNameWithoutExtension(f))).ToList());
             RhinoDoc.EndOpenDocument += (EventHandler<DocumentOpenEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<DocumentOpenEventArgs>), Plugin, "OnEndOpenDocument");
             RhinoDoc.NewDocument += (EventHandler<DocumentEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<DocumentEventArgs>), Plugin, "OnNewDocument");
         }

@@ -52,11 +52,11 @@ namespace Pseudorandom.Tests
             PromptManager.Instance.Reinitialize();
             Assert.Empty(PromptManager.Instance.MaterialPrompts);
             _host.Plugin.HostReadDocument(_host.Doc, new BinaryArchiveReader(writer.ToJson()), new FileReadOptions());
-            Assert.Equal("oak floor", PromptManager.Instance.MaterialPrompts.Single().TextPrompt);
+            Assert.Equal("oak floor", PromptManager.Instance.MaterialPrompts.Single().Value.TextPrompt);
             Assert.Equal("a quiet library", PromptManager.Instance.ScenePrompt);
 
             RhinoDoc.RaiseEndOpenDocument(_host.Doc, "model.3dm");
-            Assert.Equal("oak floor", PromptManager.Instance.MaterialPrompts.Single().TextPrompt);
+            Assert.Equal("oak floor", PromptManager.Instance.MaterialPrompts.Single().Value.TextPrompt);
             RhinoDoc.RaiseNewDocument(_host.Doc);
             Assert.Empty(PromptManager.Instance.MaterialPrompts);
         }
@@ -67,10 +67,9 @@ namespace Pseudorandom.Tests
             Assert.Contains("Plugin version: " + _host.Plugin.Version, HostFixture.Run("PseudorandomVersion").output);
             Assert.Contains("The PseudorandomCommandFromButton command has run.", HostFixture.Run("PseudorandomCommandFromButton").output);
 
-            var (result, output) = HostFixture.Run("PseudorandomSetSaveSubfolderName", "renders-2026");
-            Assert.Equal(Result.Success, result);
-            Assert.Contains("Result path is set to: " + ResultManager.Instance.ResultPath, HostFixture.Run("PseudorandomGetResultPath").output);
-            Assert.EndsWith("renders-2026", ResultManager.Instance.ResultPath);
+            var folder = Directory.CreateDirectory(Path.Combine(HostFixture.Home, "renders-2026")).FullName;
+            Assert.Equal(Result.Success, HostFixture.Run("PseudorandomSetSaveSubfolderName", folder).result);
+            Assert.Contains("Result path is set to: " + folder, HostFixture.Run("PseudorandomGetResultPath").output);
             Assert.Equal(Result.Cancel, HostFixture.Run("PseudorandomSetSaveSubfolderName", "").result);
         }
 
@@ -98,10 +97,12 @@ namespace Pseudorandom.Tests
         [Fact]
         public void SnapshotFileSavedByTheProgramLoadsBack()
         {
-            var prompts = new System.Collections.Generic.Dictionary<string, string> { ["pmt_scene"] = "scene", ["pmt_style"] = "style", ["pmt_negative"] = "negative" };
-            var snapshot = new Snapshot(new System.Collections.Generic.List<SemanticMapEntry>(), new SkiaSharp.SKBitmap(64, 64), null, prompts, 64, 64);
+            PromptManager.Instance.Reinitialize();
+            PromptManager.Instance.ScenePrompt = "scene";
+            SnapshotManager.Instance.CapturePackageFrom3dModel();
             var file = Path.Combine(HostFixture.Home, "package.json");
-            File.WriteAllText(file, SnapshotSerializer.Serialize(snapshot));
+            File.WriteAllText(file, SnapshotManager.Instance.SerializeCurrentSnapshot());
+            SnapshotManager.Instance.ClearSnapshot();
 
             var (result, output) = HostFixture.Run("PseudorandomLoadSpatialPackageFromFile", file);
             Assert.Equal(Result.Success, result);
@@ -144,7 +145,7 @@ namespace Pseudorandom.Tests
             try
             {
                 Assert.Equal(Result.Success, HostFixture.Run("PseudorandomFactoryReset", "Yes").result);
-                Assert.Equal("", Pseudorandom.Common.Properties.Settings.Default.ResultPath);
+                Assert.Equal(Path.Combine(HostFixture.Home, "Documents", "Pseudorandom"), ResultManager.Instance.ResultPath);
             }
             finally
             {

@@ -9,10 +9,10 @@ using Xunit;
 
 namespace Pseudorandom.Tests.UI
 {
-    [Collection("ui")]
+    [Collection("host")]
     public class ConfigPanelTests
     {
-        public ConfigPanelTests(UiFixture fixture) { }
+        public ConfigPanelTests(HostFixture fixture) { }
 
         [Fact]
         public void SeedAndWorkflowControlsSetTheSeedAndTheWorkflowsValues()

@@ -12,10 +12,10 @@ using Xunit;
 
 namespace Pseudorandom.Tests.UI
 {
-    [Collection("ui")]
+    [Collection("host")]
     public class MaterialPanelTests
     {
-        public MaterialPanelTests(UiFixture fixture) { }
+        public MaterialPanelTests(HostFixture fixture) { }
 
         [Fact]
         public void EnvironmentalPromptsAreSetOnApply()

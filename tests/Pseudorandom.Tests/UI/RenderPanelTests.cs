@@ -18,10 +18,10 @@ using Xunit;
 
 namespace Pseudorandom.Tests.UI
 {
-    [Collection("ui")]
+    [Collection("host")]
     public class RenderPanelTests
     {
-        public RenderPanelTests(UiFixture fixture) { }
+        public RenderPanelTests(HostFixture fixture) { }
 
         [Fact]
         public void ResultFilesAreListedAndRestoreSnapshotMakesTheirStateCurrent()

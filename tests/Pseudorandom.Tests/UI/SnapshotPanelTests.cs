@@ -13,10 +13,10 @@ using Xunit;
 
 namespace Pseudorandom.Tests.UI
 {
-    [Collection("ui")]
+    [Collection("host")]
     public class SnapshotPanelTests
     {
-        public SnapshotPanelTests(UiFixture fixture) { }
+        public SnapshotPanelTests(HostFixture fixture) { }
 
         [Fact]
         public void CaptureShowsTheCurrentSnapshotsDepthMapAndMasks()

@@ -7,10 +7,10 @@ using Xunit;
 
 namespace Pseudorandom.Tests.UI
 {
-    [Collection("ui")]
+    [Collection("host")]
     public class StatusPanelTests
     {
-        public StatusPanelTests(UiFixture fixture) { }
+        public StatusPanelTests(HostFixture fixture) { }
 
         [Fact]
         public void StatusPanelShowsTheServerAndWorkflowHealth()

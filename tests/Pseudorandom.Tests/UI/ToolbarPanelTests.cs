@@ -8,10 +8,10 @@ using Xunit;
 
 namespace Pseudorandom.Tests.UI
 {
-    [Collection("ui")]
+    [Collection("host")]
     public class ToolbarPanelTests
     {
-        public ToolbarPanelTests(UiFixture fixture) { }
+        public ToolbarPanelTests(HostFixture fixture) { }
 
         [Fact]
         public void MainPanelIsTheToolbarWhoseButtonsOpenTheOtherPanels()
