@@ -11,6 +11,7 @@ using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.Common.Properties;
 using Pseudorandom.Plugin;
+using Pseudorandom.Services.Stub;
 using Pseudorandom.UI;
 using Rhino.Commands;
 using Rhino.Input;
@@ -33,6 +34,8 @@ namespace Pseudorandom.Tests
         public LoadReturnCode UnlicensedLoadResult { get; }
         public string UnlicensedLoadError { get; }
         public RhinoDoc Doc => RhinoDoc.ActiveDoc;
+        /// <summary>The loopback stand-in for the servers the plug-in calls.</summary>
+        public StubHost Services { get; } = StubServer.StartAsync(0, StubServer.DefaultSecret).GetAwaiter().GetResult();
 
         public HostFixture()
         {
