@@ -6,7 +6,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Pseudorandom.Plugin.Commands
 {
@@ -33,7 +32,7 @@ namespace Pseudorandom.Plugin.Commands
 
         {
             /* Choose the endpoint to use. */
-            List<string> endpointNames = BaseManagerSingleton<EndpointManager>.Instance.AvailableEndpoints.Select(e => e.Name).ToList();
+            List<string> endpointNames = BaseManagerSingleton<EndpointManager>.Instance.AvailableEndpointNames;
             // A null list is treated the same as an empty one, so nothing is prompted when no
             // endpoints are configured.
             if (endpointNames == null || endpointNames.Count == 0)
