@@ -189,5 +189,17 @@ namespace Pseudorandom.Common.Properties {
                 this["UsageReporterPingHost"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://snapshot-storage.example/")]
+        public string CustomEndpointSnapshotBucketBaseUrl {
+            get {
+                return ((string)(this["CustomEndpointSnapshotBucketBaseUrl"]));
+            }
+            set {
+                this["CustomEndpointSnapshotBucketBaseUrl"] = value;
+            }
+        }
     }
 }

@@ -24,7 +24,6 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
         /// </summary>
         private readonly Guid _id;
         private string _userDefinedName;
-        private static string snapshotBucketBaseUrl = "https://snapshot-storage.example/";
 
         private string _authToken;
 
@@ -235,7 +234,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
             // Every upload gets a fresh GUID name, so repeated or concurrent exports never
             // overwrite each other.
             string tempID = $"{Guid.NewGuid()}.json";
-            string fullPath = Path.Combine(snapshotBucketBaseUrl, tempID);
+            string fullPath = Path.Combine(Properties.Settings.Default.CustomEndpointSnapshotBucketBaseUrl, tempID);
             using (var client = new HttpClient())
             {
                 var content = new StringContent(jsonContent, System.Text.Encoding.UTF8, "application/json");
