@@ -48,11 +48,16 @@ namespace Pseudorandom.Tests
             }
             RhinoDoc.Create();
             Settings.Default.UsageReporterPingHost = "127.0.0.1";
+            Settings.Default.GitHubApiBaseUrl = Services.BaseUrl;
+            // A factory reset puts every entry back to its default: the GitHub API base stays here.
+            Settings.Default.SettingChanging += (s, e) => e.Cancel |= e.SettingName == nameof(Settings.GitHubApiBaseUrl) && !$"{e.NewValue}".StartsWith("http://127.0.0.1:");
 
             // The host loads the plug-in; its licence request is refused.
             Plugin = new PseudorandomPlugin();
             UnlicensedLoadResult = Plugin.HostLoad(out string error);
             UnlicensedLoadError = error;
+
+            WorkflowManager.Instance.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(WorkflowManager.Workflows)) _lastReload = DateTime.UtcNow; };
 
             // Behind the licence: the test's lease, then the rest of OnLoad.
             CentralManager.Instance.SetLicenseFromLease(TestLease("ENTERPRISE"));
@@ -60,14 +65,24 @@ namespace Pseudorandom.Tests
             Orchestrator.RegisterAllServices();
             Orchestrator.InitializeAll();
             AppUtil.OnLoad(Plugin);
-            // The library download at start has no network here; the stand-in library's workflows
-            // are loaded as the library manager hands them on.
-            var library = Path.Combine(AppContext.BaseDirectory, "library", "Pridefen", "pt-library-essential");
-            WorkflowManager.Instance.LoadWorkflowsFromJsons(Directory.GetFiles(library, "*.json")
-                .Where(f => Path.GetFileName(f) != "LIBRARY.json")
-                .Select(f => (File.ReadAllText(f), "pt-library-essential", Path.GetFileNameWithoutExtension(f))).ToList());
+            WaitForLibrary();
             RhinoDoc.EndOpenDocument += (EventHandler<DocumentOpenEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<DocumentOpenEventArgs>), Plugin, "OnEndOpenDocument");
             RhinoDoc.NewDocument += (EventHandler<DocumentEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<DocumentEventArgs>), Plugin, "OnNewDocument");
+        }
+
+        private static DateTime _lastReload = DateTime.UtcNow;
+
+        /// <summary>
+        /// Waits (bounded) for the library downloads that run in the background at start or after a
+        /// factory reset, where the library manager and the workflow manager each start a refresh
+        /// that may reload the workflows: until they are loaded and not reloaded for a second.
+        /// </summary>
+        public static void WaitForLibrary()
+        {
+            var wait = System.Diagnostics.Stopwatch.StartNew();
+            while ((WorkflowManager.Instance.Workflows.Count == 0 || LibraryManager.Instance.IsRefreshingLibraries
+                    || DateTime.UtcNow - _lastReload < TimeSpan.FromSeconds(1)) && wait.Elapsed < TimeSpan.FromSeconds(30))
+                System.Threading.Thread.Sleep(50);
         }
 
         /// <summary>Runs a typed command as the host does and returns what it printed.</summary>

@@ -150,6 +150,7 @@ namespace Pseudorandom.Tests
             finally
             {
                 Pseudorandom.Common.Properties.Settings.Default.UsageReporterPingHost = "127.0.0.1";
+                HostFixture.WaitForLibrary();
             }
         }
     }

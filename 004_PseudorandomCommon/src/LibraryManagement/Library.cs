@@ -245,7 +245,7 @@ namespace Pseudorandom.Common.LibraryManagement
                 {
                     var owner = segments[0];
                     var repo = segments[1];
-                    return $"https://api.github.com/repos/{owner}/{repo}";
+                    return $"{Properties.Settings.Default.GitHubApiBaseUrl}/repos/{owner}/{repo}";
                 }
             }
 

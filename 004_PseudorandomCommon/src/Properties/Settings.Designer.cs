@@ -189,5 +189,17 @@ namespace Pseudorandom.Common.Properties {
                 this["UsageReporterPingHost"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.github.com")]
+        public string GitHubApiBaseUrl {
+            get {
+                return ((string)(this["GitHubApiBaseUrl"]));
+            }
+            set {
+                this["GitHubApiBaseUrl"] = value;
+            }
+        }
     }
 }

@@ -49,7 +49,7 @@ namespace Pseudorandom.Common.WorkflowManagement
             _httpClient = new HttpClient();
 
             // Add the official essential repository:
-            AddRepository("pt-essential-workflows", "https://api.github.com/repos/Pridefen/pt-essential-workflows");
+            AddRepository("pt-essential-workflows", $"{Properties.Settings.Default.GitHubApiBaseUrl}/repos/Pridefen/pt-essential-workflows");
         }
 
         /// <summary>
