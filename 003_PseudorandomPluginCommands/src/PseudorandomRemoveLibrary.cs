@@ -63,6 +63,8 @@ namespace Pseudorandom.Plugin.Commands
           return Result.Cancel;
         }
 
+        // Read before the removal, which moves the current library back to the permanent one.
+        bool wasCurrent = libraryToRemove.Id == libraryManager.CurrentLibraryId;
         if (libraryManager.RemoveLibrary(libraryToRemove.Id))
         {
           // Also delete the local directory
@@ -74,7 +76,7 @@ namespace Pseudorandom.Plugin.Commands
           RhinoApp.WriteLine($"✅ Library '{libraryToRemove.DisplayName}' removed successfully.");
           
           // Reload workflows if we switched to a different library
-          if (libraryToRemove.Id == libraryManager.CurrentLibraryId)
+          if (wasCurrent)
           {
             if (Common.BaseManagerSingleton<Common.WorkflowManagement.WorkflowManager>.IsInitialized)
             {
