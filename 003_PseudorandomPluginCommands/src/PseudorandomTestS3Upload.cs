@@ -66,7 +66,7 @@ namespace Pseudorandom.Plugin.Commands
         private async Task<string> CreateJSONFileInS3Bucket(string jsonContent)
         {
             // Define your S3 bucket URL and generate a unique filename
-            string bucketUrl = "https://upload-bucket.example/";
+            string bucketUrl = Pseudorandom.Common.Properties.Settings.Default.UploadBucketUrl;
             // A fresh GUID name means repeated runs never overwrite an earlier object.
             string uniqueFileName = $"{Guid.NewGuid()}.json";
             // The base URL ends in a slash, so this joins as "base/<guid>.json".

@@ -27,11 +27,11 @@ namespace Pseudorandom.Common.EndpointManagement
     {
         private string _intra_api_secret_key;
         
-        private static string baseUrlAPI = "https://cloudengine.example";
+        private static string baseUrlAPI => Properties.Settings.Default.CloudEngineApiUrl;
         private static string pingReqPath = "/ping";
         private static string initializeReqPath = "/initialize";
         private static string statusUrlReqPath = "/status";
-        private static string snapshotBucketBaseUrl = "https://snapshot-bucket.example/";
+        private static string snapshotBucketBaseUrl => Properties.Settings.Default.CloudSnapshotBucketUrl;
 
         /// <summary>
         /// One shared client serves the ping, initialize and status calls, so it must not take

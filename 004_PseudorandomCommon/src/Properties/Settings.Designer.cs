@@ -189,5 +189,53 @@ namespace Pseudorandom.Common.Properties {
                 this["UsageReporterPingHost"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://cloudengine.example")]
+        public string CloudEngineApiUrl {
+            get {
+                return ((string)(this["CloudEngineApiUrl"]));
+            }
+            set {
+                this["CloudEngineApiUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://snapshot-bucket.example/")]
+        public string CloudSnapshotBucketUrl {
+            get {
+                return ((string)(this["CloudSnapshotBucketUrl"]));
+            }
+            set {
+                this["CloudSnapshotBucketUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://analytics.example/")]
+        public string AnalyticsApiUrl {
+            get {
+                return ((string)(this["AnalyticsApiUrl"]));
+            }
+            set {
+                this["AnalyticsApiUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://upload-bucket.example/")]
+        public string UploadBucketUrl {
+            get {
+                return ((string)(this["UploadBucketUrl"]));
+            }
+            set {
+                this["UploadBucketUrl"] = value;
+            }
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace Pseudorandom.Common.CentralManagement
     // errored.
     public class AnalyticsAPIReporter
     {
-        private static string baseUrlAPI = "https://analytics.example/";
+        private static string baseUrlAPI => Properties.Settings.Default.AnalyticsApiUrl;
 
 
         public AnalyticsAPIReporter() { }
