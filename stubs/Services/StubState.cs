@@ -116,9 +116,9 @@ public sealed class StubState
     {
         while (true)
         {
-            int used = TokensUsed(user);
+            bool known = _tokensUsed.TryGetValue(user, out int used);
             if (used >= Options.Tokens) return false;
-            if (used == 0 ? _tokensUsed.TryAdd(user, 1) : _tokensUsed.TryUpdate(user, used + 1, used)) return true;
+            if (known ? _tokensUsed.TryUpdate(user, used + 1, used) : _tokensUsed.TryAdd(user, 1)) return true;
         }
     }
 
