@@ -1,13 +1,8 @@
 using System;
 using System.IO;
-using System.Linq;
 using Microsoft.Extensions.Logging;
 using Pseudorandom.Common.CentralManagement;
-using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.LibraryManagement;
-using Pseudorandom.Common.PromptManagement;
-using Pseudorandom.Common.ResultManagement;
-using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.Common.Properties;
 using Pseudorandom.Plugin;
@@ -22,8 +17,9 @@ using Xunit;
 namespace Pseudorandom.Tests
 {
     /// <summary>
-    /// Starts the managers once per test run as the plug-in's OnLoad does, with the test's own
-    /// licence lease in place of the host's (which always refuses), in a home folder of its own.
+    /// Once per test run, in a home folder of its own: loads the plug-in as the host does (refused:
+    /// no licence), then does the rest of OnLoad behind the test's own licence lease, with the
+    /// libraries downloaded from the loopback services stand-in.
     /// </summary>
     public sealed class HostFixture
     {
