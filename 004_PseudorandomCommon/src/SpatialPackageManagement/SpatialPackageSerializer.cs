@@ -76,7 +76,7 @@ namespace Pseudorandom.Common.SpatialPackageManagement
 
                 var pct = (sm["pct"] ?? throw new Exception("Field 'pct' is missing in map_semantic item")).ToObject<float>();
 
-                var materialPrompt = new MaterialPrompt(textPrompt, imagePrompt);
+                var materialPrompt = MaterialPrompt.CreateTentative(textPrompt, 0, imagePrompt);
                 semanticMaps.Add(new Tuple<MaterialPrompt, string, float>(materialPrompt, maskString, pct));
             }
 
