@@ -1,6 +1,5 @@
 // Stand-in for the plug-in's remote servers (not reachable here): the settings of the stand-in,
 // given on the command line or by a test that starts it in-process.
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Pseudorandom.Services.Stub;
@@ -130,6 +129,4 @@ public sealed class StubOptions
         CloudRunningPolls = CloudRunningPolls,
         Verbose = Verbose,
     };
-
-    public override string ToString() => JsonConvert.SerializeObject(this);
 }
