@@ -19,8 +19,7 @@ namespace Pseudorandom.Tests
         {
             var manager = EndpointManager.Instance;
             int port = _host.Services.Port;
-            var (savedJson, savedBucket) = (Settings.Default.CustomEndpointsJson, Settings.Default.CustomEndpointSnapshotBucketBaseUrl);
-            Settings.Default.CustomEndpointSnapshotBucketBaseUrl = _host.Services.BaseUrl + "/snapshot-storage/";
+            var savedJson = Settings.Default.CustomEndpointsJson;
             try
             {
                 CentralManager.Instance.SetLicenseFromLease(HostFixture.TestLease("CONSUMER"));
@@ -36,12 +35,14 @@ namespace Pseudorandom.Tests
                 var (created, endpoint, _) = await manager.CreateComfyCustomEndpointWithValidation("Studio", "127.0.0.1", port, "studio-token-1");
                 Assert.True(created);
                 Assert.Equal("http://127.0.0.1", endpoint.UrlHostname);
+                Assert.Contains("Studio", manager.AvailableEndpointNames);
                 Assert.Equal("An endpoint with this name already exists",
                     (await manager.CreateComfyCustomEndpointWithValidation("studio", "127.0.0.1", port)).Message);
 
                 // A render through it: the snapshot goes to the bucket, the workflow names it there.
-                var (job, _, _) = await ComfyRenderTests.RunJob(endpoint, ComfyRenderTests.LibraryWorkflow("sdxl_depth_render"), 11);
-                Assert.Equal(JobStatus.Resolved, job.Status);
+                ComfyRenderTests.UseEndpoint("Studio");
+                ComfyRenderTests.UseWorkflow("sdxl_depth_render");
+                Assert.Equal(JobStatus.Resolved, ComfyRenderTests.Render().Status);
                 var posted = _host.Services.State.Received("/prompt").Last(r => r.Method == "POST");
                 Assert.Equal("Bearer studio-token-1", posted.Headers["Authorization"]);
                 var url = posted.Body["prompt"]["1"]["inputs"]["snapshot_path"].ToString();
@@ -61,7 +62,7 @@ namespace Pseudorandom.Tests
             finally
             {
                 CentralManager.Instance.SetLicenseFromLease(HostFixture.TestLease("ENTERPRISE"));
-                (Settings.Default.CustomEndpointsJson, Settings.Default.CustomEndpointSnapshotBucketBaseUrl) = (savedJson, savedBucket);
+                Settings.Default.CustomEndpointsJson = savedJson;
                 manager.LoadCustomEndpoints();
             }
         }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Microsoft.Extensions.Logging;
 using Pseudorandom.Common.CentralManagement;
 using Pseudorandom.Common.LibraryManagement;
@@ -18,8 +20,8 @@ namespace Pseudorandom.Tests
 {
     /// <summary>
     /// Once per test run, in a home folder of its own: loads the plug-in as the host does (refused:
-    /// no licence), then does the rest of OnLoad behind the test's own licence lease, with the
-    /// libraries downloaded from the loopback services stand-in.
+    /// no licence), then does the rest of OnLoad behind the test's own licence lease and
+    /// configuration, with the outside addresses pointed at the loopback services stand-in.
     /// </summary>
     public sealed class HostFixture
     {
@@ -43,10 +45,7 @@ namespace Pseudorandom.Tests
                 new Eto.Forms.Application(new Rhino.UI.HeadlessEtoPlatform());
             }
             RhinoDoc.Create();
-            Settings.Default.UsageReporterPingHost = "127.0.0.1";
-            Settings.Default.GitHubApiBaseUrl = Services.BaseUrl;
-            // A factory reset puts every entry back to its default: the GitHub API base stays here.
-            Settings.Default.SettingChanging += (s, e) => e.Cancel |= e.SettingName == nameof(Settings.GitHubApiBaseUrl) && !$"{e.NewValue}".StartsWith("http://127.0.0.1:");
+            foreach (var (name, address) in Addresses) Settings.Default[name] = address;
 
             // The host loads the plug-in; its licence request is refused.
             Plugin = new PseudorandomPlugin();
@@ -60,6 +59,7 @@ namespace Pseudorandom.Tests
             Orchestrator = new StartupOrchestrator(CentralManager.Instance, CentralManager.Instance.loggerFactory.CreateLogger<StartupOrchestrator>());
             Orchestrator.RegisterAllServices();
             Orchestrator.InitializeAll();
+            LogConfiguration(true);
             AppUtil.OnLoad(Plugin);
             WaitForLibrary();
             RhinoDoc.EndOpenDocument += (EventHandler<DocumentOpenEventArgs>)Delegate.CreateDelegate(typeof(EventHandler<DocumentOpenEventArgs>), Plugin, "OnEndOpenDocument");
@@ -68,18 +68,51 @@ namespace Pseudorandom.Tests
 
         private static DateTime _lastReload = DateTime.UtcNow;
 
+        /// <summary>The application settings for the fixed outside addresses, pointed at the stand-in.</summary>
+        public Dictionary<string, string> Addresses => new()
+        {
+            ["UsageReporterPingHost"] = "127.0.0.1",
+            ["GitHubApiBaseUrl"] = Services.BaseUrl,
+            ["CloudEngineApiUrl"] = Services.BaseUrl,
+            ["CloudSnapshotBucketUrl"] = Services.BaseUrl + "/snapshot-bucket/",
+            ["CustomEndpointSnapshotBucketBaseUrl"] = Services.BaseUrl + "/snapshot-storage/",
+            ["AnalyticsApiUrl"] = Services.BaseUrl + "/",
+            ["UploadBucketUrl"] = Services.BaseUrl + "/upload-bucket/",
+        };
+
+        /// <summary>The secret that the configuration file holds; set by the test.</summary>
+        public static readonly PropertyInfo Secret = typeof(CentralManager).GetProperty(nameof(CentralManager.IntraAPISecretKey));
+
+        /// <summary>
+        /// Behind the hidden configuration file (not in the repository): the test's own secret, and
+        /// the "Configuration" result that a successful (or failed) decryption logs.
+        /// </summary>
+        public static void LogConfiguration(bool success)
+        {
+            if (success) Secret.SetValue(CentralManager.Instance, StubServer.DefaultSecret);
+            typeof(CentralManager).GetMethod("LogHealthTestResult", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(CentralManager.Instance, new object[] { "Configuration", success, success ? "Configuration successful." : "Plugin could not be configured." });
+        }
+
+        /// <summary>Waits (bounded) until the condition holds; false when it never did.</summary>
+        public static bool Until(Func<bool> condition, int seconds = 30)
+        {
+            var wait = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (wait.Elapsed > TimeSpan.FromSeconds(seconds)) return false;
+                System.Threading.Thread.Sleep(50);
+            }
+            return true;
+        }
+
         /// <summary>
         /// Waits (bounded) for the library downloads that run in the background at start or after a
         /// factory reset, where the library manager and the workflow manager each start a refresh
         /// that may reload the workflows: until they are loaded and not reloaded for a second.
         /// </summary>
-        public static void WaitForLibrary()
-        {
-            var wait = System.Diagnostics.Stopwatch.StartNew();
-            while ((WorkflowManager.Instance.Workflows.Count == 0 || LibraryManager.Instance.IsRefreshingLibraries
-                    || DateTime.UtcNow - _lastReload < TimeSpan.FromSeconds(1)) && wait.Elapsed < TimeSpan.FromSeconds(30))
-                System.Threading.Thread.Sleep(50);
-        }
+        public static void WaitForLibrary() => Until(() => WorkflowManager.Instance.Workflows.Count > 0
+            && !LibraryManager.Instance.IsRefreshingLibraries && DateTime.UtcNow - _lastReload >= TimeSpan.FromSeconds(1));
 
         /// <summary>Runs a typed command as the host does and returns what it printed.</summary>
         public static (Result result, string output) Run(string command, params string[] answers)

@@ -61,7 +61,7 @@ namespace Pseudorandom.Tests
             var failed = new ManualResetEventSlim();
             EventHandler<LibraryOperationEventArgs> onRefresh = (s, e) => { if (e.Operation == LibraryOperation.Refresh && !e.Success) failed.Set(); };
             LibraryManager.Instance.LibraryOperationCompleted += onRefresh;
-            Settings.Default.GitHubApiBaseUrl = "http://127.0.0.1:1";
+            Settings.Default["GitHubApiBaseUrl"] = "http://127.0.0.1:1";
             LibraryManager.Instance.SetCacheExpiry(TimeSpan.Zero);
             try
             {
@@ -76,7 +76,7 @@ namespace Pseudorandom.Tests
             finally
             {
                 LibraryManager.Instance.LibraryOperationCompleted -= onRefresh;
-                Settings.Default.GitHubApiBaseUrl = _host.Services.BaseUrl;
+                Settings.Default["GitHubApiBaseUrl"] = _host.Services.BaseUrl;
                 LibraryManager.Instance.SetCacheExpiry(TimeSpan.FromDays(7));
             }
         }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Threading.Tasks;
 using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.EndpointManagement.PackageExport;
 using Pseudorandom.Common.Properties;
@@ -12,19 +11,20 @@ namespace Pseudorandom.Tests
     public class PackageExportTests
     {
         [Fact]
-        public async Task PackageExportWritesTheSnapshotToTheExportFolder()
+        public void RenderOnThePackageExportWritesTheSnapshotToTheExportFolder()
         {
             var saved = Settings.Default.EndpointPackageExportPath;
             var folder = Directory.CreateDirectory(Path.Combine(HostFixture.Home, "export")).FullName;
             try
             {
-                var exporter = new EndpointComfyPackageExporter { PackageExportPath = folder };
+                ComfyRenderTests.UseEndpoint("Export_to_ComfyUI");
+                ((EndpointBasePackageExporter)EndpointManager.Instance.ActiveEndpoint).PackageExportPath = folder;
                 Assert.Equal(folder, Settings.Default.EndpointPackageExportPath);
 
-                var (job, snapshot, statuses) = await ComfyRenderTests.RunJob(exporter, ComfyRenderTests.LibraryWorkflow("sdxl_depth_render"), 5);
+                var job = ComfyRenderTests.Render();
 
                 Assert.Equal(JobStatus.Resolved, job.Status);
-                Assert.Contains(JobStatus.Running, statuses);
+                var snapshot = SnapshotManager.Instance.CurrentSnapshot;
                 var loaded = SnapshotManager.Instance.LoadSnapshotFromJSONFile(Path.Combine(folder, "pseudorandom_snapshot.json"));
                 Assert.True(loaded.Success);
                 Assert.Equal(snapshot.GetRegionalGuidanceTextPrompts(), loaded.Snapshot.GetRegionalGuidanceTextPrompts());

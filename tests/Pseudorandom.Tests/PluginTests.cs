@@ -1,9 +1,12 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Pseudorandom.Common.CentralManagement;
+using Pseudorandom.Common.LibraryManagement;
 using Pseudorandom.Common.PromptManagement;
+using Pseudorandom.Common.Properties;
 using Pseudorandom.Common.ResultManagement;
 using Pseudorandom.Common.SnapshotManagement;
 using Pseudorandom.Common.WorkflowManagement;
@@ -138,19 +141,26 @@ namespace Pseudorandom.Tests
         }
 
         [Fact]
-        public void FactoryResetRestoresDefaultsWhenConfirmed()
+        public void FactoryResetRestoresDefaultsWhenConfirmedAndKeepsTheAddressesOfThisMachine()
         {
             Assert.Equal(Result.Cancel, HostFixture.Run("PseudorandomFactoryReset", "No").result);
             ResultManager.Instance.ResultPath = Path.Combine(HostFixture.Home, "custom");
+            int downloads = _host.Services.State.GitHubRequests;
             try
             {
                 Assert.Equal(Result.Success, HostFixture.Run("PseudorandomFactoryReset", "Yes").result);
                 Assert.Equal(Path.Combine(HostFixture.Home, "Documents", "Pseudorandom"), ResultManager.Instance.ResultPath);
+                // The addresses are application settings: neither reset nor saved per user.
+                foreach (var (name, address) in _host.Addresses) Assert.Equal(address, Settings.Default[name]);
+                var userConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
+                Assert.DoesNotContain("GitHubApiBaseUrl", File.ReadAllText(userConfig));
+                HostFixture.WaitForLibrary();
+                Assert.True(_host.Services.State.GitHubRequests > downloads);
+                Assert.True(File.Exists(Path.Combine(LibraryManager.Instance.CurrentLibrary.LocalPath, "sdxl_depth_render.json")));
             }
             finally
             {
-                Pseudorandom.Common.Properties.Settings.Default.UsageReporterPingHost = "127.0.0.1";
-                HostFixture.WaitForLibrary();
+                HostFixture.LogConfiguration(true);
             }
         }
     }

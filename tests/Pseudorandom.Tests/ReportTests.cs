@@ -1,13 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Pseudorandom.Common;
 using Pseudorandom.Common.CentralManagement;
 using Pseudorandom.Common.EndpointManagement;
+using Pseudorandom.Common.Properties;
+using Pseudorandom.Common.SnapshotManagement;
+using Pseudorandom.Common.WorkflowManagement;
+using Pseudorandom.Services.Stub;
 using Rhino.Commands;
 using Xunit;
 
@@ -22,8 +23,9 @@ namespace Pseudorandom.Tests
         /// <summary>A finished job logged as the render loop logs it; returns its log file.</summary>
         private static string LogFinishedJob(out Job job)
         {
-            var (snapshot, workflow) = StandInScope.RenderInputs();
-            job = new Job(new EndpointPseudorandomCloud(), workflow, snapshot, 3);
+            SnapshotManager.Instance.CapturePackageFrom3dModel();
+            var workflow = WorkflowSerializer.Deserialize(File.ReadAllText(ComfyRenderTests.LibraryFile("sdxl_depth_render")));
+            job = new Job(new EndpointPseudorandomCloud(), workflow, SnapshotManager.Instance.CurrentSnapshot, 3);
             job.SetStatus(JobStatus.Resolved, "Fetched results");
             CentralManager.Instance.LogResolvedJob(job);
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pseudorandom", "job_logs", $"{job.Id}.json");
@@ -39,14 +41,14 @@ namespace Pseudorandom.Tests
         }
 
         [Fact]
-        public async Task FinishedJobLogIsSentWithTheUsageReport()
+        public void FinishedJobLogIsSentWithTheUsageReport()
         {
-            using var scope = new StandInScope(_host);
             var file = LogFinishedJob(out var job);
             Assert.True(File.Exists(file));
 
             Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportUsage").result);
-            var report = await StandInScope.Until(() => _host.Services.State.Received("/report_usage").FirstOrDefault(r => r.Body.ToString().Contains(job.Id.ToString())));
+            ReceivedRequest report = null;
+            Assert.True(HostFixture.Until(() => (report = _host.Services.State.Received("/report_usage").FirstOrDefault(r => r.Body.ToString().Contains(job.Id.ToString()))) != null));
             Assert.Equal(200, report.StatusCode);
             Assert.True(report.SignatureValid);
             var sent = report.Body["jobs"].Single(j => (string)j["id"] == job.Id.ToString());
@@ -57,13 +59,13 @@ namespace Pseudorandom.Tests
         }
 
         [Fact]
-        public async Task ProblemReportIsSentWithTheLogsWhenTheUserAgrees()
+        public void ProblemReportIsSentWithTheLogsWhenTheUserAgrees()
         {
-            using var scope = new StandInScope(_host);
             int before = _host.Services.State.Received("/report_error").Count;
 
             Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportProblem", "yes").result);
-            var report = await StandInScope.Until(() => _host.Services.State.Received("/report_error").Skip(before).FirstOrDefault());
+            ReceivedRequest report = null;
+            Assert.True(HostFixture.Until(() => (report = _host.Services.State.Received("/report_error").Skip(before).FirstOrDefault()) != null));
             Assert.Equal(200, report.StatusCode);
             Assert.True(report.SignatureValid);
             Assert.Equal("Problem Report", (string)report.Body["error"]["message"]);
@@ -71,22 +73,25 @@ namespace Pseudorandom.Tests
         }
 
         [Fact]
-        public async Task ReportsFailWithoutBreakingTheCommandsWhenAnalyticsIsDown()
+        public void ReportsFailWithoutBreakingTheCommandsWhenAnalyticsIsDown()
         {
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
-            closed.Stop();
-            using var scope = new StandInScope(_host, analytics: $"http://127.0.0.1:{port}/");
-            int usageFailures = Logged("Failed to report usage data."), networkErrors = Logged("A network error occurred while attempting to connect to Analytics API");
-            var file = LogFinishedJob(out _);
+            Settings.Default["AnalyticsApiUrl"] = $"http://127.0.0.1:{ComfyRenderTests.ClosedPort()}/";
+            try
+            {
+                int usageFailures = Logged("Failed to report usage data."), networkErrors = Logged("A network error occurred while attempting to connect to Analytics API");
+                var file = LogFinishedJob(out _);
 
-            Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportUsage").result);
-            await StandInScope.Until(() => Logged("Failed to report usage data.") > usageFailures ? "" : null);
-            Assert.False(File.Exists(file));
-            Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportProblem", "yes").result);
-            // The usage report's failure logged one network error already.
-            await StandInScope.Until(() => Logged("A network error occurred while attempting to connect to Analytics API") > networkErrors + 1 ? "" : null);
+                Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportUsage").result);
+                Assert.True(HostFixture.Until(() => Logged("Failed to report usage data.") > usageFailures));
+                Assert.False(File.Exists(file));
+                Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportProblem", "yes").result);
+                // The usage report's failure logged one network error already.
+                Assert.True(HostFixture.Until(() => Logged("A network error occurred while attempting to connect to Analytics API") > networkErrors + 1));
+            }
+            finally
+            {
+                Settings.Default["AnalyticsApiUrl"] = _host.Addresses["AnalyticsApiUrl"];
+            }
         }
     }
 }

@@ -14,7 +14,6 @@ namespace Pseudorandom.Tests
         [Fact]
         public void TestUploadPutsTheFileInTheUploadBucket()
         {
-            using var scope = new StandInScope(_host);
             var (result, output) = HostFixture.Run("PseudorandomTestS3Upload");
             Assert.Equal(Result.Success, result);
             var url = output.Split('\n').Single(l => l.StartsWith("File uploaded to: ")).Substring("File uploaded to: ".Length).Trim();

@@ -178,87 +178,66 @@ namespace Pseudorandom.Common.Properties {
             }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("8.8.8.8")]
         public string UsageReporterPingHost {
             get {
                 return ((string)(this["UsageReporterPingHost"]));
             }
-            set {
-                this["UsageReporterPingHost"] = value;
-            }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://snapshot-storage.example/")]
         public string CustomEndpointSnapshotBucketBaseUrl {
             get {
                 return ((string)(this["CustomEndpointSnapshotBucketBaseUrl"]));
             }
-            set {
-                this["CustomEndpointSnapshotBucketBaseUrl"] = value;
-            }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://api.github.com")]
         public string GitHubApiBaseUrl {
             get {
                 return ((string)(this["GitHubApiBaseUrl"]));
             }
-            set {
-                this["GitHubApiBaseUrl"] = value;
-            }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://cloudengine.example")]
         public string CloudEngineApiUrl {
             get {
                 return ((string)(this["CloudEngineApiUrl"]));
             }
-            set {
-                this["CloudEngineApiUrl"] = value;
-            }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://snapshot-bucket.example/")]
         public string CloudSnapshotBucketUrl {
             get {
                 return ((string)(this["CloudSnapshotBucketUrl"]));
             }
-            set {
-                this["CloudSnapshotBucketUrl"] = value;
-            }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://analytics.example/")]
         public string AnalyticsApiUrl {
             get {
                 return ((string)(this["AnalyticsApiUrl"]));
             }
-            set {
-                this["AnalyticsApiUrl"] = value;
-            }
         }
         
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("https://upload-bucket.example/")]
         public string UploadBucketUrl {
             get {
                 return ((string)(this["UploadBucketUrl"]));
-            }
-            set {
-                this["UploadBucketUrl"] = value;
             }
         }
     }

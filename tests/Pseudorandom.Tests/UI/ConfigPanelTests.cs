@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Eto.Forms;
+using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.PromptManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Pseudorandom.UI.PseudorandomPanel;
@@ -44,6 +45,18 @@ namespace Pseudorandom.Tests.UI
             Assert.Equal(0.5f, workflow.GetAllVariables().Single(v => v.Name == "Edge strength").FloatValue);
             Assert.Equal("charcoal, loose lines", workflow.GetAllVariables().Single(v => v.Name == "Sketch style").StringValue);
             Assert.False(workflow.GetAllVariables().Single(v => v.Name == "Invert edges").BoolValue);
+        }
+
+        [Fact]
+        public void EndpointDropDownSetsTheActiveEndpoint()
+        {
+            var panel = UiFixture.Open<ConfigPanel>();
+            ComfyRenderTests.UseEndpoint("Local_GPU");
+
+            var endpoints = panel.Children.OfType<DropDown>().Single(d => d.DataStore?.Cast<object>().Contains("Export to ComfyUI") == true);
+            endpoints.SelectedIndex = endpoints.DataStore.Cast<string>().ToList().IndexOf("Export to ComfyUI");
+            Assert.Equal("Export to ComfyUI", EndpointManager.Instance.ActiveEndpoint.Name);
+            ComfyRenderTests.Settled();
         }
     }
 }

@@ -15,9 +15,9 @@ namespace Pseudorandom.Tests.UI
         [Fact]
         public void StatusPanelShowsTheServerAndWorkflowHealth()
         {
+            ComfyRenderTests.Settled();
             var messages = UiFixture.Open<StatusPanel>().Children.OfType<TextArea>().Single();
             var endpoints = EndpointManager.Instance;
-            Assert.False(endpoints.HealthOfServer.IsHealthy); // no endpoint can be reached here
             Assert.True(messages.Visible);
             Assert.Contains(endpoints.HealthOfServer.Message, messages.Text);
             Assert.Contains(endpoints.HealthOfWorkflow.Message, messages.Text);
