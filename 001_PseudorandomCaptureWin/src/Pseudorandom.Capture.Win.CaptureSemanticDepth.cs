@@ -47,25 +47,35 @@ namespace Pseudorandom.Capture.Win
             GeneralSetup(doc, view);
             Guid temporaryDisplayModeId = DisplayModeHelper.ApplyDisplayMode(view);
 
-            // If ApplyDisplayMode returned Guid.Empty, the depth capture is still attempted with
-            // that id.
-            depthBitmap = CaptureDepth(view, temporaryDisplayModeId);
-            // Width and height are taken after resizing, so they are multiples of 64.
-            width = depthBitmap.Width;
-            height = depthBitmap.Height;
+            try
+            {
+                // If ApplyDisplayMode returned Guid.Empty, the depth capture is still attempted with
+                // that id.
+                depthBitmap = CaptureDepth(view, temporaryDisplayModeId);
+                // Width and height are taken after resizing, so they are multiples of 64.
+                width = depthBitmap.Width;
+                height = depthBitmap.Height;
 
-            // We want a semantic map from the same exact point of view as the depth map.
-            PromptDict meh = null;
-            // The same view and camera are used for the depth and mask captures, so their pixels
-            // line up.
-            SKBitmap maskBitmap = CaptureSemantic(view, doc, promptGuids, promptKey, ref meh, temporaryDisplayModeId);
+                // We want a semantic map from the same exact point of view as the depth map.
+                PromptDict meh = null;
+                // The same view and camera are used for the depth and mask captures, so their pixels
+                // line up.
+                SKBitmap maskBitmap = CaptureSemantic(view, doc, promptGuids, promptKey, ref meh, temporaryDisplayModeId);
 
-            // This expects meh to have been filled by the conduit; a null meh would fail here.
-            semanticMap = SemanticImageToSemanticMap(maskBitmap, meh);
-            GeneralTeardown(doc, view, temporaryDisplayModeId);
+                if (meh is null)
+                {
+                    return false;
+                }
+                // This expects meh to have been filled by the conduit.
+                semanticMap = SemanticImageToSemanticMap(maskBitmap, meh);
+            }
+            finally
+            {
+                GeneralTeardown(doc, view, temporaryDisplayModeId);
 
-            // Restore the fun stuff!
-            Rhino.RhinoDoc.ActiveDoc.Views.RedrawEnabled = true;
+                // Restore the fun stuff!
+                Rhino.RhinoDoc.ActiveDoc.Views.RedrawEnabled = true;
+            }
             return true;
         }
         /// <summary>
