@@ -117,10 +117,10 @@ namespace Pseudorandom.UI.ResultUI
             }
             if (e.PropertyName == nameof(_resultManager.IsLoadingResults))
             {
-                // This negation makes _isLoadingResults true while the manager is not loading.
-                // UpdateButtonStates reads the field as "loading", so it disables buttons in the
-                // opposite state.
-                _isLoadingResults = !_resultManager.IsLoadingResults;
+                // _isLoadingResults mirrors the manager's loading state. UpdateButtonStates reads
+                // the field as "loading", so it disables buttons while results load.
+                _isLoadingResults = _resultManager.IsLoadingResults;
+                UpdateButtonStates();
                 Panel mainlayout = MainLayout();
                 Content = WrapLayout(mainlayout);
             }
