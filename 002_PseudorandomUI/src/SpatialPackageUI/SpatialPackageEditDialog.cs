@@ -7,6 +7,7 @@ using Pseudorandom.UI.Util;
 using Rhino.UI;
 using SkiaSharp;
 using System.Collections.Generic;
+using System.Linq;
 using KeyEventArgs = Eto.Forms.KeyEventArgs;
 
 namespace Pseudorandom.UI.SpatialPackageUI
@@ -329,8 +330,9 @@ namespace Pseudorandom.UI.SpatialPackageUI
             // Keyboard shortcut to close the dialog
             this.KeyDown += (sender, e) =>
             {
-                // The H key closes the dialog as Cancel, so unsaved edits are dropped.
-                if (e.Key == Keys.H) // 'H' key to close the dialog
+                // The H key closes the dialog as Cancel, so unsaved edits are dropped; it is ignored
+                // while a text field has focus so typing is not interrupted.
+                if (e.Key == Keys.H && !this.Children.OfType<TextControl>().Any(c => c.HasFocus)) // 'H' key to close the dialog
                 {
                     OnCancelButtonClick();
                     e.Handled = true;
