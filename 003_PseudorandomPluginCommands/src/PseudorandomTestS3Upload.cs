@@ -84,7 +84,7 @@ namespace Pseudorandom.Plugin.Commands
             stopwatch.Start();
 
             // Send the PUT request
-            HttpResponseMessage response = await client.PutAsync(fullPath, content);
+            HttpResponseMessage response = await client.PutAsync(fullPath, content).ConfigureAwait(false);
 
             // Stop the stopwatch and get the time taken
             stopwatch.Stop();
