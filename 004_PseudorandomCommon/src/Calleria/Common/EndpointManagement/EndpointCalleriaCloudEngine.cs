@@ -154,6 +154,10 @@ namespace Calleria.Common.EndpointManagement
         {
             var spatialPackageSerialized = SpatialPackageSerializer.Serialize(spatialPackage);
             var spatialPackageUrl = await CreateJSONFileInS3Bucket(spatialPackageSerialized);
+            if (spatialPackageUrl == null)
+            {
+                return (EndpointResponse.FailureResponse("Failed to upload spatial package."), null);
+            }
             // The uploaded file's URL and the seed are built into the workflow JSON, and they are
             // also sent as separate payload fields.
             var comfyWorkflow = workflow.ToWorkflowJsonString(spatialPackageUrl, seed);
