@@ -83,7 +83,7 @@ namespace Pseudorandom.Tests
 
                 Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportUsage").result);
                 Assert.True(HostFixture.Until(() => Logged("Failed to report usage data.") > usageFailures));
-                Assert.False(File.Exists(file));
+                Assert.True(File.Exists(file));
                 Assert.Equal(Result.Success, HostFixture.Run("PseudorandomReportProblem", "yes").result);
                 // The usage report's failure logged one network error already.
                 Assert.True(HostFixture.Until(() => Logged("A network error occurred while attempting to connect to Analytics API") > networkErrors + 1));

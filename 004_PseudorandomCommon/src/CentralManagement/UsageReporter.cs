@@ -74,23 +74,30 @@ namespace Pseudorandom.Common.CentralManagement
             if (jobDataList.Count == 0)
                 return;
 
-            try 
-            {
-                foreach (var logFile in logFiles) 
-                {
-                    // Files are deleted before sending, so records from a failed send are not
-                    // retried.
-                    File.Delete(logFile); 
-                    _log.LogTrace("Deleted log file: "+logFile);
-                }
-            } catch (Exception ex) 
-            { 
-                _log.LogError(ex, $"Error deleting job logs: {ex.Message}");
-            }
+            // Without a complete payload nothing is sent and the files stay for the next report.
+            var payload = PrepareUsageReportPayload(jobDataList);
+            if (payload == null)
+                return;
 
             // report usage to the analytics api
-            if (await AnalyticsAPIReporter.SendToApi(JsonConvert.SerializeObject(PrepareUsageReportPayload(jobDataList), Newtonsoft.Json.Formatting.None), AnalyticsAPIReporter.reportJobRequestPath))
+            bool sent = await AnalyticsAPIReporter.SendToApi(JsonConvert.SerializeObject(payload, Newtonsoft.Json.Formatting.None), AnalyticsAPIReporter.reportJobRequestPath);
+
+            if (sent)
             {
+                try 
+                {
+                    foreach (var logFile in logFiles) 
+                    {
+                        // Files are deleted only after a successful send, so records from a failed
+                        // send are retried.
+                        File.Delete(logFile); 
+                        _log.LogTrace("Deleted log file: "+logFile);
+                    }
+                } catch (Exception ex) 
+                { 
+                    _log.LogError(ex, $"Error deleting job logs: {ex.Message}");
+                }
+
                 _log.LogDebug("Successfully reported usage data.");
             }
             else
