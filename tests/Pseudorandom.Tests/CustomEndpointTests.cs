@@ -49,6 +49,11 @@ namespace Pseudorandom.Tests
                 Assert.StartsWith(_host.Services.BaseUrl + "/snapshot-storage/", url);
                 Assert.True(_host.Services.State.Bucket.ContainsKey(new Uri(url).AbsolutePath));
 
+                // The local endpoint that renders next sends none of the custom endpoint's token.
+                ComfyRenderTests.UseLocalServer(port);
+                Assert.Equal(JobStatus.Resolved, ComfyRenderTests.Render().Status);
+                Assert.DoesNotContain("Authorization", _host.Services.State.Received("/prompt").Last(r => r.Method == "POST").Headers.Keys);
+
                 Assert.True((await manager.UpdateComfyCustomEndpointWithValidation(endpoint.ID, "Studio B", "127.0.0.1", port, "studio-token-2")).Success);
                 manager.LoadCustomEndpoints();
                 var loaded = manager.CustomEndpoints.Single();

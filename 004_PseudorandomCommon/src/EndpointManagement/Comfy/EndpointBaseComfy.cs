@@ -101,14 +101,9 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 		{
 			try
 			{
-				if (AuthToken != null)
-				{
-					// The HttpClient is static and shared by every instance, so this header
-					// applies to all requests on it until another endpoint overwrites it.
-					client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-				}
-
-				HttpResponseMessage response = await client.GetAsync(UrlAPI + "/api/pseudorandom/affordances");
+				// The HttpClient is static and shared by every instance, so the token is set
+				// on each request rather than on the client.
+				HttpResponseMessage response = await SendWithAuthAsync(HttpMethod.Get, UrlAPI + "/api/pseudorandom/affordances");
 
 				if (response.IsSuccessStatusCode)
 				{
@@ -328,12 +323,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 			try
 			{
 				// Perform the HTTP POST request
-				if (AuthToken != null)
-				{
-					client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-				}
-
-				HttpResponseMessage response = await client.PostAsync(UrlAPI + "/prompt", endpointPayload);
+				HttpResponseMessage response = await SendWithAuthAsync(HttpMethod.Post, UrlAPI + "/prompt", endpointPayload);
 
 				// Check if the request was successful
 				if (!response.IsSuccessStatusCode)
@@ -441,6 +431,16 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 
 		private static readonly HttpClient client = new HttpClient();
 
+		private Task<HttpResponseMessage> SendWithAuthAsync(HttpMethod method, string url, HttpContent content = null)
+		{
+			var request = new HttpRequestMessage(method, url) { Content = content };
+			if (AuthToken != null)
+			{
+				request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
+			}
+			return client.SendAsync(request);
+		}
+
 		// 360 seconds is 6 minutes which is a reasonable timeout for an image generation task
 		private static readonly int awaitTaskCompletionUpdateDelay = 1000;
 		/// <summary>
@@ -460,12 +460,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 					HttpResponseMessage response;
 					try
 					{
-						if (AuthToken != null)
-						{
-							client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-						}
-
-						response = await client.GetAsync(UrlAPI + "/queue");
+						response = await SendWithAuthAsync(HttpMethod.Get, UrlAPI + "/queue");
 						response.EnsureSuccessStatusCode();
 					}
 					catch (Exception ex)
@@ -521,13 +516,8 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 		{
 			try
 			{
-				if (AuthToken != null)
-				{
-					client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-				}
-
 				// Fetch the history
-				HttpResponseMessage response = await client.GetAsync(UrlAPI + "/history");
+				HttpResponseMessage response = await SendWithAuthAsync(HttpMethod.Get, UrlAPI + "/history");
 				response.EnsureSuccessStatusCode();
 
 				string historyJsonStr = await response.Content.ReadAsStringAsync();
@@ -642,13 +632,8 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 				// Construct the URL
 				string url = UrlAPI + "/view?" + queryString;
 
-				if (AuthToken != null)
-				{
-					client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-				}
-
 				// Make the HTTP GET request
-				HttpResponseMessage response = await client.GetAsync(url);
+				HttpResponseMessage response = await SendWithAuthAsync(HttpMethod.Get, url);
 				response.EnsureSuccessStatusCode(); // Ensure the response is successful
 
 				// read the raw bytes and convert them to an Image preferring SKBitmap, 
