@@ -34,8 +34,8 @@ namespace Pseudorandom.Common.EndpointManagement
         internal abstract Task<string> ExportSpatialPackage(SpatialPackage spatialPackage);
         /// <summary>
         /// One HttpClient is shared by every Comfy endpoint instance, so DefaultRequestHeaders are
-        /// shared too. Each request sets the bearer header just before sending, but a token set by
-        /// one endpoint stays in place for the next endpoint whose AuthToken is null.
+        /// shared too. Each request sets the bearer header just before sending, and clears it when
+        /// the endpoint's AuthToken is null.
         /// </summary>
         static readonly HttpClient client = new HttpClient();
 
@@ -117,6 +117,10 @@ namespace Pseudorandom.Common.EndpointManagement
                 if (this.AuthToken != null)
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.AuthToken);
+                }
+                else
+                {
+                    client.DefaultRequestHeaders.Authorization = null;
                 }
 
                 using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutInSeconds)))
@@ -207,6 +211,10 @@ namespace Pseudorandom.Common.EndpointManagement
                 if (this.AuthToken != null)
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.AuthToken);
+                }
+                else
+                {
+                    client.DefaultRequestHeaders.Authorization = null;
                 }
 
                 // This route is served only by the server extension named in the 404 message
@@ -340,6 +348,10 @@ namespace Pseudorandom.Common.EndpointManagement
                 if (this.AuthToken != null)
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.AuthToken);
+                }
+                else
+                {
+                    client.DefaultRequestHeaders.Authorization = null;
                 }
 
                 HttpResponseMessage response = await client.PostAsync($"{UrlAPI}/prompt", endpointPayload);
@@ -475,6 +487,10 @@ namespace Pseudorandom.Common.EndpointManagement
                         {
                             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.AuthToken);
                         }
+                        else
+                        {
+                            client.DefaultRequestHeaders.Authorization = null;
+                        }
 
                         response = await client.GetAsync($"{UrlAPI}/queue");
                         response.EnsureSuccessStatusCode();
@@ -538,6 +554,10 @@ namespace Pseudorandom.Common.EndpointManagement
                 if (this.AuthToken != null)
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.AuthToken);
+                }
+                else
+                {
+                    client.DefaultRequestHeaders.Authorization = null;
                 }
                 var response = await client.GetAsync($"{UrlAPI}/history");
                 response.EnsureSuccessStatusCode();
@@ -658,6 +678,10 @@ namespace Pseudorandom.Common.EndpointManagement
                 if (this.AuthToken != null)
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.AuthToken);
+                }
+                else
+                {
+                    client.DefaultRequestHeaders.Authorization = null;
                 }
 
                 var response = await client.GetAsync(url);
