@@ -21,9 +21,8 @@ namespace Pseudorandom.Common.EndpointManagement
     public abstract class EndpointComfy : EndpointBase
     {
         /// <summary>
-        /// A single HttpClient is shared by every endpoint instance. Its default Authorization
-        /// header is overwritten before each request, so the token that goes out is whichever
-        /// instance set it last.
+        /// A single HttpClient is shared by every endpoint instance. The Authorization header is
+        /// set on each request message, so each request carries its own instance's token.
         /// </summary>
         private static readonly HttpClient client = new HttpClient();
         /// <summary>
@@ -53,6 +52,16 @@ namespace Pseudorandom.Common.EndpointManagement
                 }
             }
         }
+        private Task<HttpResponseMessage> SendRequest(HttpMethod method, string url, HttpContent content = null)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(method, url) { Content = content };
+            // Set the authorization header if the AuthToken is not null
+            if (AuthToken != null)
+            {
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
+            }
+            return client.SendAsync(request);
+        }
         /// <summary>
         /// Reachability check: a successful GET on /prompt counts as the server being up.
         /// </summary>
@@ -60,12 +69,7 @@ namespace Pseudorandom.Common.EndpointManagement
         {
             try
             {
-                // Set the authorization header if the AuthToken is not null
-                if (AuthToken != null)
-                {
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-                }
-                HttpResponseMessage response = await client.GetAsync(UrlAPI + "/prompt");
+                HttpResponseMessage response = await SendRequest(HttpMethod.Get, UrlAPI + "/prompt");
                 if (response.IsSuccessStatusCode)
                 {
                     lastSuccessfulPingTime = DateTime.Now;
@@ -92,12 +96,7 @@ namespace Pseudorandom.Common.EndpointManagement
         {
             try
             {
-                // Set the authorization header if the AuthToken is not null
-                if (AuthToken != null)
-                {
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-                }
-                HttpResponseMessage response = await client.GetAsync(UrlAPI + "/api/pseudorandom/affordances");
+                HttpResponseMessage response = await SendRequest(HttpMethod.Get, UrlAPI + "/api/pseudorandom/affordances");
                 if (response.IsSuccessStatusCode)
                 {
                     Dictionary <string, List<string>> retrievedAffordances = JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(await response.Content.ReadAsStringAsync());
@@ -163,12 +162,7 @@ namespace Pseudorandom.Common.EndpointManagement
         {
             try
             {
-                // Set the authorization header if the AuthToken is not null
-                if (AuthToken != null)
-                {
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-                }
-                HttpResponseMessage response = await client.PostAsync(UrlAPI + "/prompt", endpointPayload);
+                HttpResponseMessage response = await SendRequest(HttpMethod.Post, UrlAPI + "/prompt", endpointPayload);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -286,12 +280,7 @@ namespace Pseudorandom.Common.EndpointManagement
                     JToken queuePending;
                     try
                     {
-                        // Set the authorization header if the AuthToken is not null
-                        if (AuthToken != null)
-                        {
-                            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-                        }
-                        response = await client.GetAsync(UrlAPI + "/queue");
+                        response = await SendRequest(HttpMethod.Get, UrlAPI + "/queue");
                         response.EnsureSuccessStatusCode();
                     }
                     catch (Exception ex)
@@ -343,12 +332,7 @@ namespace Pseudorandom.Common.EndpointManagement
         {
             try
             {
-                // Set the authorization header if the AuthToken is not null
-                if (AuthToken != null)
-                {
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-                }
-                HttpResponseMessage response = await client.GetAsync(UrlAPI + "/history");
+                HttpResponseMessage response = await SendRequest(HttpMethod.Get, UrlAPI + "/history");
                 response.EnsureSuccessStatusCode();
                 string responseContent = await response.Content.ReadAsStringAsync();
 
@@ -456,13 +440,7 @@ namespace Pseudorandom.Common.EndpointManagement
                 // Build the URL with the query string
                 string imageUrl = UrlAPI + "/view?" + queryString;
 
-                // Set the authorization header if the AuthToken is not null
-                if (AuthToken != null)
-                {
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthToken);
-                }
-
-                HttpResponseMessage response = await client.GetAsync(imageUrl);
+                HttpResponseMessage response = await SendRequest(HttpMethod.Get, imageUrl);
                 response.EnsureSuccessStatusCode();
                 byte[] imageBytes = await response.Content.ReadAsByteArrayAsync();
                 // SKBitmap.Decode returns null when the bytes cannot be decoded, and that null is
