@@ -135,7 +135,7 @@ namespace Pseudorandom.Common.EndpointManagement
         /// Asynchronously creates a JSON file containing the provided content in a remote bucket.
         /// </summary>
         /// <param name="jsonContent">The JSON content to be written to the file.</param>
-        /// <returns>The URL of the created file, or null if the operation fails.</returns>
+        /// <returns>The URL of the created file.</returns>
         private static async Task<string> CreateJSONFileInS3Bucket(string jsonContent)
         {
             // A fresh GUID name per upload, so concurrent or repeated jobs never overwrite each
@@ -158,9 +158,9 @@ namespace Pseudorandom.Common.EndpointManagement
                 return fullPath;
             }
 
-            // On failure, null goes on to the workflow template as the package location. No error
-            // is raised here.
-            return null;
+            // On failure, an error is raised so that no missing package location goes on to the
+            // workflow template.
+            throw new HttpRequestException($"Spatial package upload failed with status {(int)response.StatusCode}.");
         }
 
         internal override async Task<string> ExportSpatialPackage(SpatialPackage spatialPackage)
