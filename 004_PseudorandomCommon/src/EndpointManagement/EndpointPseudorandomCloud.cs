@@ -243,13 +243,18 @@ namespace Pseudorandom.Common.EndpointManagement
 
         /// <summary>
         /// The snapshot is uploaded before the signatures are checked, so a missing signature still
-        /// leaves an uploaded file behind. A null url from a failed upload is passed on unchecked
-        /// into both the workflow JSON and the payload.
+        /// leaves an uploaded file behind. A failed upload returns a failure response with no
+        /// payload.
         /// </summary>
         public override async Task<(EndpointResponse, StringContent)> PrepareEndpointPayload(Snapshot snapshot, Workflow workflow, int seed)
         {
             // Upload snapshot to S3
             string url = await CreateJSONFileInS3Bucket(SnapshotSerializer.Serialize(snapshot));
+
+            if (url is null)
+            {
+                return (EndpointResponse.FailureResponse("Failed to upload snapshot."), null);
+            }
 
             // Get the comfy workflow json
             string comfyWorkflowJSON = workflow.ToComfyWorkflowJsonString(url, seed);
