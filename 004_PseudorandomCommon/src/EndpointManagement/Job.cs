@@ -185,7 +185,7 @@ namespace Pseudorandom.Common.EndpointManagement
 			Analytics = new Dictionary<string, object>
 			{
 				{ "id", Id.ToString() },
-				{ "date_initialized", _initializedAt.ToString("yyyy-MM-dd HH:mm:ss.ffffff+00") },
+				{ "date_initialized", _initializedAt.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.ffffff+00") },
 				{ "date_completed", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ffffff+00") },
 				{ "endpoint", endpointAnalytics },
 				{ "snapshot", snapshotAnalytics },
@@ -315,6 +315,7 @@ namespace Pseudorandom.Common.EndpointManagement
 			}
 
 			// Update status info
+			Analytics["date_completed"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ffffff+00");
 			var isSuccessful = Status == JobStatus.Resolved;
 			Analytics["is_successful"] = isSuccessful;
 
