@@ -121,6 +121,11 @@ namespace Pseudorandom.Common.LibraryManagement.IO
                 }
 
                 var libraryPath = Path.Combine(FileSystemHelper.ManagedWorkflowsDirectory, repoId);
+                if (!IsPathInsideDirectory(libraryPath, FileSystemHelper.ManagedWorkflowsDirectory))
+                {
+                    logger?.LogError("Invalid repository name in URL: {Url}", url);
+                    return (false, null);
+                }
                 FilesysUtil.EnsureDirectoryExists(libraryPath);
 
                 var library = new Library(repoId, repoId, gitHubUrl, libraryPath, DateTime.MinValue, null, null, null, null);
