@@ -61,9 +61,8 @@ namespace Pseudorandom.Common.LibraryManagement
             public string DisplayName { get; set; }
             public string GitHubUrl { get; set; }
             /// <summary>
-            /// Worked out from GitHubUrl and not stored, but Json.NET still serializes this
-            /// read-only property; a malformed URL would make Save throw, and Save swallows that
-            /// error.
+            /// Worked out from GitHubUrl and not read back, but Json.NET still serializes this
+            /// read-only property; a malformed URL makes Save throw.
             /// </summary>
             public string ApiUrl => Library.GitHubUrlToApiUrl(GitHubUrl);
             public DateTime LastDownload { get; set; }
@@ -107,17 +106,14 @@ namespace Pseudorandom.Common.LibraryManagement
         /// </summary>
         public void Save()
         {
-            try
-            {
-                // LastSaved is updated before writing, so it changes even if the write then fails
-                // silently.
-                LastSaved = DateTime.Now;
+            // LastSaved is updated before writing, so it changes even if the write then fails.
+            LastSaved = DateTime.Now;
 
-                var json = JsonConvert.SerializeObject(this, Formatting.Indented);
-                FilesysUtil.SafeWriteAllText(ConfigFilePath, json);
-            }
-            catch (Exception)
+            var json = JsonConvert.SerializeObject(this, Formatting.Indented);
+            // A failed write is raised like a serialization error, so the caller can log it.
+            if (!FilesysUtil.SafeWriteAllText(ConfigFilePath, json))
             {
+                throw new IOException($"Could not write '{ConfigFilePath}'.");
             }
         }
 
