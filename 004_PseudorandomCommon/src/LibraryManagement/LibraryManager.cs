@@ -259,7 +259,7 @@ namespace Pseudorandom.Common.LibraryManagement
         {
             // Automatically refresh libraries that are stale or empty in the background
             // (don't wait for refresh to complete to avoid blocking startup)
-            _ = Task.Run(async () =>
+            _ = ((Func<Task>)(async () =>
             {
                 try
                 {
@@ -316,7 +316,7 @@ namespace Pseudorandom.Common.LibraryManagement
                 {
                     _log?.LogError(ex, "Error during automatic library refresh on startup");
                 }
-            });
+            }))();
 
             _log.LogDebug($"LibraryManager activation completed");
         }
