@@ -623,12 +623,7 @@ namespace Pseudorandom.Common.PromptManagement
             // would be disposed first and then processed or copied while already disposed.
             if (image != _styleImage)
             {
-                DateTime disposeStartTime = DateTime.Now;
-                // The old image is disposed before the new one is built. If processing then
-                // throws, _styleImage is left holding the disposed reference rather than null.
-                _styleImage?.Dispose();
-                TimeSpan disposeDuration = DateTime.Now - disposeStartTime;
-                _log.LogDebug("PromptManager.SetStyleImage: Old image disposed in {Duration:F1}ms", disposeDuration.TotalMilliseconds);
+                var previousImage = _styleImage;
                 
                 if (image == null)
                 {
@@ -646,6 +641,7 @@ namespace Pseudorandom.Common.PromptManagement
                         // ProcessStyleImage returns null both for undersized images and for any
                         // processing exception. The message names only the size rule, but it is
                         // raised for either cause.
+                        _styleImage = previousImage;
                         throw new ArgumentException($"Failed to process style image - minimum dimension must be at least {MinimumStyleImageDimension} pixels");
                     }
                 }
@@ -660,6 +656,13 @@ namespace Pseudorandom.Common.PromptManagement
                     TimeSpan copyDuration = DateTime.Now - copyStartTime;
                     _log.LogDebug("PromptManager.SetStyleImage: Image copied and set in {Duration:F1}ms", copyDuration.TotalMilliseconds);
                 }
+                
+                DateTime disposeStartTime = DateTime.Now;
+                // The old image is disposed only after the new one is in place. If processing
+                // fails, the previous image is kept.
+                previousImage?.Dispose();
+                TimeSpan disposeDuration = DateTime.Now - disposeStartTime;
+                _log.LogDebug("PromptManager.SetStyleImage: Old image disposed in {Duration:F1}ms", disposeDuration.TotalMilliseconds);
                 
                 DateTime styleNotifyStartTime = DateTime.Now;
                 OnPropertyChanged(nameof(StyleImage));
@@ -762,17 +765,15 @@ namespace Pseudorandom.Common.PromptManagement
                 }
 
                 var minDimension = Math.Min(rawImage.Width, rawImage.Height);
-                // The file path accepts images down to 256 pixels and scales the short side to
-                // 256. It does not use MinimumStyleImageDimension, so a 300x400 file becomes
-                // 256x256 here, while SetStyleImage would reject it.
-                if (minDimension < 256)
+                // The file path uses MinimumStyleImageDimension, the same rule as SetStyleImage.
+                if (minDimension < MinimumStyleImageDimension)
                 {
-                    _log?.LogWarning("Cannot set style image: minimum dimension must be at least 256 pixels, but was {MinDimension}px", minDimension);
+                    _log?.LogWarning("Cannot set style image: minimum dimension must be at least {MinimumDimension} pixels, but was {MinDimension}px", MinimumStyleImageDimension, minDimension);
                     rawImage.Dispose();
                     return false;
                 }
 
-                var resizedImage = ImageUtil.ResizeToMinimumDimension(rawImage, 256);
+                var resizedImage = ImageUtil.ResizeToMinimumDimension(rawImage, MinimumStyleImageDimension);
                 var squareImage = ImageUtil.CropToSquare(resizedImage);
 
                 // Dispose intermediate images
