@@ -47,8 +47,8 @@ namespace Pseudorandom.Common
         public bool IsEnabled(LogLevel logLevel) => logLevel >= _minLevel;
         
         /// <summary>
-        /// Process-wide and unbounded: entries are never removed, and List&lt;T&gt; is not
-        /// synchronized for concurrent Add calls.
+        /// Process-wide and unbounded: entries are never removed. Add calls lock the list, since
+        /// List&lt;T&gt; is not synchronized.
         /// </summary>
         internal static readonly List<LogEntry> _logEntries = new List<LogEntry>();
         
@@ -83,7 +83,10 @@ namespace Pseudorandom.Common
                 Timestamp = DateTime.UtcNow
             };
 
-            _logEntries.Add(logEntry);
+            lock (_logEntries)
+            {
+                _logEntries.Add(logEntry);
+            }
         }
         
         internal class LogEntry
