@@ -41,6 +41,8 @@ namespace Pseudorandom.Common.ResultManagement
         
         private string _resultPath;
         
+        private readonly object _saveLock = new object();
+        
         private ILogger _log;
         #endregion
         
@@ -208,7 +210,7 @@ namespace Pseudorandom.Common.ResultManagement
             _fileRegistry = new List<string>();
 
             // Initialize default directory (user's Documents folder + "Pseudorandom")
-            ResultPath = string.IsNullOrEmpty(Settings.Default.ResultPath) 
+            ResultPath = string.IsNullOrEmpty(Settings.Default.ResultPath) || !FilesysUtil.IsValidDirectory(Settings.Default.ResultPath.Trim())
                 ? FilesysUtil.EnsureDirectoryExists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Pseudorandom"))
                 : Settings.Default.ResultPath;
 
@@ -260,17 +262,23 @@ namespace Pseudorandom.Common.ResultManagement
             // and turned into null, and the event is not raised.
             try
             {
-                // Generate a  filename using timestamp
-                string filename = $"{DateTime.Now:yyMMddHHmmssfff}.png";
-                // The file name is the local time to the millisecond (for example
-                // 250102143005123.png). Two saves in the same millisecond get the same name, and
-                // the second overwrites the first.
-                string output = Path.Combine(ResultPath, filename);
+                RenderResult result;
+                lock (_saveLock)
+                {
+                    // Generate a  filename using timestamp
+                    string filename = $"{DateTime.Now:yyMMddHHmmssfff}.png";
+                    // The file name is the local time to the millisecond (for example
+                    // 250102143005123.png). Two saves in the same millisecond get a numbered suffix
+                    // on the second name, so neither overwrites the other.
+                    string output = Path.Combine(ResultPath, filename);
+                    for (int n = 1; File.Exists(output) || _fileRegistry.Contains(output); n++)
+                        output = Path.Combine(ResultPath, $"{Path.GetFileNameWithoutExtension(filename)}_{n}.png");
                 
-                var result = RenderResult.FromEndpointResults(img, snapshot, workflow, seed, output, timings, environmental);
+                    result = RenderResult.FromEndpointResults(img, snapshot, workflow, seed, output, timings, environmental);
                 
-                // Instead of full refresh, just add the new result to the start of the registry
-                AddNewResult(output);
+                    // Instead of full refresh, just add the new result to the start of the registry
+                    AddNewResult(output);
+                }
                 
                 // Fire event to notify subscribers that a new result has been created
                 OnNewResultCreated?.Invoke(result);
