@@ -3,8 +3,10 @@ using System.Drawing;
 using System.Linq;
 using Eto.Forms;
 using Pseudorandom.Capture.Win;
+using Pseudorandom.Common.EndpointManagement;
 using Pseudorandom.Common.PromptManagement;
 using Pseudorandom.Common.SnapshotManagement;
+using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
@@ -45,6 +47,7 @@ namespace Pseudorandom.Tests
                     };
             };
             Eto.Platform.Instance.WidgetCreated += created;
+            bool captureAtRender = SnapshotManager.Instance.UpdateCaptureAtRenderTime;
             try
             {
                 SnapshotManager.Instance.CapturePackageFrom3dModel();
@@ -59,9 +62,18 @@ namespace Pseudorandom.Tests
                 Assert.Equal(box, doc.Objects.GetSelectedObjects(false, false).Single().Id);
                 Assert.All(PromptManager.Instance.GetPromptMaterialMappings(),
                     m => Assert.Equal(m.Item2.ToArgb(), m.Item3.ToMaterial(Rhino.Render.RenderTexture.TextureGeneration.Allow).DiffuseColor.ToArgb()));
+
+                // Escape on the capture that a render starts: no job renders the older snapshot.
+                SnapshotManager.Instance.UpdateCaptureAtRenderTime = true;
+                modeWhenCancelled = Guid.Empty;
+                int jobs = EndpointManager.Instance.ActiveJobs.Count;
+                Assert.Equal(Result.Success, HostFixture.Run("PseudorandomRender").result);
+                Assert.NotEqual(Guid.Empty, modeWhenCancelled);
+                Assert.Equal(jobs, EndpointManager.Instance.ActiveJobs.Count);
             }
             finally
             {
+                SnapshotManager.Instance.UpdateCaptureAtRenderTime = captureAtRender;
                 Eto.Platform.Instance.WidgetCreated -= created;
                 doc.Objects.UnselectAll();
                 PromptManager.Instance.RemoveMaterialPrompt(tile);

@@ -150,7 +150,13 @@ namespace Pseudorandom.Common.SnapshotManagement
                 // Redo capture
                 if (UpdateCaptureAtRenderTime || _snapshot == null)
                 {
+                    var previousSnapshot = _snapshot;
                     CapturePackageFrom3dModel();
+                    if (_snapshot == null || ReferenceEquals(_snapshot, previousSnapshot))
+                    {
+                        _log.LogDebug("Capture for render did not produce a new snapshot (cancelled).");
+                        return (false, null);
+                    }
                 }
 
                 // Return data
