@@ -300,9 +300,9 @@ namespace Pseudorandom.Common.SnapshotManagement
             }
 
             return new CountsInfo(
-                docObjectCount: token["doc_object_count"]?.ToObject<int>(),
-                promptCount: token["prompt_count"]?.ToObject<int>(),
-                regionalGuidanceCount: token["regional_guidance_count"]?.ToObject<int>()
+                docObjectCount: token["doc_object_count"]?.ToObject<int?>(),
+                promptCount: token["prompt_count"]?.ToObject<int?>(),
+                regionalGuidanceCount: token["regional_guidance_count"]?.ToObject<int?>()
             );
         }
 
@@ -314,8 +314,8 @@ namespace Pseudorandom.Common.SnapshotManagement
             }
 
             return new CoverageInfo(
-                overallGuidedPct: token["overall_guided_pct"]?.ToObject<double>(),
-                unguidedPct: token["unguided_pct"]?.ToObject<double>()
+                overallGuidedPct: token["overall_guided_pct"]?.ToObject<double?>(),
+                unguidedPct: token["unguided_pct"]?.ToObject<double?>()
             );
         }
 
