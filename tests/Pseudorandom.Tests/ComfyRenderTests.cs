@@ -75,8 +75,10 @@ namespace Pseudorandom.Tests
             UseLocalServer(_host.Services.Port);
             var workflow = UseWorkflow("sdxl_depth_render");
             int seed = PromptManager.Instance.Seed;
+            workflow.SetVariableValue("__PR_EXTRA_TEXT__", @"ink\wash");
 
             var job = Render();
+            workflow.SetVariableValue("__PR_EXTRA_TEXT__", "");
 
             Assert.Equal(JobStatus.Resolved, job.Status);
             Assert.Equal("Local GPU", job.Endpoint.Name);
@@ -85,6 +87,7 @@ namespace Pseudorandom.Tests
             // The server got the workflow with the seed and the folder of the exported snapshot.
             var posted = _host.Services.State.Received("/prompt").Last(r => r.Method == "POST").Body["prompt"];
             Assert.Equal(seed.ToString(), posted["9"]["inputs"]["seed"].ToString());
+            Assert.Equal(@"ink\wash", posted["3"]["inputs"]["extra_text"].ToString());
             Assert.True(File.Exists(Path.Combine(posted["1"]["inputs"]["snapshot_path"].ToString(), "snapshot.json")));
 
             var file = ResultManager.Instance.FileRegistry[0];

@@ -193,9 +193,8 @@ namespace Pseudorandom.Common.WorkflowManagement
             // Make a deep clone of the graph so replacements don't affect the original
             var workflow = _comfyUIGraph.DeepClone() as JObject;
 
-            // Backslashes are doubled, e.g. C:\tmp becomes C:\\tmp, before the value replaces a
-            // JSON string token.
-            tempPathValue = tempPathValue.Replace("\\", "\\\\");
+            // The value replaces a JSON string token as is; the serializer escapes backslashes,
+            // e.g. C:\tmp, on output.
             // Reserved tokens go in first; a variable bound to the same token text would find
             // nothing left to replace.
             ReplaceTokensInWorkflow(workflow, TempPathKey, tempPathValue);
@@ -225,7 +224,7 @@ namespace Pseudorandom.Common.WorkflowManagement
                     // "0,75".
                     return variable.FloatValue.ToString(CultureInfo.InvariantCulture);
                 case VariableType.String:
-                    return variable.StringValue.Replace("\\", "\\\\");
+                    return variable.StringValue;
                 case VariableType.Bool:
                     // bool.ToString gives "True"/"False"; lowercasing yields "true"/"false".
                     return variable.BoolValue.ToString().ToLower();
