@@ -162,7 +162,7 @@ namespace Pseudorandom.Common.WorkflowManagement
 				["pseudorandom_workflow_scheme_version"] = Version,
 				["id"] = workflowScheme.id,
 				["type"] = workflowScheme.type,
-				["workflow"] = workflowScheme.workflow,
+				["workflow"] = JToken.Parse(workflowScheme.workflow),
 				["name"] = workflowScheme.name,
 				["description"] = workflowScheme.description
 			};
