@@ -5,6 +5,7 @@ using Pseudorandom.Common.Util;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Pseudorandom.Common.WorkflowManagement
@@ -563,7 +564,7 @@ namespace Pseudorandom.Common.WorkflowManagement
                     switch (variable.type)
                     {
                         case VariableType.Int:
-                            // int.Parse and float.Parse use the current culture. A FormatException
+                            // int.Parse uses the current culture and float.Parse the invariant one. A FormatException
                             // becomes a type-mismatch ArgumentException. OverflowException is not
                             // caught, so an out-of-range Int key propagates as it is. String
                             // options are not checked at all.
@@ -574,7 +575,7 @@ namespace Pseudorandom.Common.WorkflowManagement
                                 throw new ArgumentException($"Enum option '{option.Key}' ({intKey}) is above maximum value ({variable.max.Value}) for variable '{variable.name}'");
                             break;
                         case VariableType.Float:
-                            float floatKey = float.Parse(option.Key);
+                            float floatKey = float.Parse(option.Key, CultureInfo.InvariantCulture);
                             if (variable.min.HasValue && floatKey < variable.min.Value)
                                 throw new ArgumentException($"Enum option '{option.Key}' ({floatKey}) is below minimum value ({variable.min.Value}) for variable '{variable.name}'");
                             if (variable.max.HasValue && floatKey > variable.max.Value)
@@ -597,7 +598,7 @@ namespace Pseudorandom.Common.WorkflowManagement
         {
             if (variable.enum_options != null && variable.enum_options.Any())
             {
-                string stringDefault = variable.defaultValue?.ToString();
+                string stringDefault = (variable.defaultValue as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? variable.defaultValue?.ToString();
                 // The default is matched by its ToString form, so the option keys must be written
                 // the same way. For example, a float default of 1.5 matches the key "1.5" but not
                 // "1.50". ContainsKey throws if stringDefault is null, and that can only happen if
