@@ -210,8 +210,11 @@ namespace Pseudorandom.Common.WorkflowManagement
             _log?.LogTrace("Variable '{variableName}' value changed from '{oldValue}' to '{newValue}' (Type: {variableType})",
                 _schemeVariable.name, oldValue, newValue, typeof(T).Name);
 
-            // Notify that the Name property has changed
-            OnPropertyChanged(nameof(Name));
+            // Notify that the value properties have changed
+            OnPropertyChanged(nameof(IntValue));
+            OnPropertyChanged(nameof(StringValue));
+            OnPropertyChanged(nameof(FloatValue));
+            OnPropertyChanged(nameof(BoolValue));
 
             // If IsUsingDefault changed state, notify that too
             if (wasUsingDefault != isUsingDefaultNow)
