@@ -299,6 +299,10 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 
 			// This will look in the snapshot and serialize it to make it compatible with Comfy
 			string exportedSnapshot = await ExportSnapshot(snapshot);
+			if (exportedSnapshot == null)
+			{
+				return (EndpointResponse.FailureResponse("Failed to upload snapshot."), null);
+			}
 			// This will take the exported snapshot, and merge it into the workflow. The result is a compatible set of
 			// instructions for Comfy and calling it "raw json" payload.
 			string workflowJson = workflow.ToComfyWorkflowJsonString(exportedSnapshot, seed);
