@@ -225,8 +225,8 @@ namespace Pseudorandom.Common.SnapshotManagement
 
             return new CaptureInfo(
                 viewName: token["view_name"]?.ToString(),
-                viewportWidth: token["viewport_width"]?.ToObject<int>() ?? 0,
-                viewportHeight: token["viewport_height"]?.ToObject<int>() ?? 0
+                viewportWidth: token["viewport_width"]?.ToObject<int?>() ?? 0,
+                viewportHeight: token["viewport_height"]?.ToObject<int?>() ?? 0
             );
         }
 
