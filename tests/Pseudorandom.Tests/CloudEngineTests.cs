@@ -68,7 +68,8 @@ namespace Pseudorandom.Tests
                 ComfyRenderTests.UseEndpoint("Pseudorandom_Cloud");
                 var job = ComfyRenderTests.Render();
                 Assert.Equal(JobStatus.Failed, job.Status);
-                Assert.Contains("No usage tokens left", job.StatusMessage);
+                // SetStatus writes the message after the status handlers have run.
+                Assert.True(HostFixture.Until(() => job.StatusMessage.Contains("No usage tokens left")), job.StatusMessage);
             }
             finally
             {
