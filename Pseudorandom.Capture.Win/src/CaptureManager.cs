@@ -247,7 +247,7 @@ public class CaptureManager
             Eto.Forms.Application.Instance.Invoke(() => { });
             System.Threading.Thread.Sleep(100);
             
-            long step3Start = stopwatch.ElapsedMilliseconds;
+            long semanticStart = stopwatch.ElapsedMilliseconds;
             Guid semanticDisplayModeId = DisplayModeUtil.CreateAndApplyDisplayMode(view, "semantic", log);
             
             // Store display mode ID for cleanup
@@ -259,7 +259,7 @@ public class CaptureManager
             );
             
             // Initialize edge display mode code (will be used later for edge map)
-            Guid edgeDisplayModeCode = Guid.Empty;
+            Guid edgeDisplayModeId = Guid.Empty;
             cancellationToken.ThrowIfCancellationRequested();
             
             // Update: capturing semantic map
@@ -273,19 +273,19 @@ public class CaptureManager
             var semanticBitmap = CaptureViewWithDisplayMode(view, semanticDisplayModeId, doc, true, log, cancellationToken);
             
             semanticMap = SemanticImageToSemanticMap(semanticBitmap, promptMaterialMappings, log, cancellationToken);
-            long step3Time = stopwatch.ElapsedMilliseconds - step3Start;
+            long semanticTime = stopwatch.ElapsedMilliseconds - semanticStart;
             
             // Update metadata
             if (metadata != null)
             {
-                metadata.SemanticMs = step3Time;
+                metadata.SemanticMs = semanticTime;
             }
             
             log?.LogTrace(
             "CaptureManager.DoCapture() captured semantic map with dimensions: {Width}x{Height} in {ElapsedSeconds:F3}s.",
             semanticBitmap.Width,
             semanticBitmap.Height,
-            step3Time / 1000.0
+            semanticTime / 1000.0
             );
             
             // Update progress after capture completes
@@ -299,32 +299,32 @@ public class CaptureManager
             System.Threading.Thread.Sleep(150);
             
             // Step 2: Capture depthmap
-            long step4Start = stopwatch.ElapsedMilliseconds;
+            long depthStart = stopwatch.ElapsedMilliseconds;
             // The depth map reuses the semantic display mode. Its size, not the semantic one, is
             // what gets reported through width and height.
             depthBitmap = CaptureDepth(view, semanticDisplayModeId, log, cancellationToken);
             width = depthBitmap.Width;
             height = depthBitmap.Height;
-            long step4Time = stopwatch.ElapsedMilliseconds - step4Start;
+            long depthTime = stopwatch.ElapsedMilliseconds - depthStart;
             
             // Update metadata
             if (metadata != null)
             {
-                metadata.DepthMs = step4Time;
+                metadata.DepthMs = depthTime;
             }
             
             log?.LogTrace(
             "CaptureManager.DoCapture() captured depthmap with dimensions: {Width}x{Height} in {ElapsedSeconds:F3}s.",
             width,
             height,
-            step4Time / 1000.0
+            depthTime / 1000.0
             );
 
             // Step 3: Capture edge map
             cancellationToken.ThrowIfCancellationRequested();
             // This timer starts before the edge check, so the edge time also includes the status
             // updates and UI sleeps.
-            long step5Start = stopwatch.ElapsedMilliseconds;
+            long edgeStart = stopwatch.ElapsedMilliseconds;
             // A non-null edgeBitmap from the caller only works as a flag to request edges. The
             // instance passed in is replaced by the capture, not drawn into.
             if (edgeBitmap != null)
@@ -336,14 +336,14 @@ public class CaptureManager
                 System.Threading.Thread.Sleep(100);
                 
                 // Create and apply edges-technical display mode
-                edgeDisplayModeCode = DisplayModeUtil.CreateAndApplyDisplayMode(view, "edges-technical", log);
+                edgeDisplayModeId = DisplayModeUtil.CreateAndApplyDisplayMode(view, "edges-technical", log);
                 
                 // Store edge display mode ID for cleanup
-                teardownState.EdgeDisplayModeId = edgeDisplayModeCode;
+                teardownState.EdgeDisplayModeId = edgeDisplayModeId;
                 
                 log?.LogDebug(
                     "CaptureManager.DoCapture() created edges-technical display mode: {DisplayModeId}",
-                    edgeDisplayModeCode
+                    edgeDisplayModeId
                 );
                 
                 // Step: Capture edge bitmap
@@ -353,21 +353,21 @@ public class CaptureManager
                 Eto.Forms.Application.Instance.Invoke(() => { progressDialog?.Invalidate(); });
                 System.Threading.Thread.Sleep(150);
                 
-                edgeBitmap = CaptureViewWithDisplayMode(view, edgeDisplayModeCode, doc, false, log, cancellationToken);
+                edgeBitmap = CaptureViewWithDisplayMode(view, edgeDisplayModeId, doc, false, log, cancellationToken);
                 
-                long step5Time = stopwatch.ElapsedMilliseconds - step5Start;
+                long edgeTime = stopwatch.ElapsedMilliseconds - edgeStart;
                 
                 // Update metadata
                 if (metadata != null)
                 {
-                    metadata.EdgeMs = step5Time;
+                    metadata.EdgeMs = edgeTime;
                 }
                 
                 log?.LogTrace(
                 "CaptureManager.DoCapture() captured edge map with dimensions: {Width}x{Height} in {ElapsedSeconds:F3}s.",
                 edgeBitmap.Width,
                 edgeBitmap.Height,
-                step5Time / 1000.0
+                edgeTime / 1000.0
                 );
             }
             else
@@ -402,15 +402,15 @@ public class CaptureManager
             {
                 // This is measured again after the stopwatch stopped, so it can be slightly
                 // shorter than the EdgeMs recorded earlier.
-                long step5Time = stopwatch.ElapsedMilliseconds - step5Start;
+                long edgeTime = stopwatch.ElapsedMilliseconds - edgeStart;
                 log?.LogDebug(
                     "CaptureManager.DoCapture() completed. Captured dimensions: {Width}x{Height}. Total time: {TotalTime:F3}s (Semantic Capture: {Step3Time:F3}s, Depthmap Capture: {Step4Time:F3}s, Edge Capture: {Step5Time:F3}s). Document contains {ObjectCount} objects.",
                     width,
                     height,
                     totalTime / 1000.0,
-                    step3Time / 1000.0,
-                    step4Time / 1000.0,
-                    step5Time / 1000.0,
+                    semanticTime / 1000.0,
+                    depthTime / 1000.0,
+                    edgeTime / 1000.0,
                     objectsInDoc
                 );
             }
@@ -421,8 +421,8 @@ public class CaptureManager
                     width,
                     height,
                     totalTime / 1000.0,
-                    step3Time / 1000.0,
-                    step4Time / 1000.0,
+                    semanticTime / 1000.0,
+                    depthTime / 1000.0,
                     objectsInDoc
                 );
             }
@@ -523,7 +523,7 @@ public class CaptureManager
     /// </summary>
     private SKBitmap CaptureViewWithDisplayMode(
         RhinoView view,
-        Guid semanticDisplayModeId,
+        Guid displayModeId,
         RhinoDoc _,
         bool useHalfScale = false,
         ILogger log = null,
@@ -534,13 +534,13 @@ public class CaptureManager
         double scaleFactorValue = GetScaleFactorValue(useHalfScale);
         Stopwatch sw2 = Stopwatch.StartNew();
 
-        DisplayModeDescription glowingDisplayMode = DisplayModeDescription.GetDisplayMode(semanticDisplayModeId);
+        DisplayModeDescription displayMode = DisplayModeDescription.GetDisplayMode(displayModeId);
 
 
         log?.LogTrace(
             "CaptureManager.CaptureViewWithDisplayMode() started for view '{ViewName}' with display mode: '{DisplayModeName}' with scale factor {ScaleFactor}",
             view.MainViewport.Name,
-            glowingDisplayMode.EnglishName,
+            displayMode.EnglishName,
             scaleFactorValue
         );
 
@@ -555,7 +555,7 @@ public class CaptureManager
         cancellationToken.ThrowIfCancellationRequested();
         
         // Capture RhinoView to bitmap (viewport only)
-        Bitmap capturedBitmap = view.CaptureToBitmap(size, glowingDisplayMode);
+        Bitmap capturedBitmap = view.CaptureToBitmap(size, displayMode);
         // A null result from CaptureToBitmap always leads to an OperationCanceledException, never
         // a skipped stage. DoCapture then returns false.
         if (capturedBitmap == null)

@@ -88,7 +88,7 @@ namespace Pseudorandom.Capture.Win
         /// <param name="bmp"></param>
         /// <param name="dimension"></param>
         /// <returns></returns>
-        public static SKBitmap ResizeToDimension(SKBitmap bmp, int dimension = 512)
+        public static SKBitmap ResizeToDimension(SKBitmap bmp, int dimension = captureResizeDimension)
         {
             // The shorter side is scaled to the given dimension. For example, 1000 x 600 with 512
             // gives a scale of about 0.853 and a size of 853 x 512.

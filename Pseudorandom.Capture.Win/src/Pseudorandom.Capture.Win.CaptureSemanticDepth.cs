@@ -57,17 +57,17 @@ namespace Pseudorandom.Capture.Win
                 height = depthBitmap.Height;
 
                 // We want a semantic map from the same exact point of view as the depth map.
-                PromptDict meh = null;
+                PromptDict promptDict = null;
                 // The same view and camera are used for the depth and mask captures, so their pixels
                 // line up.
-                SKBitmap maskBitmap = CaptureSemantic(view, doc, promptGuids, promptKey, ref meh, temporaryDisplayModeId);
+                SKBitmap maskBitmap = CaptureSemantic(view, doc, promptGuids, promptKey, ref promptDict, temporaryDisplayModeId);
 
-                if (meh is null)
+                if (promptDict is null)
                 {
                     return false;
                 }
-                // This expects meh to have been filled by the conduit.
-                semanticMap = SemanticImageToSemanticMap(maskBitmap, meh);
+                // This expects promptDict to have been filled by the conduit.
+                semanticMap = SemanticImageToSemanticMap(maskBitmap, promptDict);
             }
             finally
             {
@@ -94,8 +94,7 @@ namespace Pseudorandom.Capture.Win
             zBufferCapture.SetDisplayMode(tempDisplayModeId);
             var dib = zBufferCapture.GrayscaleDib();
             var bmp = dib.ToSKBitmap();
-            SKBitmap resizedBmp = Base.ResizeToDimension(bmp, captureResizeDimension);
-            return resizedBmp;
+            return Base.ResizeToDimension(bmp, captureResizeDimension);
         }
         /// <summary>
         /// Produce bitmap with each pixel corresponding to randomly generated base color of each prompt.

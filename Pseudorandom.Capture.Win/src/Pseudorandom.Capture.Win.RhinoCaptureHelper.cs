@@ -56,22 +56,21 @@ namespace Pseudorandom.Capture.Win
         {
             // One color per prompt in list order. A duplicate prompt id makes Add throw below.
             List<Color> colorList = UtilsColor.GenerateDistinctColors(promptGuids.Count);
-            Dictionary<Guid, Color> promptToColorId = new Dictionary<Guid, Color>();
+            Dictionary<Guid, Color> promptToColor = new Dictionary<Guid, Color>();
             for (int i = 0; i < promptGuids.Count; i++)
             {
                 // If two colors are equal, the later prompt overwrites the earlier one in
                 // colorToP.
-                promptToColorId.Add(promptGuids[i], colorList[i]);
+                promptToColor.Add(promptGuids[i], colorList[i]);
             }
 
             var colorToP = new Dictionary<Color, Tuple<Guid, List<Guid>>>();
             foreach (var gid in promptGuids)
             {
-                var bColor = promptToColorId[gid];
+                var bColor = promptToColor[gid];
                 colorToP[bColor] = new Tuple<Guid, List<Guid>>(gid, new List<Guid>());
                 // Reads the active document, not a passed-in document.
-                var lst = ObjectGUIDsAssociatedWithPromptGUID(gid, promptKey);
-                colorToP[bColor].Item2.AddRange(lst);
+                colorToP[bColor].Item2.AddRange(ObjectGUIDsAssociatedWithPromptGUID(gid, promptKey));
             }
             return colorToP;
         }
@@ -80,10 +79,10 @@ namespace Pseudorandom.Capture.Win
         /// Given a prompt ID and the user string key under which objects of the active document store it,
         /// return the objects that are associated with that prompt.
         /// </summary>
-        /// <param name="key"></param>
+        /// <param name="promptId"></param>
         /// <param name="promptKey"></param>
         /// <returns></returns>
-        public static List<Guid> ObjectGUIDsAssociatedWithPromptGUID(Guid key, string promptKey)
+        public static List<Guid> ObjectGUIDsAssociatedWithPromptGUID(Guid promptId, string promptKey)
         {
             List<Guid> gList = new List<Guid>();
             // Every object in the active document is scanned once per prompt.
@@ -92,7 +91,7 @@ namespace Pseudorandom.Capture.Win
                 string strValue = m.Attributes.GetUserString(promptKey);
                 // Compared with Guid.ToString's default lowercase hyphenated form, so user strings
                 // written in another format never match.
-                if (!string.IsNullOrEmpty(strValue) && strValue == key.ToString())
+                if (!string.IsNullOrEmpty(strValue) && strValue == promptId.ToString())
                 {
                     gList.Add(m.Id);
                 }

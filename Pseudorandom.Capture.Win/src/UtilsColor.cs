@@ -66,8 +66,7 @@ namespace Pseudorandom.Capture.Win
 					for (int v = 0; v < numDivisions; v++)
 					{
 						double value = valueMin + v * valueIncrement;
-						Color color = FromHSV(hue, saturation, value);
-						allColors.Add(color);
+						allColors.Add(FromHSV(hue, saturation, value));
 					}
 				}
 			}
