@@ -53,14 +53,14 @@ namespace Pseudorandom.Plugin.Commands
                     RhinoApp.WriteLine($"  {bindingString}: {variable.Name} = {GetVariableValueString(variable)}");
                 }
                 
-                // just fake the width
-                int width = -1;
+                // just fake the seed
+                int seed = -1;
 
                 // just fake the spatial package.
-                var smurmurPath = @"C:\temp\fake_spatial_package.json";
+                var spatialPackagePath = @"C:\temp\fake_spatial_package.json";
 
                 // Generate complete ComfyUI payload
-                var payloadJson = currentWorkflow.ToComfyWorkflowJsonString(smurmurPath, width);
+                var payloadJson = currentWorkflow.ToComfyWorkflowJsonString(spatialPackagePath, seed);
 
                 // Show a save dialog
                 var saveDialog = new Rhino.UI.SaveFileDialog()

@@ -31,9 +31,9 @@ namespace Pseudorandom.Plugin.Commands
             var logs = JsonConvert.SerializeObject(LogReporter.ExportAllLogsToJsonArray(), Formatting.Indented);
 
             // attempt to save to this users downloads
-            var downloadsFolderPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+            var userProfilePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
             // Builds UserProfile\Downloads by hand, since SpecialFolder has no Downloads entry.
-            var outputPath = System.IO.Path.Combine(downloadsFolderPath, "Downloads", "pseudorandom_logs.json");
+            var outputPath = System.IO.Path.Combine(userProfilePath, "Downloads", "pseudorandom_logs.json");
             
             // Prompt user for a save path
             string savePath = outputPath;

@@ -50,12 +50,12 @@ namespace Pseudorandom.Plugin.Commands
 
       // Only the local Comfy endpoint type exposes UrlPort; any other type with this ID is treated
       // as a failure.
-      if (endpoint is EndpointComfyLocal ndpointComfyLocal)
+      if (endpoint is EndpointComfyLocal comfyLocalEndpoint)
       {
         try
         {
           // Set the port number
-          ndpointComfyLocal.UrlPort = inputValue;
+          comfyLocalEndpoint.UrlPort = inputValue;
           RhinoApp.WriteLine($"Setting port number to {inputValue} for endpoint '{endpoint.Name}'. The endpoint will now refresh to test the connection.");
           // Reloading makes the new port take effect and retests the connection right away.
           EndpointManager.Instance.ReloadActiveEndpoint();
