@@ -51,10 +51,10 @@ namespace Pseudorandom.UI.EndpointUI
             Label desc = new Label();
             desc.Wrap = WrapMode.Word;
             // With no workflow selected, an empty panel fills the control-panel row.
-            Panel wfcp = new Panel();
+            Panel workflowControlPanel = new Panel();
             if (this._workflowManager.CurrentWorkflow != null)
             {
-                wfcp = new WorkflowControlPanelSubDiv();
+                workflowControlPanel = new WorkflowControlPanelSubDiv();
                 // When a workflow is selected, the description is set to null, so the row added
                 // for it stays empty.
                 desc = null;
@@ -66,7 +66,7 @@ namespace Pseudorandom.UI.EndpointUI
             }
 
             layout.AddRow(desc);
-            layout.AddRow(wfcp);
+            layout.AddRow(workflowControlPanel);
             return layout;
         }
     }

@@ -28,7 +28,7 @@ namespace Pseudorandom.UI.PromptUI
         private int SelectedPromptCount => _selectedPromptGuids.Count;
         private bool ObjectsAreSelected => SelectedObjectCount > 0;
         private bool ObjectsAreSelectedAndPromptless => ObjectsAreSelected && SelectedPromptCount == 0;
-        private bool SelectedObjectsShareCommongPromptStrict => MaterialPromptGuidInCommon(strict: true) != Guid.Empty;
+        private bool SelectedObjectsShareCommonPromptStrict => MaterialPromptGuidInCommon(strict: true) != Guid.Empty;
         private bool SelectedObjectsShareCommonPromptNotStrict => MaterialPromptGuidInCommon(strict: false) != Guid.Empty;
 
         public MaterialPromptAssignmentDiv()
@@ -63,25 +63,25 @@ namespace Pseudorandom.UI.PromptUI
 
         internal override Panel MainLayout()
         {
-            Panel selectedVisibility;
+            Panel selectedSubDiv;
             // These checks run in order: the no-prompt case first, then the not-strict shared
             // case, which also matches when some objects have no prompt.
             if (ObjectsAreSelectedAndPromptless)
             {
-                selectedVisibility = new MaterialPromptAssignmentSubDivB(_selectedObjsGuids);
+                selectedSubDiv = new MaterialPromptAssignmentSubDivB(_selectedObjsGuids);
             }
             else if (SelectedObjectsShareCommonPromptNotStrict)
             {
                 // First() is safe here because the not-strict check only passes with exactly one
                 // selected prompt.
-                selectedVisibility = new MaterialPromptAssignmentSubDivC(_selectedObjsGuids, _selectedPromptGuids.First());
+                selectedSubDiv = new MaterialPromptAssignmentSubDivC(_selectedObjsGuids, _selectedPromptGuids.First());
             } else if (ObjectsAreSelected)
             {
-                selectedVisibility = new MaterialPromptAssignmentSubDivD(_selectedObjsGuids, _selectedPromptGuids);
+                selectedSubDiv = new MaterialPromptAssignmentSubDivD(_selectedObjsGuids, _selectedPromptGuids);
             }
             else
             {
-                selectedVisibility = new MaterialPromptAssignmentSubDivA();
+                selectedSubDiv = new MaterialPromptAssignmentSubDivA();
             }
 
             var layout = new DynamicLayout
@@ -91,7 +91,7 @@ namespace Pseudorandom.UI.PromptUI
             };
 
 
-            layout.AddRow(selectedVisibility);
+            layout.AddRow(selectedSubDiv);
             layout.AddRow(null);
 
             return layout;

@@ -107,21 +107,21 @@ namespace Pseudorandom.UI.PromptUI
             };
 
             // images
-            Image imageL;
+            Image promptImage;
             if (this._prompt.ImagePrompt == null)
             {
                 // With no image prompt, a bundled placeholder bitmap fills the 32 by 32 slot so
                 // rows keep the same height.
-                imageL = ImageUtil.SysdrawBitmapToEtoImage(ImageResources.EmptyImagePrompt);
+                promptImage = ImageUtil.SysdrawBitmapToEtoImage(ImageResources.EmptyImagePrompt);
             }
             else
             {
-                imageL = ImageUtil.SkBitmapToEtoImage(this._prompt.ImagePrompt);
+                promptImage = ImageUtil.SkBitmapToEtoImage(this._prompt.ImagePrompt);
             }
 
             ImageView imageView = new ImageView
             {
-                Image = imageL,
+                Image = promptImage,
                 Size = new Size(32, 32),
             };
 

@@ -193,7 +193,7 @@ namespace Pseudorandom.UI.PromptUI
 
         internal override Panel MainLayout()
         {
-            // type 2) objects have multiple prompts, so there is no single prompt to show
+            // objects have multiple prompts, so there is no single prompt to show
             // there is an option to 'detach prompts from selected objects'
             // create a text full of information
             Label instructionLabel = ControlUtil.LabelModuleInstruction($"{_selectedObjsGuids.Count} objects are selected,\nand are assigned {_selectedPromptGuids.Count} different materials");

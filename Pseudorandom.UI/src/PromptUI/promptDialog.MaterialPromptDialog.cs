@@ -155,10 +155,10 @@ namespace Pseudorandom.UI.PromptUI
         private TextArea textField;
         private Drawable drawable;
 
-        public MaterialPromptDetailsDialogSubDiv(MaterialPrompt p, int drawableWidth, int dialogHeight)
+        public MaterialPromptDetailsDialogSubDiv(MaterialPrompt prompt, int drawableWidth, int dialogHeight)
         {
             divTitle = "Material Details";
-            _prompt = p;
+            _prompt = prompt;
             // A null prompt means creation mode; a blank prompt is used so the bindings and the
             // change handler still have a target.
             _doCreateNewPrompt = false;
@@ -193,11 +193,11 @@ namespace Pseudorandom.UI.PromptUI
         internal override Panel MainLayout()
         {
             // image prompt
-            StackLayout imagePromptControl = UpdateContent();
+            StackLayout contentLayout = UpdateContent();
 
             // force focus on textField
             textField.Focus();
-            return imagePromptControl;
+            return contentLayout;
         }
 
         private StackLayout UpdateContent()

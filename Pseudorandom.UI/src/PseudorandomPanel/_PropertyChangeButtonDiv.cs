@@ -107,7 +107,7 @@ namespace Pseudorandom.UI.PseudorandomPanel
 
         internal override Panel MainLayout()
         {
-            TableLayout topLayoutB = new TableLayout
+            TableLayout tabButtonLayout = new TableLayout
             {
                 Rows =
                 {
@@ -185,7 +185,7 @@ namespace Pseudorandom.UI.PseudorandomPanel
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
                 Items =
                 {
-                    new StackLayoutItem(topLayoutB, HorizontalAlignment.Stretch),
+                    new StackLayoutItem(tabButtonLayout, HorizontalAlignment.Stretch),
                     new StackLayoutItem(scrollableLayout, HorizontalAlignment.Stretch, true)
                 }
             };

@@ -93,12 +93,12 @@ namespace Pseudorandom.UI.RenderUI
             }
             else
             {
-                var img2 = new ImageView
+                var idleImageView = new ImageView
                 {
                     Image = img,
                     Size = new Size(this.size, this.size)
                 };
-                mainLayout.AddSeparateRow(img2);
+                mainLayout.AddSeparateRow(idleImageView);
             }
 
             return mainLayout;

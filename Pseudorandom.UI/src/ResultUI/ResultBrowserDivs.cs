@@ -327,14 +327,12 @@ namespace Pseudorandom.UI.ResultUI
             };
             smallThumbnailButton.Click += (sender, e) =>
             {
-                // The literals match thumbnailsizeSmall and thumbnailsizeLarge. If they drift
-                // apart, the Enabled tests above stop matching.
-                thumbnailsize = 50;
+                thumbnailsize = thumbnailsizeSmall;
                 Content = MainLayout();
             };
             largeThumbnailButton.Click += (sender, e) =>
             {
-                thumbnailsize = 100;
+                thumbnailsize = thumbnailsizeLarge;
                 Content = MainLayout();
             };
 

@@ -60,7 +60,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
         public SpatialPackageEditDialog()
         {
             /////////////////////////////////////////////////////////////////////
-            // 1) Basic Setup for the Dialog
+            // Basic Setup for the Dialog
             /////////////////////////////////////////////////////////////////////
 
             this.UseRhinoStyle();
@@ -92,7 +92,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             #endregion
 
             /////////////////////////////////////////////////////////////////////
-            // 2) Create the main content (StackLayout)
+            // Create the main content (StackLayout)
             /////////////////////////////////////////////////////////////////////
             UpdateChannelElements();
 
@@ -100,7 +100,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             CenterDialog();
 
             /////////////////////////////////////////////////////////////////////
-            // 5) Handle Shown event -> add Keyboard handlers, etc.
+            // Handle Shown event -> add Keyboard handlers, etc.
             /////////////////////////////////////////////////////////////////////
             this.Shown += (sender, e) =>
             {
@@ -109,7 +109,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             };
 
             /////////////////////////////////////////////////////////////////////
-            // 6) Standard OK/Cancel buttons at the bottom
+            // Standard OK/Cancel buttons at the bottom
             /////////////////////////////////////////////////////////////////////
             AddStandardButtons();
         }
@@ -171,7 +171,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
                 Spacing = 5,
                 Items =
                 {
-                    new StackLayoutItem(ChannelIamgeView(), HorizontalAlignment.Stretch),
+                    new StackLayoutItem(ChannelImageView(), HorizontalAlignment.Stretch),
                     new StackLayoutItem(channelNameTextBox, HorizontalAlignment.Stretch)
                 }
             };
@@ -211,7 +211,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
                 Spacing = 5,
                 Items =
                 {
-                    new StackLayoutItem(ChannelIamgeView(), HorizontalAlignment.Stretch),
+                    new StackLayoutItem(ChannelImageView(), HorizontalAlignment.Stretch),
                 }
             };
             layout.Items.Add(new StackLayoutItem(new Label { Text = "Material Prompt" }, HorizontalAlignment.Stretch));
@@ -225,10 +225,10 @@ namespace Pseudorandom.UI.SpatialPackageUI
         /// Creates the layout containing the channel image view and navigation controls.
         /// </summary>
         /// <returns>A StackLayout containing the channel view controls.</returns>
-        private StackLayout ChannelIamgeView()
+        private StackLayout ChannelImageView()
         {
             /////////////////////////////////////////////////////////////////////
-            // 3) Navigation Buttons (Left / Right)
+            // Navigation Buttons (Left / Right)
             /////////////////////////////////////////////////////////////////////
             var btnLeft = new Button { Text = "<" };
             var btnRight = new Button { Text = ">" };

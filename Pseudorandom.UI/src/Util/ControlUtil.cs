@@ -141,12 +141,12 @@ internal class ControlUtil
             if (button.Image != null)
             {
                 var scaledImage = button.Image as Eto.Drawing.Bitmap;
-                var originalImage32 = new Size(32, 32);
-                var resizedImage = new Bitmap(originalImage32, PixelFormat.Format32bppRgb);
+                var originalSize = new Size(32, 32);
+                var resizedImage = new Bitmap(originalSize, PixelFormat.Format32bppRgb);
 
                 using (var gfx = new Graphics(resizedImage))
                 {
-                    gfx.DrawImage(scaledImage, 0, 0, originalImage32.Width, originalImage32.Height);
+                    gfx.DrawImage(scaledImage, 0, 0, originalSize.Width, originalSize.Height);
                 }
                 button.Image = resizedImage;
             }

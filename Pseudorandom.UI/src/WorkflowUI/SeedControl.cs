@@ -63,14 +63,14 @@ namespace Pseudorandom.UI.WorkflowUI
             // stepper.
             intStepper.ValueBinding.Bind(_promptManager, r=>r.Seed,DualBindingMode.TwoWay);
 
-            var sButton = new Button
+            var randomSeedButton = new Button
             {
                 Text = "Random Seed"
             };
 
             // The seed is set through the stepper rather than on the manager, so the same binding
             // and range clamping apply.
-            sButton.Click += (sender, e) =>
+            randomSeedButton.Click += (sender, e) =>
             {
                 // Generate a random integer between 1,000,000,000 and Int32.MaxValue
                  int randomValue = new Random().Next(1000000000, Int32.MaxValue);
@@ -87,7 +87,7 @@ namespace Pseudorandom.UI.WorkflowUI
                 Items =
                 {
                     new StackLayoutItem(intStepper, HorizontalAlignment.Stretch,expand:true) { VerticalAlignment = VerticalAlignment.Center },
-                    new StackLayoutItem(sButton, HorizontalAlignment.Right, expand:false){ VerticalAlignment = VerticalAlignment.Center}
+                    new StackLayoutItem(randomSeedButton, HorizontalAlignment.Right, expand:false){ VerticalAlignment = VerticalAlignment.Center}
                 }
             };
 
