@@ -77,7 +77,7 @@ namespace Pseudorandom.Common
 
             // Entries from the bufferSeconds before the job's first entry; with 60, a first entry
             // at 12:01:00 pulls in 12:00:00 up to but not including 12:01:00.
-            var preStergeLogs = PseudorandomLogger._logEntries
+            var preJobLogs = PseudorandomLogger._logEntries
                 .Where(entry => entry.Timestamp >= earliestJobLogTimestamp.AddSeconds(-bufferSeconds) && entry.Timestamp < earliestJobLogTimestamp)
                 .ToList();
 
@@ -94,7 +94,7 @@ namespace Pseudorandom.Common
             // Distinct removes duplicates by reference, which works because every set is drawn
             // from the same shared entry list.
             var relevantLogs = jobLogs
-                .Concat(preStergeLogs)
+                .Concat(preJobLogs)
                 .Concat(centralManagementLogs)
                 .Concat(errorLogs)
                 .Distinct()

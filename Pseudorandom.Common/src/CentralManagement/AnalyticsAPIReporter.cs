@@ -19,7 +19,7 @@ namespace Pseudorandom.Common.CentralManagement
         public AnalyticsAPIReporter() { }
 
         // Function to create HMAC signature
-        internal static string GenerateHmacSignature(string requestPath)
+        internal static string GenerateHmacSignature(string payloadJson)
         {
             // Get secret key from the central manager
             string secretKey = BaseManagerSingleton<CentralManager>.Instance.IntraAPISecretKey;
@@ -27,7 +27,7 @@ namespace Pseudorandom.Common.CentralManagement
             // The key comes from CentralManager and must be non-null, or GetBytes throws.
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secretKey)))
             {
-                var jsonPayloadHash = hmac.ComputeHash(Encoding.UTF8.GetBytes(requestPath));
+                var jsonPayloadHash = hmac.ComputeHash(Encoding.UTF8.GetBytes(payloadJson));
                 // Gives 64 lowercase hex characters with the dashes removed.
                 return BitConverter.ToString(jsonPayloadHash).Replace("-", "").ToLowerInvariant();
             }
@@ -76,7 +76,7 @@ namespace Pseudorandom.Common.CentralManagement
                         }
 
                         // Attempt to extract a description from the response's JSON body.
-                        var responseActionResult = await response.Content.ReadAsStringAsync();
+                        var responseBody = await response.Content.ReadAsStringAsync();
 
                         string logMessage = $"Analytics API returned error '{response.StatusCode}' when attempting to post to '{url}'. ";
 
@@ -84,7 +84,7 @@ namespace Pseudorandom.Common.CentralManagement
                         {
                             // The error "description" field is appended only when the body is a
                             // JSON object that has one.
-                            var resultJObject = JObject.Parse(responseActionResult);
+                            var resultJObject = JObject.Parse(responseBody);
                             var bodyDescription = resultJObject.GetValue("description")?.ToString();
                             if (!string.IsNullOrEmpty(bodyDescription))
                             {

@@ -688,10 +688,9 @@ namespace Pseudorandom.Common.EndpointManagement
                                 // A missing failure_message leaves this null, and the interpolated
                                 // messages then end with a trailing space.
                                 string failureMessage = failureMessageToken == null ? null : failureMessageToken.ToString();
-                                string responseFailureMessage = failureMessage;
 
-                                job.SetStatus(JobStatus.Failed, $"Task failed during processing. {responseFailureMessage}");
-                                return (EndpointResponse.FailureResponse($"The {Name} endpoint reported that the job failed. {responseFailureMessage}"), endpointTaskId);
+                                job.SetStatus(JobStatus.Failed, $"Task failed during processing. {failureMessage}");
+                                return (EndpointResponse.FailureResponse($"The {Name} endpoint reported that the job failed. {failureMessage}"), endpointTaskId);
                             case "CANCELLED":
                                 ProcessUserVerificationAndUsageInfo(responseContent, "Status check - job cancelled");
                                 job.SetStatus(JobStatus.Cancelled, "Task was cancelled.");
@@ -802,13 +801,12 @@ namespace Pseudorandom.Common.EndpointManagement
 
         /// <summary>
         /// Hex-encoded lowercase HMAC-SHA256 of the UTF-8 text, for example always 64 characters.
-        /// Despite the parameter name, the callers pass the full JSON body, not a path.
         /// </summary>
-        private string GenerateHmacSignature(string requestPath, string secretKey)
+        private string GenerateHmacSignature(string payload, string secretKey)
         {
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secretKey)))
             {
-                byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(requestPath));
+                byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(payload));
                 return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
             }
         }

@@ -333,15 +333,15 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 				if (!response.IsSuccessStatusCode)
 				{
 					// ComfyUI did not successfully queue the request, usually this is because the workflow was garbage, or has malformed data, etc.
-					var s = await response.Content.ReadAsStringAsync();
+					var responseBody = await response.Content.ReadAsStringAsync();
 
 					// Only a 400 whose body contains "invalid_prompt" is parsed for error.message
 					// and error.details; any other 400 falls through to the generic text below.
-					if (response.StatusCode == HttpStatusCode.BadRequest && s.Contains("invalid_prompt"))
+					if (response.StatusCode == HttpStatusCode.BadRequest && responseBody.Contains("invalid_prompt"))
 					{
 						try
 						{
-							var errorJson = Newtonsoft.Json.Linq.JObject.Parse(s);
+							var errorJson = Newtonsoft.Json.Linq.JObject.Parse(responseBody);
 							string errorMessage = errorJson["error"]?["message"]?.ToString();
 							string errorDetails = errorJson["error"]?["details"]?.ToString();
 
@@ -353,7 +353,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 						catch (Newtonsoft.Json.JsonException)
 						{
 							// Failed to parse, fall back to the raw string
-							return (EndpointResponse.FailureResponse("Comfy refused this workflow for some reason: " + s), "");
+							return (EndpointResponse.FailureResponse("Comfy refused this workflow for some reason: " + responseBody), "");
 						}
 					}
 
@@ -361,25 +361,25 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 					switch (response.StatusCode)
 					{
 						case HttpStatusCode.NotFound:
-							errorMessageStr = "Endpoint not found (404). The URL or route might be incorrect: " + s;
+							errorMessageStr = "Endpoint not found (404). The URL or route might be incorrect: " + responseBody;
 							break;
 						case HttpStatusCode.BadRequest:
-							errorMessageStr = "Bad request (400). The request might be malformed: " + s;
+							errorMessageStr = "Bad request (400). The request might be malformed: " + responseBody;
 							break;
 						case HttpStatusCode.Unauthorized:
-							errorMessageStr = "Unauthorized (401). Authentication is required or credentials are invalid: " + s;
+							errorMessageStr = "Unauthorized (401). Authentication is required or credentials are invalid: " + responseBody;
 							break;
 						case HttpStatusCode.Forbidden:
-							errorMessageStr = "Forbidden (403). The server understood the request, but is refusing to fulfill it: " + s;
+							errorMessageStr = "Forbidden (403). The server understood the request, but is refusing to fulfill it: " + responseBody;
 							break;
 						case HttpStatusCode.InternalServerError:
-							errorMessageStr = "Internal server error (500). The server encountered an unexpected condition: " + s;
+							errorMessageStr = "Internal server error (500). The server encountered an unexpected condition: " + responseBody;
 							break;
 						case HttpStatusCode.ServiceUnavailable:
-							errorMessageStr = "Service unavailable (503). The server is currently unable to handle the request: " + s;
+							errorMessageStr = "Service unavailable (503). The server is currently unable to handle the request: " + responseBody;
 							break;
 						default:
-							errorMessageStr = $"Request failed with status code {response.StatusCode}: {s}";
+							errorMessageStr = $"Request failed with status code {response.StatusCode}: {responseBody}";
 							break;
 					}
 
@@ -642,8 +642,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 
 				// read the raw bytes and convert them to an Image preferring SKBitmap, 
 				// which is cross platform (PNG bytes) and easily convertible to Bitmap for WinForms
-				var skBmp = SkiaSharp.SKBitmap.Decode(await response.Content.ReadAsByteArrayAsync());
-				return skBmp;
+				return SkiaSharp.SKBitmap.Decode(await response.Content.ReadAsByteArrayAsync());
 			}
 			catch (HttpRequestException httpEx)
 			{

@@ -233,8 +233,8 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
         {
             // Every upload gets a fresh GUID name, so repeated or concurrent exports never
             // overwrite each other.
-            string tempID = $"{Guid.NewGuid()}.json";
-            string fullPath = Path.Combine(Properties.Settings.Default.CustomEndpointSnapshotBucketBaseUrl, tempID);
+            string fileName = $"{Guid.NewGuid()}.json";
+            string fullPath = Path.Combine(Properties.Settings.Default.CustomEndpointSnapshotBucketBaseUrl, fileName);
             using (var client = new HttpClient())
             {
                 var content = new StringContent(jsonContent, System.Text.Encoding.UTF8, "application/json");
@@ -256,8 +256,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
         {
             string snapshotSerializedJSON = SnapshotSerializer.Serialize(snapshot);
             // Null when the upload fails, so callers must check before using the path.
-            string responseFirstImportJsonUrlPath = await CreateJSONFileInS3Bucket(snapshotSerializedJSON);
-            return responseFirstImportJsonUrlPath;
+            return await CreateJSONFileInS3Bucket(snapshotSerializedJSON);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
 
         internal override async Task<string> ExportSnapshot(Snapshot snapshot)
         {
-            string directory = VerifiedTempFilePath();
+            string directory = VerifiedTempDirectory();
             string filePath = Path.Combine(directory, tempFilename);
 
             string snapshotSerializedJSON = SnapshotSerializer.Serialize(snapshot);
@@ -57,7 +57,7 @@ namespace Pseudorandom.Common.EndpointManagement.Comfy
             return directory;
         }
 
-        private static string VerifiedTempFilePath()
+        private static string VerifiedTempDirectory()
         {
             string tempPath = Path.GetTempPath();
             string tempDirectory = Path.Combine(tempPath, tempDirectoryName);
