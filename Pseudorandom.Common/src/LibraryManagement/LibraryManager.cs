@@ -882,16 +882,15 @@ namespace Pseudorandom.Common.LibraryManagement
         /// Gets workflow JSON data from the current library for deserialization.
         /// This is the preferred method for loading workflows to avoid object identity issues.
         /// </summary>
-        public List<(string filename, string json, string description)> GetCurrentLibraryWorkflowJsons()
+        public List<(string json, string libraryId, string fileId)> GetCurrentLibraryWorkflowJsons()
         {
             var library = CurrentLibrary;
             if (library != null)
             {
-                var workflowJsons = library.GetWorkflowJsonsForDeserialization();
-                return workflowJsons;
+                return library.GetWorkflowJsonsForDeserialization();
             }
 
-            return new List<(string filename, string json, string description)>();
+            return new List<(string json, string libraryId, string fileId)>();
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace Pseudorandom.Common.PromptManagement
             }
             
             // Find first unused index from 0-11
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < MaterialColorUtil.MaxColorCount; i++)
             {
                 if (!usedIndices.Contains(i))
                 {
@@ -178,7 +178,7 @@ namespace Pseudorandom.Common.PromptManagement
             var availableIndices = new List<int>();
             // This builds the same used set as NextPromptIndex; the first element of the result
             // equals NextPromptIndex when the list is non-empty.
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < MaterialColorUtil.MaxColorCount; i++)
             {
                 if (!usedIndices.Contains(i))
                 {
@@ -216,9 +216,9 @@ namespace Pseudorandom.Common.PromptManagement
             }
             
             // Check if we've already reached the maximum of 12 prompts
-            if (_materialPromptMapping.Count >= 12)
+            if (_materialPromptMapping.Count >= MaterialColorUtil.MaxColorCount)
             {
-                _log.LogWarning("Cannot register MaterialPrompt: maximum of {MaxCount} prompts already reached", 12);
+                _log.LogWarning("Cannot register MaterialPrompt: maximum of {MaxCount} prompts already reached", MaterialColorUtil.MaxColorCount);
                 return Guid.Empty; // Sentinel error value
             }
 
@@ -581,7 +581,7 @@ namespace Pseudorandom.Common.PromptManagement
         /// initializer reads them when the singleton is constructed. Random.Next throws if MinSeed
         /// exceeds MaxSeed.
         /// </summary>
-        public static int MaxSeed = 2147483647;
+        public static int MaxSeed = int.MaxValue;
 
         // Built-in fallback constants
         internal static readonly string scenePromptDefaultFallback = "some things in a place";

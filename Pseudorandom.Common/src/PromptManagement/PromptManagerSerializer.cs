@@ -178,7 +178,7 @@ namespace Pseudorandom.Common.PromptManagement
                 {
                     // Entries with a key that is not a Guid, or a value that is not a string, are
                     // skipped without notice.
-                    if (Guid.TryParse(kvp.Key, out Guid objectId) && kvp.Value is string jsonString)
+                    if (Guid.TryParse(kvp.Key, out Guid promptId) && kvp.Value is string jsonString)
                     {
                         // Deserialize rethrows on bad JSON, so one broken entry jumps to the outer
                         // catch and discards every prompt already restored.
@@ -187,7 +187,7 @@ namespace Pseudorandom.Common.PromptManagement
                         var materialId = result.Item2;
                         if (prompt != null)
                         {
-                            PromptMgnr.RestoreMaterialPrompt(objectId, materialId, prompt);
+                            PromptMgnr.RestoreMaterialPrompt(promptId, materialId, prompt);
                             objectPromptCount++;
                         }
                     }

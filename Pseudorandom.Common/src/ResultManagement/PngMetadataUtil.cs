@@ -308,7 +308,7 @@ namespace Pseudorandom.Common.ResultManagement
                     return null;
                 }
 
-                var dto = new TimingDataDto
+                return new TimingDataDto
                 {
                     Phase1TotalMs = p1Total,
                     Phase2TotalMs = p2Total,
@@ -321,8 +321,6 @@ namespace Pseudorandom.Common.ResultManagement
                     HasEndpointTiming = hasEndpoint,
                     SnapshotTimings = snapshotTimings
                 };
-
-                return dto;
             }
             catch (JsonException ex)
             {
@@ -394,7 +392,7 @@ namespace Pseudorandom.Common.ResultManagement
                     workerLocation = workerLocToken.ToString();
                 }
 
-                var dto = new EnvironmentalDataDto
+                return new EnvironmentalDataDto
                 {
                     EnergyKwh = energy,
                     CarbonKgco2e = carbon,
@@ -402,8 +400,6 @@ namespace Pseudorandom.Common.ResultManagement
                     WorkerLocation = workerLocation,
                     HasEnvironmentalData = hasEnvironmental
                 };
-
-                return dto;
             }
             catch (JsonException ex)
             {
@@ -666,7 +662,7 @@ namespace Pseudorandom.Common.ResultManagement
                         // This is the standard reflected table for CRC-32, the variant PNG uses.
                         // Each of the 256 entries takes eight shift-and-xor steps.
                         if ((c & 1) == 1)
-                            c = (uint)((0xEDB88320) ^ (c >> 1));
+                            c = (0xEDB88320) ^ (c >> 1);
                         else
                             c >>= 1;
                     }

@@ -34,8 +34,7 @@ namespace Pseudorandom.Common.SnapshotManagement
                 throw new ArgumentNullException(nameof(prompt));
 
             // The entry shares the prompt's bitmap, so disposing either one affects the other.
-            var imageCopy = prompt.ImagePrompt; // reference only (no copy)
-            return new SemanticMapEntry(prompt.TextPrompt, imageCopy, mask, coveragePercent);
+            return new SemanticMapEntry(prompt.TextPrompt, prompt.ImagePrompt, mask, coveragePercent);
         }
 
         /// <summary>

@@ -219,7 +219,7 @@ namespace Pseudorandom.Common.SnapshotManagement
         /// Creates a Snapshot from capture output components.
         /// This is the main factory method used by the capture system.
         /// </summary>
-        /// <param name="semanticCaptureResult">Raw semantic capture result (guid, color, mask, depthValue tuples).</param>
+        /// <param name="semanticCaptureResult">Raw semantic capture result (guid, color, mask, coveragePercent tuples).</param>
         /// <param name="depthMap">The captured depth map bitmap.</param>
         /// <param name="edgeMap">The captured edge map bitmap.</param>
         /// <param name="environmentalPrompts">Dictionary of environmental prompts from PromptManager.</param>
@@ -250,7 +250,7 @@ namespace Pseudorandom.Common.SnapshotManagement
             if (environmentalPrompts == null) throw new ArgumentNullException(nameof(environmentalPrompts));
             if (objectPrompts == null) throw new ArgumentNullException(nameof(objectPrompts));
 
-            // Step 1: Convert semantic capture results to SemanticMapEntry objects
+            // Convert semantic capture results to SemanticMapEntry objects
             var semanticMapEntries = new List<SemanticMapEntry>();
 
             // The output keeps the same order as the capture results, so index i in
@@ -261,13 +261,13 @@ namespace Pseudorandom.Common.SnapshotManagement
                 // Item2, the capture colour, is not used. The colour of each entry comes from its
                 // MaterialPrompt.
                 var maskBitmap = item.Item3;
-                var depthValue = item.Item4;
+                var coveragePercent = item.Item4;
 
                 // Last line of defense: Look up MaterialPrompt directly from PromptManager dictionary
                 if (objectPrompts.TryGetValue(guid, out var matchingPrompt))
                 {
                     // Create SemanticMapEntry with the matching MaterialPrompt
-                    var semanticMapEntry = SemanticMapEntry.FromMaterialPrompt(matchingPrompt, maskBitmap, depthValue);
+                    var semanticMapEntry = SemanticMapEntry.FromMaterialPrompt(matchingPrompt, maskBitmap, coveragePercent);
                     semanticMapEntries.Add(semanticMapEntry);
                 }
                 else
@@ -280,7 +280,7 @@ namespace Pseudorandom.Common.SnapshotManagement
                 }
             }
 
-            // Step 2 & 3: Create and return Snapshot from the SemanticMapEntry list
+            // Create and return Snapshot from the SemanticMapEntry list
             return new Snapshot(
                 semanticMapEntries,
                 depthMap,

@@ -104,8 +104,7 @@ namespace Pseudorandom.Common.SnapshotManagement
         /// </summary>
         public static void Initialize()
         {
-            var instance = new SnapshotManager();
-            Initialize(instance);
+            Initialize(new SnapshotManager());
         }
 
         /// <summary>
@@ -238,10 +237,10 @@ namespace Pseudorandom.Common.SnapshotManagement
                     SKBitmap? styleImageCopy = null;
                     // The style image is copied so that later changes in PromptManager do not
                     // reach the stored snapshot.
-                    var tmp_styleImage = BaseManagerSingleton<PromptManager>.Instance.StyleImage;
-                    if (tmp_styleImage != null)
+                    var styleImage = BaseManagerSingleton<PromptManager>.Instance.StyleImage;
+                    if (styleImage != null)
                     {
-                        styleImageCopy = tmp_styleImage.Copy();
+                        styleImageCopy = styleImage.Copy();
                     }
 
                     // Convert CaptureMetadata to SnapshotMetadata
@@ -346,10 +345,8 @@ namespace Pseudorandom.Common.SnapshotManagement
             {
 
                 // Deserialize using SnapshotSerializer
-                var snapshot = SnapshotSerializer.Deserialize(System.IO.File.ReadAllText(jsonFilePath));
-
                 // Set as current snapshot
-                _snapshot = snapshot;
+                _snapshot = SnapshotSerializer.Deserialize(System.IO.File.ReadAllText(jsonFilePath));
 
                 // Disable real-time capture since we're using imported data
                 UpdateCaptureAtRenderTime = false;
@@ -538,15 +535,13 @@ namespace Pseudorandom.Common.SnapshotManagement
             }
 
             // Create and return the complete SnapshotMetadata object
-            var snapshotMetadata = new SnapshotMetadata(
+            return new SnapshotMetadata(
                 captureInfo,
                 timingsInfo,
                 countsInfo,
                 coverageInfo,
                 sceneInfo,
                 environment);
-
-            return snapshotMetadata;
         }
 
 

@@ -45,19 +45,19 @@ namespace Pseudorandom.Common.SnapshotManagement
             int height = json["height"]?.ToObject<int>() ?? throw new Exception("Field 'height' is missing");
 
             // Read global guidance items
-            JToken spatialGuidance = json["global_guidance"] ?? throw new Exception("Field 'global_guidance' is missing");
+            JToken globalGuidance = json["global_guidance"] ?? throw new Exception("Field 'global_guidance' is missing");
             // The JSON keys are "txt_*" but the dictionary keys are "pmt_*". Keep both names
             // stable, because Snapshot reads the dictionary and old files use the JSON names.
-            string scenePrompt = spatialGuidance["txt_scene"]?.ToString() ?? throw new Exception("Field 'txt_scene' is missing");
-            string stylePrompt = spatialGuidance["txt_style"]?.ToString() ?? throw new Exception("Field 'txt_style' is missing");
-            string negativePrompt = spatialGuidance["txt_negative"]?.ToString() ?? throw new Exception("Field 'txt_negative' is missing");
+            string scenePrompt = globalGuidance["txt_scene"]?.ToString() ?? throw new Exception("Field 'txt_scene' is missing");
+            string stylePrompt = globalGuidance["txt_style"]?.ToString() ?? throw new Exception("Field 'txt_style' is missing");
+            string negativePrompt = globalGuidance["txt_negative"]?.ToString() ?? throw new Exception("Field 'txt_negative' is missing");
             SKBitmap styleImage = null;
 
             // A JSON null here is a JToken, not a C# null, so an explicit null style image still
             // reaches the decoder. Serialize writes null when there is no style image.
-            if (spatialGuidance["img_style"] != null)
+            if (globalGuidance["img_style"] != null)
             {
-                styleImage = ImageUtil.Base64ToBitmap(spatialGuidance["img_style"].ToString());
+                styleImage = ImageUtil.Base64ToBitmap(globalGuidance["img_style"].ToString());
             }
 
             Dictionary<string, string> globalPromptsDict = new Dictionary<string, string>
@@ -163,7 +163,7 @@ namespace Pseudorandom.Common.SnapshotManagement
                     txt = entry.TextPrompt,
                     img = img,
                     mask = maskBase64,
-                    pct = (float)entry.CoveragePercent
+                    pct = entry.CoveragePercent
                 });
             }
 

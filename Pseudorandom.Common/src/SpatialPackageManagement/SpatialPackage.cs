@@ -215,7 +215,7 @@ namespace Pseudorandom.Common.SpatialPackageManagement
         /// </summary>
         internal static SpatialPackage FromCapture(
             List<Tuple<Guid, string, float>> semanticCaptureResult,
-            SKBitmap dBmp,
+            SKBitmap depthBitmap,
             Dictionary<string, string> environmentalPrompts,
             Dictionary<Guid, MaterialPrompt> objectPrompts,
             int width,
@@ -237,7 +237,7 @@ namespace Pseudorandom.Common.SpatialPackageManagement
                 }
             }
 
-            return new SpatialPackage(semanticMap, dBmp, environmentalPrompts, width, height);
+            return new SpatialPackage(semanticMap, depthBitmap, environmentalPrompts, width, height);
         }
 
         public List<string> GetSemanticMapTextPrompts()

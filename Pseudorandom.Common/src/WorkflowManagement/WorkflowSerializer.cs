@@ -51,9 +51,8 @@ namespace Pseudorandom.Common.WorkflowManagement
             workflow._name = (jsonDocument["name"])?.ToString() ??
                             throw new Exception("The workflow schema does not define its 'name' field.");
             // Enforce description as required and truncate to 512 chars
-            string descRaw = (jsonDocument["description"])?.ToString() ??
+            string description = (jsonDocument["description"])?.ToString() ??
                 throw new Exception("The workflow schema does not define a 'description' field.");
-            string description = descRaw;
             // The limit is 512 characters, counted in UTF-16 code units, so a surrogate pair at
             // the boundary can be split. Serialize applies the same limit, so a round trip cannot
             // grow the text.
@@ -465,7 +464,7 @@ namespace Pseudorandom.Common.WorkflowManagement
             jsonDocument["spatial_guidance_capabilities"] = JObject.FromObject(workflow._spatialGuidanceCapabilities);
 
             // Serialize endpoint requirements with provenance (v0.3)
-            var providerArray = new JArray();
+            var requirementsArray = new JArray();
             foreach (var r in workflow._endpointRequirements)
             {
                 var rObj = new JObject
@@ -490,9 +489,9 @@ namespace Pseudorandom.Common.WorkflowManagement
                 if (!string.IsNullOrEmpty(r.Provenance?.LastDownloadedYymmdd)) provObj["last_downloaded_yymmdd"] = r.Provenance.LastDownloadedYymmdd;
 
                 rObj["provenance"] = provObj;
-                providerArray.Add(rObj);
+                requirementsArray.Add(rObj);
             }
-            jsonDocument["endpoint_requirements"] = providerArray;
+            jsonDocument["endpoint_requirements"] = requirementsArray;
 
             var varArray = new JArray();
             foreach (var variable in workflow._variableDefinitions)
@@ -677,12 +676,12 @@ namespace Pseudorandom.Common.WorkflowManagement
 
             if (base64String.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
             {
-                int commaIndex = base64String.IndexOf("base64,", StringComparison.OrdinalIgnoreCase);
-                if (commaIndex != -1)
+                int markerIndex = base64String.IndexOf("base64,", StringComparison.OrdinalIgnoreCase);
+                if (markerIndex != -1)
                 {
                     // The offset 7 is the length of "base64,", so everything after the marker is
                     // returned. A data URI without the marker is passed on unchanged.
-                    return base64String.Substring(commaIndex + 7);
+                    return base64String.Substring(markerIndex + 7);
                 }
             }
 

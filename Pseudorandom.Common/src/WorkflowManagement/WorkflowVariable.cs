@@ -63,10 +63,10 @@ namespace Pseudorandom.Common.WorkflowManagement
         /// The workflow id is the key under which changed values are saved, so it must match the id
         /// used when values are loaded back.
         /// </summary>
-        internal WorkflowVariable(WorkflowSchemeVariable s, object v, string workflowId)
+        internal WorkflowVariable(WorkflowSchemeVariable schemeVariable, object value, string workflowId)
         {
-            _schemeVariable = s;
-            _value = v;
+            _schemeVariable = schemeVariable;
+            _value = value;
             _workflowId = workflowId;
             _log = CentralManager.Instance.loggerFactory.CreateLogger<WorkflowVariable>();
         }

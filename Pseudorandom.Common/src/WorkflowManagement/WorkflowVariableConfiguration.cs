@@ -47,9 +47,8 @@ namespace Pseudorandom.Common.WorkflowManagement
                 if (!string.IsNullOrEmpty(content))
                 {
                     // A JSON "null" document deserializes to null, hence the fallback.
-                    var config = JsonConvert.DeserializeObject<WorkflowVariableConfiguration>(content)
+                    return JsonConvert.DeserializeObject<WorkflowVariableConfiguration>(content)
                                  ?? WorkflowVariableConfiguration.CreateDefault();
-                    return config;
                 }
             }
             catch (Exception)
