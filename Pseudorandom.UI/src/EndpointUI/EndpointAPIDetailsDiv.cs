@@ -22,8 +22,7 @@ namespace Pseudorandom.UI.EndpointUI
             // This handler only re-assigns the DataContext and does not rebuild the layout. The
             // health label depends on its binding to show updates.
             this._endpointManager.PropertyChanged += this.OnPseudorandomModelPropertyChanged;
-            Panel p = this.MainLayout();
-            this.Content = p;
+            this.Content = this.MainLayout();
             this.DataContext = this._endpointManager;
         }
 

@@ -25,8 +25,7 @@ namespace Pseudorandom.UI.EndpointUI
             // The page subscribes to the exporter itself, not to the manager, so it follows
             // changes to this exporter only.
             this._endpoint.PropertyChanged += this.OnPseudorandomModelPropertyChanged;
-            Panel p = this.MainLayout();
-            this.Content = p;
+            this.Content = this.MainLayout();
             this.DataContext = this._endpoint;
         }
 

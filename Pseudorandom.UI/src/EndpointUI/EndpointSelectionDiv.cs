@@ -19,8 +19,7 @@ namespace Pseudorandom.UI.EndpointUI
             this.divTitle = "Endpoint";
             this._endpointManager = ServiceLocatorProvider.ServiceLocator.GetEndpointManager();
             this._endpointManager.PropertyChanged += this.OnPseudorandomModelPropertyChanged;
-            Panel p = this.MainLayout();
-            this.Content = this.WrapLayout(p);
+            this.Content = this.WrapLayout(this.MainLayout());
             this.DataContext = this._endpointManager;
         }
 
@@ -44,8 +43,7 @@ namespace Pseudorandom.UI.EndpointUI
             // refresh the bindings.
             if (e.PropertyName == nameof(this._endpointManager.ActiveEndpoint))
             {
-                Panel p = this.MainLayout();
-                this.Content = this.WrapLayout(p);
+                this.Content = this.WrapLayout(this.MainLayout());
             }
         }
 

@@ -20,8 +20,7 @@ namespace Pseudorandom.UI.EndpointUI
             this.divTitle = "Workflow";
             this._workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
             this._workflowManager.PropertyChanged += this.OnPseudorandomModelPropertyChanged;
-            Panel p = this.MainLayout();
-            this.Content = this.WrapLayout(p);
+            this.Content = this.WrapLayout(this.MainLayout());
             this.DataContext = this._workflowManager;
         }
 
@@ -33,8 +32,7 @@ namespace Pseudorandom.UI.EndpointUI
             // changes only refresh the DataContext.
             if (e.PropertyName == nameof(this._workflowManager.CurrentWorkflow) || e.PropertyName == nameof(this._workflowManager.Workflows))
             {
-                Panel p = this.MainLayout();
-                this.Content = this.WrapLayout(p);
+                this.Content = this.WrapLayout(this.MainLayout());
             }
         }
 

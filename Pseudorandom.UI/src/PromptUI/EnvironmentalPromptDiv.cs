@@ -32,8 +32,7 @@ namespace Pseudorandom.UI.PromptUI
             _tempStylePrompt = _promptManager.StylePrompt;
             _tempNegativePrompt = _promptManager.NegativePrompt;
 
-            Panel main = MainLayout();
-            this.Content = WrapLayout(main);
+            this.Content = WrapLayout(MainLayout());
             this.DataContext = _promptManager;
         }
 

@@ -43,8 +43,7 @@ namespace Pseudorandom.UI.PromptUI
             Rhino.RhinoDoc.DeselectObjects += OnSelectObjects;
             Rhino.RhinoDoc.DeselectAllObjects += OnDeselectAllObjects;
 
-            Panel main = MainLayout();
-            this.Content = WrapLayout(main);
+            this.Content = WrapLayout(MainLayout());
             this.DataContext = _promptManager;
         }
 
@@ -57,8 +56,7 @@ namespace Pseudorandom.UI.PromptUI
                 UpdateSelectedObjectInfo();
             }
             this.DataContext = _promptManager;
-            Panel main = MainLayout();
-            this.Content = WrapLayout(main);
+            this.Content = WrapLayout(MainLayout());
         }
 
         internal override Panel MainLayout()
@@ -121,8 +119,7 @@ namespace Pseudorandom.UI.PromptUI
                 _selectedObjsGuids = selectedObjects.Select(obj => obj.Id).ToList();
                 _selectedPromptGuids = _promptManager.MaterialPromptGuidsFromObjectGuids(_selectedObjsGuids);
             }
-            Panel main = MainLayout();
-            this.Content = WrapLayout(main);
+            this.Content = WrapLayout(MainLayout());
         }
 
         /// <summary>

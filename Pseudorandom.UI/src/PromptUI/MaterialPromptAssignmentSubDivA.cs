@@ -23,8 +23,7 @@ namespace Pseudorandom.UI.PromptUI
         {
             divTitle = "Available Materials";
             _promptManager = ServiceLocatorProvider.ServiceLocator.GetPromptManager();
-            Panel main = MainLayout();
-            this.Content = WrapLayout(main);
+            this.Content = WrapLayout(MainLayout());
         }
 
         internal override Panel MainLayout()

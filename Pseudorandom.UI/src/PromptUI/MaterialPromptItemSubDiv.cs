@@ -72,8 +72,7 @@ namespace Pseudorandom.UI.PromptUI
             // The whole layout is rebuilt rather than patched, so any hover state is discarded and
             // the buttons are hidden again after every change to the prompt.
             this.DataContext = this._prompt;
-            Panel p = this.MainLayout();
-            this.Content = p;
+            this.Content = this.MainLayout();
         }
 
         /// <summary>

@@ -27,8 +27,7 @@ namespace Pseudorandom.UI.PromptUI
             _selectedObjsGuids = selectedObjsGuids;
             _promptManager = ServiceLocatorProvider.ServiceLocator.GetPromptManager();
 
-            Panel wrappedLayout = MainLayout();
-            Content = WrapLayout(wrappedLayout);
+            Content = WrapLayout(MainLayout());
         }
 
         internal override Panel MainLayout()
@@ -47,8 +46,7 @@ namespace Pseudorandom.UI.PromptUI
             var promptList = new List<ImageTextItem>();
             foreach (var kvp in _promptManager.MaterialPrompts)
             {
-                MaterialPrompt mp = kvp.Value;
-                promptList.Add(new ImageTextItem(mp));
+                promptList.Add(new ImageTextItem(kvp.Value));
             }
 
             materialPromptComboBox.DataStore = promptList;
@@ -122,8 +120,7 @@ namespace Pseudorandom.UI.PromptUI
             _selectedPromptGuid = selectedPromptGuid;
             _promptManager = ServiceLocatorProvider.ServiceLocator.GetPromptManager();
 
-            Panel wrappedLayout = MainLayout();
-            Content = WrapLayout(wrappedLayout);
+            Content = WrapLayout(MainLayout());
         }
 
         internal override Panel MainLayout()
@@ -187,8 +184,7 @@ namespace Pseudorandom.UI.PromptUI
             _selectedObjsGuids = selectedObjsGuids;
             _selectedPromptGuids = selectedPromptGuids;
 
-            Panel wrappedLayout = MainLayout();
-            Content = WrapLayout(wrappedLayout);
+            Content = WrapLayout(MainLayout());
         }
 
         internal override Panel MainLayout()

@@ -187,7 +187,7 @@ namespace Pseudorandom.UI.PromptUI
             DataContext = _prompt;
             // Only a change named "MaterialPrompt" rebuilds the layout; other property changes
             // just refresh the data context.
-            if (e.PropertyName == "MaterialPrompt") { Panel wrappedLayout = MainLayout(); Content = WrapLayout(wrappedLayout); }
+            if (e.PropertyName == "MaterialPrompt") { Content = WrapLayout(MainLayout()); }
         }
 
         internal override Panel MainLayout()

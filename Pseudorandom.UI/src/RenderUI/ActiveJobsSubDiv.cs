@@ -24,8 +24,7 @@ namespace Pseudorandom.UI.RenderUI
             _endpointManager = ServiceLocatorProvider.ServiceLocator.GetEndpointManager();
             _endpointManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
-            var content = MainLayout();
-            Content = WrapLayout(content);
+            Content = WrapLayout(MainLayout());
             this.DataContext = _endpointManager;
 
             UpdateActiveJobsList();

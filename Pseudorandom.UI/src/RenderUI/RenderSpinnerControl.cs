@@ -41,8 +41,7 @@ namespace Pseudorandom.UI.RenderUI
             img = ImageUtil.LoadAndResizeIcon(ImageResources.Pseudorandom_64, size, size);
 
             
-            var content = MainLayout();
-            Content = content;
+            Content = MainLayout();
         }
 
         internal override void OnPseudorandomModelPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -30,8 +30,7 @@ namespace Pseudorandom.UI.RenderUI
             _spatialPackageManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
 
-            var content = MainLayout();
-            Content = content;
+            Content = MainLayout();
         }
 
         internal override void OnPseudorandomModelPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -43,8 +43,7 @@ namespace Pseudorandom.UI.RenderUI
             // one.
             _twoManagers = new CompositeManagers { EndpointManager = _endpointManager, WorkflowManager = _workflowManager };
 
-            var content = MainLayout();
-            Content = WrapLayout(content);
+            Content = WrapLayout(MainLayout());
             this.DataContext = _twoManagers;
         }
 
@@ -60,8 +59,7 @@ namespace Pseudorandom.UI.RenderUI
                 // This call updates the labels of the previous layout, and MainLayout then creates
                 // new labels and checks the status again for those.
                 CheckAndUpdateStatus();
-                var content = MainLayout();
-                Content = WrapLayout(content);
+                Content = WrapLayout(MainLayout());
             }
         }
 

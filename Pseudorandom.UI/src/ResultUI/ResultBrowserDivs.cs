@@ -28,8 +28,7 @@ namespace Pseudorandom.UI.ResultUI
             _workflowManager = ServiceLocatorProvider.ServiceLocator.GetWorkflowManager();
             _spatialPackageManager = ServiceLocatorProvider.ServiceLocator.GetSnapshotManager();
             _resultManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
-            var layout = MainLayout();
-            Content = WrapLayout(layout);
+            Content = WrapLayout(MainLayout());
             DataContext = _resultManager;
         }
 
@@ -112,8 +111,7 @@ namespace Pseudorandom.UI.ResultUI
             DataContext = _resultManager;
             if(e.PropertyName == nameof(_resultManager.ResultPath))
             {
-                Panel mainlayout = MainLayout();
-                Content = WrapLayout(mainlayout);
+                Content = WrapLayout(MainLayout());
             }
             if (e.PropertyName == nameof(_resultManager.IsLoadingResults))
             {
@@ -121,8 +119,7 @@ namespace Pseudorandom.UI.ResultUI
                 // the field as "loading", so it disables buttons while results load.
                 _isLoadingResults = _resultManager.IsLoadingResults;
                 UpdateButtonStates();
-                Panel mainlayout = MainLayout();
-                Content = WrapLayout(mainlayout);
+                Content = WrapLayout(MainLayout());
             }
         }
 

@@ -47,8 +47,7 @@ namespace Pseudorandom.UI.ResultUI
             }
 
             _thumbnailsize = size;
-            var content = MainLayout();
-            Content = content;
+            Content = MainLayout();
         }
 
         // always reload the entire control
@@ -58,8 +57,7 @@ namespace Pseudorandom.UI.ResultUI
             // data arrives and stays as it is for other property changes.
             if (e.PropertyName == "Img")
             {
-                var content = MainLayout();
-                Content = content;
+                Content = MainLayout();
             }
         }
 

@@ -34,16 +34,14 @@ internal class SpatialPackageDiv : Div
         // Any manager property change rebuilds the whole layout, including after Clear or Capture.
         _spatialPackageManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
-        Panel mainLayout = MainLayout();
-        this.Content = WrapLayout(mainLayout);
+        this.Content = WrapLayout(MainLayout());
         this.DataContext = _spatialPackageManager;
     }
 
     internal override void OnPseudorandomModelPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         this.DataContext = _spatialPackageManager;
-        var updatedLayout = MainLayout();
-        this.Content = WrapLayout(updatedLayout);
+        this.Content = WrapLayout(MainLayout());
     }
 
 

@@ -28,8 +28,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             // shown here detaches it.
             _spatialPackage.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
-            var mainLayout = MainLayout();
-            this.Content = WrapLayout(mainLayout);
+            this.Content = WrapLayout(MainLayout());
         }
 
         /// <summary>
@@ -45,8 +44,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             // so a full rebuild is the only way they pick up new values.
             if (e.PropertyName == "NegativePrompt" || e.PropertyName == "StylePrompt" || e.PropertyName == "ScenePrompt")
             {
-                var mainLayout = MainLayout();
-                this.Content = WrapLayout(mainLayout);
+                this.Content = WrapLayout(MainLayout());
             }
         }
 

@@ -44,8 +44,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             // shown here detaches it.
             _spatialPackage.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
-            var mainLayout = MainLayout();
-            this.Content = WrapLayout(mainLayout);
+            this.Content = WrapLayout(MainLayout());
         }
 
         /// <summary>
@@ -60,8 +59,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
             // depth map.
             if (e.PropertyName == "SpatialPackage")
             {
-                var mainLayout = MainLayout();
-                this.Content = WrapLayout(mainLayout);
+                this.Content = WrapLayout(MainLayout());
             }
         }
 

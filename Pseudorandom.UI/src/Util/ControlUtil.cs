@@ -172,8 +172,7 @@ internal class ControlUtil
         directoryTextBox.Width = 120;
 
         // Configure the browse button
-        var icon = ImageUtil.LoadAndResizeIcon(ImageResources.Folder, 16, 16); // Resize the icon to 16x16
-        browseButton.Image = icon;
+        browseButton.Image = ImageUtil.LoadAndResizeIcon(ImageResources.Folder, 16, 16); // Resize the icon to 16x16
         browseButton.Width = 20;
 
         // Create the row containing the path input and the browse button

@@ -59,30 +59,24 @@ namespace Pseudorandom.UI.WorkflowUI
             switch (_variable.Type)
             {
                 case VariableType.Int:
-                    int value = _variable.IntValue;
-                    int min = _variable.MinInt;
-                    int max = _variable.MaxInt;
                     var intStepper = new NumericStepper
                     {
-                        Value = value,
-                        MinValue = min,
-                        MaxValue = max,
+                        Value = _variable.IntValue,
+                        MinValue = _variable.MinInt,
+                        MaxValue = _variable.MaxInt,
                     };
                     intStepper.ValueBinding.Bind(_variable, r => r.IntValue,DualBindingMode.TwoWay);
                     control = intStepper;
                     break;
 
                 case VariableType.Float:
-                    float fvalue = _variable.FloatValue;
-                    float fmin = _variable.MinFloat;
-                    float fmax = _variable.MaxFloat;
                     // Two decimal places with a 0.01 step, e.g. a range of 0 to 1 offers 101
                     // values.
                     var floatStepper = new NumericStepper
                     {
-                        Value = fvalue,
-                        MinValue = fmin,
-                        MaxValue = fmax,
+                        Value = _variable.FloatValue,
+                        MinValue = _variable.MinFloat,
+                        MaxValue = _variable.MaxFloat,
                         DecimalPlaces = 2,
                         Increment = 0.01,
                     };
