@@ -15,8 +15,7 @@ namespace Rhino.UI
             {
                 if (!type.IsInterface || !type.IsNestedPublic || type.ContainsGenericParameters || !type.Name.EndsWith("Handler"))
                     continue;
-                global::System.Type t = type;
-                Add(t, () => global::Rhino.UI.Headless.Handler.Create(t));
+                Add(type, () => global::Rhino.UI.Headless.Handler.Create(type));
             }
         }
     }

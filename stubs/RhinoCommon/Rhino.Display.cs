@@ -425,8 +425,7 @@ namespace Rhino.Display
 
         internal static Bitmap PaintDepth(RhinoViewport viewport, Size size)
         {
-            var projection = ViewProjection.For(viewport, size);
-            var painter = new ViewPainter(projection);
+            var painter = new ViewPainter(ViewProjection.For(viewport, size));
             foreach (var obj in VisibleObjects(viewport)) painter.Add(obj.Geometry, Color.Empty, fill: true, outline: null);
             if (painter._items.Count > 0)
             {

@@ -88,10 +88,10 @@ internal static class Renderer
         return SKColor.FromHsv(hue, sat, val);
     }
 
-    public static byte[] RenderOne(string text, long seed, byte[]? sourcePng, int width, int height, bool invert, float strength)
+    public static byte[] RenderOne(string text, long seed, byte[]? sourceImage, int width, int height, bool invert, float strength)
     {
         SKColor tint = TintFor(text, seed);
-        using SKBitmap? decoded = sourcePng != null ? SKBitmap.Decode(sourcePng) : null;
+        using SKBitmap? decoded = sourceImage != null ? SKBitmap.Decode(sourceImage) : null;
 
         if (width <= 0 || height <= 0)
         {
