@@ -64,7 +64,7 @@ namespace Pseudorandom.UI.EndpointUI
             // Message will not be caught at compile time.
             healthLabel.Bind<string>("Text", this._endpointManager, "HealthOfServer.Message");
 
-            StackLayout statusPanel = new StackLayout
+            return new StackLayout
             {
                 Orientation = Orientation.Vertical,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -73,8 +73,6 @@ namespace Pseudorandom.UI.EndpointUI
                     new StackLayoutItem(healthLabel, HorizontalAlignment.Stretch, expand: true),
                 },
             };
-
-            return statusPanel;
         }
 
         /// <summary>

@@ -236,7 +236,7 @@ namespace Pseudorandom.UI.PromptUI
             removeImageButton.Click += (sender, e) => OnRemoveImageButtonClick();
             removeImageButton.UseRhinoStyle();
 
-            var imageControlStack = new StackLayout
+            return new StackLayout
             {
                 Orientation = Orientation.Vertical,
                 Spacing = 10,
@@ -251,7 +251,6 @@ namespace Pseudorandom.UI.PromptUI
                     new StackLayoutItem(CreateImageDrawable(), HorizontalAlignment.Center,false),
                 }
             };
-            return imageControlStack;
         }
 
         private Panel CreateImageDrawable()

@@ -99,7 +99,7 @@ namespace Pseudorandom.UI.PromptUI
                 Wrap = WrapMode.None,
             };
 
-            Panel fontPanel = new Panel
+            Panel promptLabelPanel = new Panel
             {
                 Content = promptLabel,
                 Size = new Size(-1, -1),
@@ -167,7 +167,7 @@ namespace Pseudorandom.UI.PromptUI
                 Items =
                 {
                     new StackLayoutItem(imagePanel, HorizontalAlignment.Right),
-                    new StackLayoutItem(fontPanel, HorizontalAlignment.Stretch, expand: true) { VerticalAlignment = VerticalAlignment.Top },
+                    new StackLayoutItem(promptLabelPanel, HorizontalAlignment.Stretch, expand: true) { VerticalAlignment = VerticalAlignment.Top },
                     new StackLayoutItem(selectButtonPanel, HorizontalAlignment.Center) { VerticalAlignment = VerticalAlignment.Top },
                     new StackLayoutItem(deleteButtonPanel, HorizontalAlignment.Center) { VerticalAlignment = VerticalAlignment.Top },
                 },

@@ -13,14 +13,14 @@ namespace Pseudorandom.UI.PromptUI
         /// <summary>
         /// Creates a button that triggers the detach of material prompts from the specified Rhino objects.
         /// </summary>
-        public static Button DetachPromptsFromObjectsButton(List<Guid> _objectGuids, string msg)
+        public static Button DetachPromptsFromObjectsButton(List<Guid> objectGuids, string msg)
         {
             // The prompt manager is resolved once, when the button is built, and the click handler
             // captures that instance.
             PromptManager promptManager = ServiceLocatorProvider.ServiceLocator.GetPromptManager();
             // A snapshot of the object ids is taken here, so later changes to the caller's list do
             // not affect what the click acts on.
-            List<Guid> objectGuidsCopy = new List<Guid>(_objectGuids);
+            List<Guid> objectGuidsCopy = new List<Guid>(objectGuids);
             var button = new Button();
             button.Text = msg;
             button.Click += (sender, e) =>
@@ -38,10 +38,10 @@ namespace Pseudorandom.UI.PromptUI
         /// <summary>
         /// Creates a button that attaches the given material prompt to all selected Rhino objects.
         /// </summary>
-        public static Button AttachPromptsToObjectsButton(List<Guid> _objectGuids, Guid pmtGuid, string msg)
+        public static Button AttachPromptsToObjectsButton(List<Guid> objectGuids, Guid pmtGuid, string msg)
         {
             PromptManager promptManager = ServiceLocatorProvider.ServiceLocator.GetPromptManager();
-            List<Guid> objectGuidsCopy = new List<Guid>(_objectGuids);
+            List<Guid> objectGuidsCopy = new List<Guid>(objectGuids);
             var button = new Button();
             button.Text = msg;
             button.Click += (sender, e) =>

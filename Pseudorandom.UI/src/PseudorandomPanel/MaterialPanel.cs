@@ -25,11 +25,9 @@ namespace Pseudorandom.UI.PseudorandomPanel
                 Padding = new Padding(10)
             };
 
-            Panel materialPromptAssignmentDiv = new MaterialPromptAssignmentDiv();
-            content.Add(materialPromptAssignmentDiv);
+            content.Add(new MaterialPromptAssignmentDiv());
 
-            Panel environmentalPromptDiv = new EnvironmentalPromptDiv();
-            content.Add(environmentalPromptDiv);
+            content.Add(new EnvironmentalPromptDiv());
 
             // Only content wider or taller than the panel scrolls; no border or Rhino styling is
             // applied, unlike ConfigPanel.

@@ -111,7 +111,7 @@ namespace Pseudorandom.UI.PseudorandomPanel
 
             // The render button gets the full toolbar height, the middle column takes the spare
             // width and the spinner stays at the right edge.
-            StackLayout layout = new StackLayout
+            Content = new StackLayout
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalContentAlignment = HorizontalAlignment.Left,
@@ -127,8 +127,6 @@ namespace Pseudorandom.UI.PseudorandomPanel
                     new StackLayoutItem(new RenderSpinnerControl(), HorizontalAlignment.Right)
                 }
             };
-
-            Content = layout;
         }
     }
 }

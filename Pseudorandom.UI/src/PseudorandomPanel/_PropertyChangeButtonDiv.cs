@@ -97,10 +97,9 @@ namespace Pseudorandom.UI.PseudorandomPanel
             {
                 // MainLayout adds another Click handler to each tab button on every call, so each
                 // rebuild stacks one more handler per button.
-                Panel mainLayout = MainLayout();
                 // The rebuild is wrapped with WrapLayout while the constructor sets the bare
                 // layout, so the frame around the content can differ after the first rebuild.
-                this.Content = WrapLayout(mainLayout);
+                this.Content = WrapLayout(MainLayout());
                 CheckAndUpdateButtons();
             }
         }

@@ -138,7 +138,7 @@ namespace Pseudorandom.UI.ResultUI
                     new StackLayoutItem(null, expand: true),
                 }
             };
-            StackLayout stack = new StackLayout
+            return new StackLayout
             {
                 Orientation = Orientation.Vertical,
                 HorizontalContentAlignment = HorizontalAlignment.Left,
@@ -150,8 +150,6 @@ namespace Pseudorandom.UI.ResultUI
                         new StackLayoutItem(controlsStack, expand: true)
                     }
             };
-
-            return stack;
         }
         /// <summary>
         /// Loads the current result and rebuilds the whole layout on the UI thread. A call made

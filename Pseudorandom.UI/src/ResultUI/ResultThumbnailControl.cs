@@ -103,12 +103,12 @@ namespace Pseudorandom.UI.ResultUI
             }
 
 
-            var mainChartLayout = new DynamicLayout { DefaultSpacing = new Size(5, 5) };
-            mainChartLayout.Width = _thumbnailsize;
+            var thumbnailLayout = new DynamicLayout { DefaultSpacing = new Size(5, 5) };
+            thumbnailLayout.Width = _thumbnailsize;
 
-            mainChartLayout.Add(resultThumb);
+            thumbnailLayout.Add(resultThumb);
 
-            return mainChartLayout;
+            return thumbnailLayout;
         }
 
         // used exclusively for inspecting details of a result. Not used for exporting results (there is an 'export results' button for that)

@@ -59,14 +59,14 @@ internal class SpatialPackageDiv : Div
 
         layout.AddRow(buttonLayout);
         layout.AddRow(instruction);
-        layout.AddRow(UpdateCaptureAtRunTimeCheckbox());
+        layout.AddRow(UpdateCaptureAtRenderTimeCheckbox());
         layout.AddRow(imageViewSubDiv);
 
         return layout;
     }
 
 
-    private StackLayout UpdateCaptureAtRunTimeCheckbox()
+    private StackLayout UpdateCaptureAtRenderTimeCheckbox()
     {
         var checkBox = new CheckBox { ID = "updateCaptureCheckBox", Text = "auto-capture when rendering" };
         checkBox.Bind(cb => cb.Checked, _spatialPackageManager, spm => spm.UpdateCaptureAtRenderTime);
@@ -95,7 +95,7 @@ internal class SpatialPackageDiv : Div
 
 
         // Create the layout with the checkbox
-        var layout = new StackLayout
+        return new StackLayout
         {
             Orientation = Orientation.Vertical,
             HorizontalContentAlignment = HorizontalAlignment.Stretch, // Ensures items stretch horizontally
@@ -105,8 +105,6 @@ internal class SpatialPackageDiv : Div
                 new StackLayoutItem(viewSelectionDropDown, HorizontalAlignment.Stretch, true)
             }
         };
-
-        return layout;
     }
 
     private void UpdateSpatialPackagePanel()

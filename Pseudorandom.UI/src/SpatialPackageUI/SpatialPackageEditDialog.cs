@@ -193,7 +193,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
         {
             // The subdiv is 35 pixels narrower than the dialog; for example, the default 300 gives
             // 265.
-            int scrollableWidth = this.Width-35;
+            int drawableWidth = this.Width-35;
             // Only valid for indices 0 to SemanticMapCount-1; UpdateChannelElements checks this
             // before calling.
             _channelImageView.Image = ImageUtil.SkBitmapToEtoImage(_spatialPackage.GetRegionalGuidanceMaskBitmap(channelIndexInWindow));
@@ -201,7 +201,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
 
             // Starts from the copy, not from the package, so edits made earlier in this session
             // are shown again when the user comes back to this channel.
-            subdiv = new MaterialPromptDetailsDialogSubDiv(_tempMaterialPromptList[channelIndexInWindow], scrollableWidth, dialogHeight);
+            subdiv = new MaterialPromptDetailsDialogSubDiv(_tempMaterialPromptList[channelIndexInWindow], drawableWidth, dialogHeight);
 
 
             var layout = new StackLayout

@@ -217,8 +217,7 @@ namespace Pseudorandom.UI.SpatialPackageUI
 
                     // A missing image prompt shows a built-in placeholder instead of an empty
                     // view.
-                    var materialImage = _spatialPackage.GetRegionalGuidanceEntry(channelIndex).ImagePrompt == null ? ImageUtil.SysdrawBitmapToEtoImage(ImageResources.EmptyImagePrompt) : ImageUtil.SkBitmapToEtoImage(_spatialPackage.GetRegionalGuidanceEntry(channelIndex).ImagePrompt);
-                    channelMaterialImage.Image = materialImage;
+                    channelMaterialImage.Image = _spatialPackage.GetRegionalGuidanceEntry(channelIndex).ImagePrompt == null ? ImageUtil.SysdrawBitmapToEtoImage(ImageResources.EmptyImagePrompt) : ImageUtil.SkBitmapToEtoImage(_spatialPackage.GetRegionalGuidanceEntry(channelIndex).ImagePrompt);
                 }
             }
 

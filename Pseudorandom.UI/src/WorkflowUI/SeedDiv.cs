@@ -34,8 +34,7 @@ namespace Pseudorandom.UI.WorkflowUI
             _workflowManager.PropertyChanged += OnPseudorandomModelPropertyChanged;
 
             // The layout must exist before WrapLayout can put it under the div header.
-            var mainLayout = MainLayout();
-            Content = WrapLayout(mainLayout); //Only needed for div
+            Content = WrapLayout(MainLayout()); //Only needed for div
 
         }
         
@@ -57,7 +56,7 @@ namespace Pseudorandom.UI.WorkflowUI
         internal override Panel MainLayout()
         {
             // One stretched item, so the seed control fills the width of the section.
-            var layout = new StackLayout
+            return new StackLayout
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -67,8 +66,6 @@ namespace Pseudorandom.UI.WorkflowUI
                     new StackLayoutItem(new SeedControl(), HorizontalAlignment.Stretch,expand:true) { VerticalAlignment = VerticalAlignment.Center }
                 }
             };
-
-            return layout;
         }
 
     }

@@ -91,7 +91,7 @@ namespace Pseudorandom.UI.WorkflowUI
             }
             controlPanels = WorkflowControlPanels();
 
-            var layout = new StackLayout
+            return new StackLayout
             {
                 Orientation = Orientation.Vertical,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -102,9 +102,6 @@ namespace Pseudorandom.UI.WorkflowUI
                     new StackLayoutItem(new Label {Text = " "}, HorizontalAlignment.Stretch, expand:false)
                 }
             };
-            
-            
-            return layout;
         }
 
         /// <summary>
