@@ -238,16 +238,16 @@ namespace Pseudorandom.Common
 		/// <summary>
 		///     Generates an HMAC signature using the specified key and payload.
 		/// </summary>
-		/// <param name="requestPath">The data to be signed.</param>
+		/// <param name="payload">The data to be signed.</param>
 		/// <param name="secretKey">The secret key for HMAC.</param>
 		/// <returns>The HMAC signature as a hex string.</returns>
-		private static string GenerateHmacSignature(string requestPath, string secretKey)
+		private static string GenerateHmacSignature(string payload, string secretKey)
 		{
 			// Create the HMAC instance using the secret key
 			using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secretKey)))
 			{
 				// Compute the hash
-				byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(requestPath));
+				byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(payload));
 
 				// Convert the hash bytes to a hexadecimal string
 				return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();

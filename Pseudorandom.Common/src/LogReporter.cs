@@ -38,7 +38,7 @@ namespace Pseudorandom.Common
                 return null;
             }
 
-            var reportData = new JObject()
+            return new JObject()
             {
                 ["user_notes"] = userNotes,
                 ["error"] = new JObject()
@@ -52,7 +52,6 @@ namespace Pseudorandom.Common
                 ["environment_signature"] = environmentApiSignature,
                 ["logs"] = logs
             };
-            return reportData;
         }
 
         /// <summary>

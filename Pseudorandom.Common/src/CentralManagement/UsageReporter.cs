@@ -124,15 +124,13 @@ namespace Pseudorandom.Common.CentralManagement
                 return null;
             }
 
-            var usageReport = new JObject
+            return new JObject
             {
                 ["date_reported"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ffffff+00"),
                 ["jobs"] = JArray.FromObject(jobDataList),
                 ["user_signature"] = userSignature,
                 ["environment_signature"] = envSignature
             };
-
-            return usageReport;
         }
 
         private static bool IsInternetAvailable()

@@ -55,16 +55,16 @@ namespace Pseudorandom.Common.EndpointManagement
 			}
 
 			// Save our bitmaps in the temp folder.
-			var t = Path.Combine(tempFolderPath, "DepthBitmap.png");
-			SaveBitmapToFile(spatialPackage.DepthBitmap, t);
+			var depthMapPath = Path.Combine(tempFolderPath, "DepthBitmap.png");
+			SaveBitmapToFile(spatialPackage.DepthBitmap, depthMapPath);
 
 			// Mask files are numbered by index from zero, e.g. three maps give
 			// SemanticMapMask_0.png to SemanticMapMask_2.png.
 			for (int i = 0; i < spatialPackage.SemanticMapCount; i++)
 			{
 				var bitmap = spatialPackage.GetSemanticMapMaskBitmap(i);
-				var p = Path.Combine(tempFolderPath, $"SemanticMapMask_{(i)}.png");
-				SaveBitmapToFile(bitmap, p);
+				var regionalGuidanceMaskPath = Path.Combine(tempFolderPath, $"SemanticMapMask_{(i)}.png");
+				SaveBitmapToFile(bitmap, regionalGuidanceMaskPath);
 			}
 
 			// Create a structure representing the prompts

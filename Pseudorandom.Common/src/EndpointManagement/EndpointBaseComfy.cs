@@ -314,7 +314,7 @@ namespace Pseudorandom.Common.EndpointManagement
             _log.LogTrace($"PrepareEndpointPayload initiated.");
 
             // Each subclass returns a different reference here: the local one returns a directory
-            // path, the custom one returns an uploaded URL or null. The workflow template receives
+            // path, the custom one returns an uploaded URL or throws when the upload fails. The workflow template receives
             // whichever it is.
             var spatialPackageExportPath = await ExportSpatialPackage(spatialPackage);
 
@@ -391,33 +391,33 @@ namespace Pseudorandom.Common.EndpointManagement
                     }
 
                     // Handle different status code errors based on the error contents
-                    string endpointResponse = "";
+                    string failureMessage = "";
                     switch (response.StatusCode)
                     {
                         case HttpStatusCode.NotFound:
-                            endpointResponse = $"Endpoint not found (404). The URL or route might be incorrect: {errorContent}";
+                            failureMessage = $"Endpoint not found (404). The URL or route might be incorrect: {errorContent}";
                             break;
                         case HttpStatusCode.BadRequest:
-                            endpointResponse = $"Bad request (400). The request might be malformed: {errorContent}";
+                            failureMessage = $"Bad request (400). The request might be malformed: {errorContent}";
                             break;
                         case HttpStatusCode.Unauthorized:
-                            endpointResponse = $"Unauthorized (401). Authentication is required or credentials are invalid: {errorContent}";
+                            failureMessage = $"Unauthorized (401). Authentication is required or credentials are invalid: {errorContent}";
                             break;
                         case HttpStatusCode.Forbidden:
-                            endpointResponse = $"Forbidden (403). The server understood the request, but is refusing to fulfill it: {errorContent}";
+                            failureMessage = $"Forbidden (403). The server understood the request, but is refusing to fulfill it: {errorContent}";
                             break;
                         case HttpStatusCode.InternalServerError:
-                            endpointResponse = $"Internal server error (500). The server encountered an unexpected condition: {errorContent}";
+                            failureMessage = $"Internal server error (500). The server encountered an unexpected condition: {errorContent}";
                             break;
                         case HttpStatusCode.ServiceUnavailable:
-                            endpointResponse = $"Service unavailable (503). The server is currently unable to handle the request: {errorContent}";
+                            failureMessage = $"Service unavailable (503). The server is currently unable to handle the request: {errorContent}";
                             break;
                         default:
-                            endpointResponse = $"Request failed with status code {response.StatusCode}: {errorContent}";
+                            failureMessage = $"Request failed with status code {response.StatusCode}: {errorContent}";
                             break;
                     }
 
-                    return (EndpointResponse.FailureResponse(endpointResponse), string.Empty);
+                    return (EndpointResponse.FailureResponse(failureMessage), string.Empty);
                 }
 
                 // Parse the response to extract the 'prompt_id'

@@ -158,7 +158,7 @@ namespace Pseudorandom.Common.EndpointManagement
         /// Posts the workflow payload to /prompt. On success it returns the server's prompt_id, and
         /// on every failure path it returns string.Empty as the task id.
         /// </summary>
-        public async override Task<(EndpointResponse response, string endpointTaskId)> InitializeEndpointTask(StringContent endpointPayload, CentralManager CentralMgnr)
+        public async override Task<(EndpointResponse response, string endpointTaskId)> InitializeEndpointTask(StringContent endpointPayload, CentralManager centralManager)
         {
             try
             {
@@ -263,7 +263,7 @@ namespace Pseudorandom.Common.EndpointManagement
         /// job status along the way. The returned retrieve id is always the task id that was passed
         /// in.
         /// </summary>
-        public async override Task<(EndpointResponse taskAwaitResponse, string endpointRetrieveId)> AwaitEndpointTaskCompletion(string endpointTaskId, Job job, CentralManager CentralMgnr)
+        public async override Task<(EndpointResponse taskAwaitResponse, string endpointRetrieveId)> AwaitEndpointTaskCompletion(string endpointTaskId, Job job, CentralManager centralManager)
         {
 
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
@@ -328,7 +328,7 @@ namespace Pseudorandom.Common.EndpointManagement
         /// Fetches the full /history and looks up the prompt id as a top-level key. If the id is
         /// missing, the task left the queue without being recorded, which is treated as a failure.
         /// </summary>
-        public async override Task<EndpointResponse> RetrieveEndpointTaskResult(string endpointRetrieveId, CentralManager CentralMgnr)
+        public async override Task<EndpointResponse> RetrieveEndpointTaskResult(string endpointRetrieveId, CentralManager centralManager)
         {
             try
             {

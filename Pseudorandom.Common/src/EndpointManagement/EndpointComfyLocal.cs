@@ -48,7 +48,7 @@ namespace Pseudorandom.Common.EndpointManagement
 
         internal override async Task<string> ExportSpatialPackage(SpatialPackage spatialPackage)
         {
-            var tempDirPath = VerifiedTempFilePath();
+            var tempDirPath = VerifiedTempDirectory();
             var tempFilePath = Path.Combine(tempDirPath, tempFilename);
             var packageJson = SpatialPackageManagement.SpatialPackageSerializer.Serialize(spatialPackage);
             // Written synchronously, even though the method is async.
@@ -63,7 +63,7 @@ namespace Pseudorandom.Common.EndpointManagement
         /// Verifies that the temporary directory exists, creating it if needed.
         /// </summary>
         /// <returns>The path of the temporary directory.</returns>
-        private static string VerifiedTempFilePath()
+        private static string VerifiedTempDirectory()
         {
             var tempDirectory = Path.Combine(Path.GetTempPath(), tempDirectoryName);
             if (!Directory.Exists(tempDirectory))

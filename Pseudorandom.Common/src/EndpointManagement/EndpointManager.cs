@@ -1034,14 +1034,14 @@ namespace Pseudorandom.Common.EndpointManagement
 
         private async Task renderToActiveEndpoint()
         {
-            var CentralMgnr = CentralManager.Instance;
+            var centralManager = CentralManager.Instance;
             
             // Check if plugin is ready (handles all license, jack, and version validation)
-            if (!CentralMgnr.IsReadyToRender)
+            if (!centralManager.IsReadyToRender)
             {
                 _log.LogCritical($"Cannot render because the Pseudorandom plugin is not ready" +
-                    $"\n\tStatus: {CentralMgnr.HealthOfPluginStatus}" +
-                    $"\n\tMessage: {CentralMgnr.HealthOfPluginMessage}");
+                    $"\n\tStatus: {centralManager.HealthOfPluginStatus}" +
+                    $"\n\tMessage: {centralManager.HealthOfPluginMessage}");
                 return;
             }
             
@@ -1080,7 +1080,7 @@ namespace Pseudorandom.Common.EndpointManagement
                     // On every failure path the job stays in ActiveJobs with Failed status until
                     // FlushFailedJobs removes it.
                     job.SetStatus(JobStatus.Failed, preparationResult.ErrorMessage);
-                    CentralMgnr.LogResolvedJob(job);
+                    centralManager.LogResolvedJob(job);
                     _joblog.LogError($"Job failed at PrepareEndpointPayload: {preparationResult.ErrorMessage}");
                     return;
                 }
@@ -1095,7 +1095,7 @@ namespace Pseudorandom.Common.EndpointManagement
                 if (!initializeTaskResult.Success)
                 {
                     job.SetStatus(JobStatus.Failed, initializeTaskResult.ErrorMessage);
-                    CentralMgnr.LogResolvedJob(job);
+                    centralManager.LogResolvedJob(job);
                     _joblog.LogError($"Job failed at InitializeEndpointTask: {initializeTaskResult.ErrorMessage}");
                     return;
                 }
@@ -1106,11 +1106,11 @@ namespace Pseudorandom.Common.EndpointManagement
                 job.Timings.RecordTaskInitialized(DateTime.Now);
 
                 // --- Await Task Completion ---
-                var (awaitTaskCompletionResult, imageFilename) = await targetEndpoint.AwaitEndpointTaskCompletion(taskId, job);
+                var (awaitTaskCompletionResult, retrieveId) = await targetEndpoint.AwaitEndpointTaskCompletion(taskId, job);
                 if (!awaitTaskCompletionResult.Success)
                 {
                     job.SetStatus(JobStatus.Failed, awaitTaskCompletionResult.ErrorMessage);
-                    CentralMgnr.LogResolvedJob(job);
+                    centralManager.LogResolvedJob(job);
                     _joblog.LogError($"Job failed at AwaitEndpointTaskCompletion: {awaitTaskCompletionResult.ErrorMessage}");
                     return;
                 }
@@ -1119,18 +1119,18 @@ namespace Pseudorandom.Common.EndpointManagement
                 job.Timings.RecordCompleted(DateTime.Now);
 
                 // --- Result Retrieval ---
-                var fetchResult = await targetEndpoint.RetrieveEndpointTaskResult(imageFilename);
+                var fetchResult = await targetEndpoint.RetrieveEndpointTaskResult(retrieveId);
                 if (!fetchResult.Success)
                 {
                     job.SetStatus(JobStatus.Failed, fetchResult.ErrorMessage);
-                    CentralMgnr.LogResolvedJob(job);
+                    centralManager.LogResolvedJob(job);
                     _joblog.LogError($"Job failed at RetrieveEndpointTaskResult: {fetchResult.ErrorMessage}");
                     return;
                 }
                 _joblog.LogDebug("Job successfully fetched results");
                 job.SetStatus(JobStatus.Resolved, "Fetched results");
                 job.Timings.RecordResultsRetrieved(DateTime.Now);
-                CentralMgnr.LogResolvedJob(job);
+                centralManager.LogResolvedJob(job);
                 
                 _log.LogInformation("Render completed.");
                 _joblog.LogDebug($"Job completed and returned {fetchResult.Images.Count} results.");

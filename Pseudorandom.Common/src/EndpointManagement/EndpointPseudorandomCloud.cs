@@ -101,19 +101,19 @@ namespace Pseudorandom.Common.EndpointManagement
             }
         }
         
-        private bool? _mayAccessCloudengine = null;
+        private bool? _mayAccessCloudEngine = null;
         /// <summary>
         /// Null until a response holds user_verified. It stays unchanged when later responses omit
         /// that field, so a false value is kept until a response says true.
         /// </summary>
         public bool? MayAccessCloudEngine
         {
-            get => _mayAccessCloudengine;
+            get => _mayAccessCloudEngine;
             private set
             {
-                if (_mayAccessCloudengine != value)
+                if (_mayAccessCloudEngine != value)
                 {
-                    _mayAccessCloudengine = value;
+                    _mayAccessCloudEngine = value;
                     OnPropertyChanged(nameof(MayAccessCloudEngine));
                 }
             }
