@@ -310,7 +310,7 @@ namespace Pseudorandom.Common.LibraryManagement
         /// <param name="libraryIdForWarnings">Library identifier for clean warnings, or null for validation-only</param>
         public Dictionary<string, bool> ValidateAllStyleImages(string? libraryIdForWarnings = null)
         {
-            var startTime = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             var results = new Dictionary<string, bool>();
             var styleImageDir = Path.Combine(LibraryPath, "global_guidance", "style_image");
             
@@ -321,9 +321,9 @@ namespace Pseudorandom.Common.LibraryManagement
             {
                 _log?.LogDebug("Library '{LibraryName}': No style_image directory found at {StyleImageDir}", 
                     LibraryName, styleImageDir);
-                startTime.Stop();
+                stopwatch.Stop();
                 _log?.LogTrace("Library '{LibraryName}': Style image validation completed in {ElapsedMs}ms - 0 images found", 
-                    LibraryName, startTime.ElapsedMilliseconds);
+                    LibraryName, stopwatch.ElapsedMilliseconds);
                 // Returns before the cache is assigned, so StyleImageValidationResults keeps
                 // whatever it held before.
                 return results;
@@ -345,7 +345,7 @@ namespace Pseudorandom.Common.LibraryManagement
                 results[filename] = isValid;
             }
 
-            startTime.Stop();
+            stopwatch.Stop();
             var validCount = results.Values.Count(v => v);
             var invalidCount = results.Count - validCount;
             
@@ -353,7 +353,7 @@ namespace Pseudorandom.Common.LibraryManagement
             StyleImageValidationResults = results;
             
             _log?.LogTrace("Library '{LibraryName}': Style image validation completed in {ElapsedMs}ms - {ValidCount}/{TotalCount} images valid ({InvalidCount} invalid)", 
-                LibraryName, startTime.ElapsedMilliseconds, validCount, results.Count, invalidCount);
+                LibraryName, stopwatch.ElapsedMilliseconds, validCount, results.Count, invalidCount);
 
             // Handle warnings based on whether this is a full validation with library ID
             if (invalidCount > 0 && !string.IsNullOrEmpty(libraryIdForWarnings))

@@ -173,7 +173,7 @@ namespace Pseudorandom.Common.PromptManagement
             // one colour; the message states the valid upper bound as 11.
             if (!MaterialColorUtil.IsValidColorIndex(promptIndex))
             {
-                throw new ArgumentOutOfRangeException(nameof(promptIndex), $"PromptIndex must be between 0 and {11}, but was {promptIndex}");
+                throw new ArgumentOutOfRangeException(nameof(promptIndex), $"PromptIndex must be between 0 and {MaterialColorUtil.MaxColorCount - 1}, but was {promptIndex}");
             }
 
             return new MaterialPrompt(textPrompt, promptIndex, imagePrompt, false);
@@ -220,7 +220,7 @@ namespace Pseudorandom.Common.PromptManagement
         {
             if (!MaterialColorUtil.IsValidColorIndex(promptIndex))
             {
-                throw new ArgumentOutOfRangeException(nameof(promptIndex), $"PromptIndex must be between 0 and {11}, but was {promptIndex}");
+                throw new ArgumentOutOfRangeException(nameof(promptIndex), $"PromptIndex must be between 0 and {MaterialColorUtil.MaxColorCount - 1}, but was {promptIndex}");
             }
 
             this._textPrompt = textPrompt;

@@ -467,7 +467,7 @@ namespace Pseudorandom.Common.PromptManagement
                 // Check if new index is valid
                 if (!MaterialColorUtil.IsValidColorIndex(newPromptIndex))
                 {
-                    _log.LogError("Cannot edit MaterialPrompt {PromptId}: new index {NewIndex} is out of range (must be 0-{MaxIndex})", key, newPromptIndex, 11);
+                    _log.LogError("Cannot edit MaterialPrompt {PromptId}: new index {NewIndex} is out of range (must be 0-{MaxIndex})", key, newPromptIndex, MaterialColorUtil.MaxColorCount - 1);
                     return false;
                 }
 

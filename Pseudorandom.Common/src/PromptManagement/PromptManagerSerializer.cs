@@ -32,7 +32,7 @@ namespace Pseudorandom.Common.PromptManagement
         /// </summary>
         internal static readonly float Version = 0.2f;
 
-        public static void SerializeToFile(PromptManager PromptMgnr, RhinoDoc doc, BinaryArchiveWriter archive, FileWriteOptions options)
+        public static void SerializeToFile(PromptManager promptManager, RhinoDoc doc, BinaryArchiveWriter archive, FileWriteOptions options)
         {
             var logger = Pseudorandom.Common.CentralManagement.CentralManager.Instance.loggerFactory.CreateLogger("PromptManagerSerializer");
             logger?.LogDebug("Serializing to Rhino file");
@@ -46,7 +46,7 @@ namespace Pseudorandom.Common.PromptManagement
                 ArchivableDictionary ObjectPromptDictionary = new ArchivableDictionary();
 
                 // Iterate through material prompts using the public property  
-                foreach (var kvp in PromptMgnr.MaterialPrompts)
+                foreach (var kvp in promptManager.MaterialPrompts)
                 {
                     // The dictionary key is the prompt key and not the material ID. The material
                     // ID travels inside the JSON, and reading gives both back to
@@ -55,7 +55,7 @@ namespace Pseudorandom.Common.PromptManagement
                     MaterialPrompt prompt = kvp.Value;
 
                     // Get the corresponding material ID from the mapping  
-                    Guid materialId = PromptMgnr.GetMaterialIdForPrompt(promptKey);
+                    Guid materialId = promptManager.GetMaterialIdForPrompt(promptKey);
 
                     // Only serialize if we have a valid material ID  
                     if (materialId != Guid.Empty)
@@ -76,25 +76,25 @@ namespace Pseudorandom.Common.PromptManagement
 
                 // Save environmental prompts using the public properties  
                 EnvironmentalPromptDictionary.Set("pmt_scene",
-                    PromptMgnr.IsScenePromptUsingFallback ? null : PromptMgnr.ScenePrompt);
+                    promptManager.IsScenePromptUsingFallback ? null : promptManager.ScenePrompt);
 
                 // A prompt still on its fallback is written as null, so on reading
                 // SetEnvironmentalPrompt gets null rather than a copy of the fallback text.
                 EnvironmentalPromptDictionary.Set("pmt_style",
-                    PromptMgnr.IsStylePromptUsingFallback ? null : PromptMgnr.StylePrompt);
+                    promptManager.IsStylePromptUsingFallback ? null : promptManager.StylePrompt);
 
                 EnvironmentalPromptDictionary.Set("pmt_negative",
-                    PromptMgnr.IsNegativePromptUsingFallback ? null : PromptMgnr.NegativePrompt);
+                    promptManager.IsNegativePromptUsingFallback ? null : promptManager.NegativePrompt);
 
                 // Serialize style image using the public property  
                 string styleImageBase64 = null;
                 // A failed image encode only logs a warning and stores null, so the save still
                 // goes ahead without the style image.
-                if (!PromptMgnr.IsStyleImageUsingFallback && PromptMgnr.StyleImage != null)
+                if (!promptManager.IsStyleImageUsingFallback && promptManager.StyleImage != null)
                 {
                     try
                     {
-                        styleImageBase64 = ImageUtil.BitmapToBase64(PromptMgnr.StyleImage);
+                        styleImageBase64 = ImageUtil.BitmapToBase64(promptManager.StyleImage);
                     }
                     catch (Exception ex)
                     {
@@ -111,20 +111,20 @@ namespace Pseudorandom.Common.PromptManagement
                 var fallbackValues = new ArchivableDictionary();
                 // Fallbacks are saved in their own dictionary, apart from the prompts. Reading
                 // treats this dictionary as optional, while the prompt dictionaries are required.
-                fallbackValues.Set("pmt_scene_fallback", PromptMgnr.ScenePromptFallback);
-                fallbackValues.Set("pmt_style_fallback", PromptMgnr.StylePromptFallback);
-                fallbackValues.Set("pmt_negative_fallback", PromptMgnr.NegativePromptFallback);
+                fallbackValues.Set("pmt_scene_fallback", promptManager.ScenePromptFallback);
+                fallbackValues.Set("pmt_style_fallback", promptManager.StylePromptFallback);
+                fallbackValues.Set("pmt_negative_fallback", promptManager.NegativePromptFallback);
 
                 PseudorandomDictionary.Set("pseudorandom_environmental_prompt_fallbacks", fallbackValues);
 
                 // Serialize seed using the public property  
-                PseudorandomDictionary.Set("pseudorandom_seed", PromptMgnr.Seed);
+                PseudorandomDictionary.Set("pseudorandom_seed", promptManager.Seed);
 
                 // Write the dictionary to the archive  
                 archive.WriteDictionary(PseudorandomDictionary);
 
                 logger?.LogTrace("Serialized {MaterialPromptCount} material prompts, {EnvironmentalPromptCount} environmental prompts, and fallback values to Rhino file",
-                    PromptMgnr.MaterialPrompts.Count, EnvironmentalPromptDictionary.Count);
+                    promptManager.MaterialPrompts.Count, EnvironmentalPromptDictionary.Count);
             }
             catch (Exception ex)
             {
@@ -136,17 +136,17 @@ namespace Pseudorandom.Common.PromptManagement
         }
 
         /// <summary>
-        /// Rebuilds PromptMgnr from a dictionary written by SerializeToFile. Any failure clears the
+        /// Rebuilds promptManager from a dictionary written by SerializeToFile. Any failure clears the
         /// manager again and only logs; nothing is thrown to the caller.
         /// </summary>
-        public static void DeserializeFromFile(PromptManager PromptMgnr, RhinoDoc doc, ArchivableDictionary dict, FileReadOptions options)
+        public static void DeserializeFromFile(PromptManager promptManager, RhinoDoc doc, ArchivableDictionary dict, FileReadOptions options)
         {
             var logger = Pseudorandom.Common.CentralManagement.CentralManager.Instance.loggerFactory.CreateLogger("PromptManagerSerializer");
 
             logger?.LogDebug("Deserializing from Rhino file");
 
             // Clear existing material prompts  
-            PromptMgnr.Reinitialize();
+            promptManager.Reinitialize();
 
             try
             {
@@ -187,7 +187,7 @@ namespace Pseudorandom.Common.PromptManagement
                         var materialId = result.Item2;
                         if (prompt != null)
                         {
-                            PromptMgnr.RestoreMaterialPrompt(promptId, materialId, prompt);
+                            promptManager.RestoreMaterialPrompt(promptId, materialId, prompt);
                             objectPromptCount++;
                         }
                     }
@@ -215,7 +215,7 @@ namespace Pseudorandom.Common.PromptManagement
                                 {
                                     // A style image that fails to decode is only logged, and the
                                     // remaining prompts still load.
-                                    PromptMgnr.SetStyleImage(styleImage, true);
+                                    promptManager.SetStyleImage(styleImage, true);
                                     environmentalPromptCount++;
                                     logger?.LogTrace("Deserialized style image from base64");
                                 }
@@ -232,7 +232,7 @@ namespace Pseudorandom.Common.PromptManagement
                         string value = kvp.Value as string;
                         // null is passed on as well. It marks a prompt that was on its fallback
                         // when saved.
-                        PromptMgnr.SetEnvironmentalPrompt(key, value);
+                        promptManager.SetEnvironmentalPrompt(key, value);
 
                         // Only prompts that have text are counted. This count feeds the log only.
                         if (value != null)
@@ -251,7 +251,7 @@ namespace Pseudorandom.Common.PromptManagement
                     // Apply fallback values using SetFallbackValues  
                     if (sceneFallback != null || styleFallback != null || negativeFallback != null)
                     {
-                        PromptMgnr.SetFallbackValues(sceneFallback, styleFallback, negativeFallback);
+                        promptManager.SetFallbackValues(sceneFallback, styleFallback, negativeFallback);
 
                         logger?.LogTrace("Restored fallback values from file: scene='{SceneFallback}', style='{StyleFallback}', negative='{NegativeFallback}'",
                             sceneFallback, styleFallback, negativeFallback);
@@ -261,7 +261,7 @@ namespace Pseudorandom.Common.PromptManagement
                 int seed = dict.Getint("pseudorandom_seed", -1);
                 if (seed != -1)
                 {
-                    PromptMgnr.Seed = seed;
+                    promptManager.Seed = seed;
                 }
                 // This changes RhinoDoc.ActiveDoc and not the doc parameter, so it depends on the
                 // document being read being the active one.
@@ -273,7 +273,7 @@ namespace Pseudorandom.Common.PromptManagement
             {
                 // Reinitialized again so a half-loaded state is never left in place. The next save
                 // then writes this cleared state over the old data.
-                PromptMgnr.Reinitialize();
+                promptManager.Reinitialize();
 
                 logger?.LogError("This Rhino file contains Pseudorandom data that could not be recovered. Any data contained here will be removed at the next save. Message: '{ErrorMessage}'", ex.Message);
             }
@@ -329,7 +329,7 @@ namespace Pseudorandom.Common.PromptManagement
                     // Validate prompt index is within valid range for MaterialColorUtil  
                     if (!MaterialColorUtil.IsValidColorIndex(promptIndex))
                     {
-                        throw new Exception($"Field 'pmt_index' contains out-of-range _value {promptIndex} - must be between 0 and {11}");
+                        throw new Exception($"Field 'pmt_index' contains out-of-range _value {promptIndex} - must be between 0 and {MaterialColorUtil.MaxColorCount - 1}");
                     }
 
                     // Every restored prompt is built with CreateTentative.

@@ -200,9 +200,7 @@ namespace Pseudorandom.Common.SpatialPackageManagement
         {
             try
             {
-                var spatialPackage =
-                    SpatialPackageSerializer.Deserialize(File.ReadAllText(jsonFilePath));
-                _spatialPackage = spatialPackage;
+                _spatialPackage = SpatialPackageSerializer.Deserialize(File.ReadAllText(jsonFilePath));
                 // A loaded package would be overwritten by the next render, so automatic capture
                 // is switched off.
                 UpdateCaptureAtRenderTime = false;

@@ -34,11 +34,11 @@ namespace Pseudorandom.Common.WorkflowManagement
 			var root = JObject.Parse(jsonString);
 
 			// The version field is mandatory even though its value is only compared, never stored.
-			var _version = root["pseudorandom_workflow_scheme_version"] ?? throw new Exception("Field 'pseudorandom_workflow_scheme_version' is missing");
+			var versionToken = root["pseudorandom_workflow_scheme_version"] ?? throw new Exception("Field 'pseudorandom_workflow_scheme_version' is missing");
 
 			// Rejects schemes whose version is below this client's Version; newer or equal
 			// versions pass.
-			if (_version.ToObject<float>() < Version) {
+			if (versionToken.ToObject<float>() < Version) {
 				throw new Exception("This workflow scheme was created for an earlier version of this software. Please update the workflow scheme.");
 			}
 

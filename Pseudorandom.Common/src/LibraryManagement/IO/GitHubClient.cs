@@ -35,8 +35,7 @@ namespace Pseudorandom.Common.LibraryManagement.IO
                 var githubUrl = $"https://github.com/{user}/{repo}";
                 // Only the repo part is used as id, so same-named repositories of different owners
                 // share one local folder.
-                var repoId = repo;
-                return (githubUrl, repoId);
+                return (githubUrl, repo);
             }
 
             var githubApiPattern = @"https://api\.github\.com/repos/([^/]+)/([^/]+)";
@@ -46,8 +45,7 @@ namespace Pseudorandom.Common.LibraryManagement.IO
                 var user = apiMatch.Groups[1].Value;
                 var repo = apiMatch.Groups[2].Value;
                 var githubUrl = $"https://github.com/{user}/{repo}";
-                var repoId = repo;
-                return (githubUrl, repoId);
+                return (githubUrl, repo);
             }
 
             return (null, null);
@@ -189,8 +187,7 @@ namespace Pseudorandom.Common.LibraryManagement.IO
                     // present.
                     var resetTime = ParseRateLimitResetTime(response.Headers);
                     var resetTimeStr = resetTime?.ToString("h:mm tt") ?? "unknown";
-                    var errorMessage = $"GitHub API rate limit exceeded. Try again after {resetTimeStr}.";
-                    return (false, errorMessage);
+                    return (false, $"GitHub API rate limit exceeded. Try again after {resetTimeStr}.");
                 }
                 else if (!response.IsSuccessStatusCode)
                 {
