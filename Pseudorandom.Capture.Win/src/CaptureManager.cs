@@ -404,7 +404,7 @@ public class CaptureManager
                 // shorter than the EdgeMs recorded earlier.
                 long edgeTime = stopwatch.ElapsedMilliseconds - edgeStart;
                 log?.LogDebug(
-                    "CaptureManager.DoCapture() completed. Captured dimensions: {Width}x{Height}. Total time: {TotalTime:F3}s (Semantic Capture: {Step3Time:F3}s, Depthmap Capture: {Step4Time:F3}s, Edge Capture: {Step5Time:F3}s). Document contains {ObjectCount} objects.",
+                    "CaptureManager.DoCapture() completed. Captured dimensions: {Width}x{Height}. Total time: {TotalTime:F3}s (Semantic Capture: {SemanticTime:F3}s, Depthmap Capture: {DepthTime:F3}s, Edge Capture: {EdgeTime:F3}s). Document contains {ObjectCount} objects.",
                     width,
                     height,
                     totalTime / 1000.0,
@@ -417,7 +417,7 @@ public class CaptureManager
             else
             {
                 log?.LogDebug(
-                    "CaptureManager.DoCapture() completed. Captured dimensions: {Width}x{Height}. Total time: {TotalTime:F3}s (Semantic Capture: {Step3Time:F3}s, Depthmap Capture: {Step4Time:F3}s, Edge Capture: skipped). Document contains {ObjectCount} objects.",
+                    "CaptureManager.DoCapture() completed. Captured dimensions: {Width}x{Height}. Total time: {TotalTime:F3}s (Semantic Capture: {SemanticTime:F3}s, Depthmap Capture: {DepthTime:F3}s, Edge Capture: skipped). Document contains {ObjectCount} objects.",
                     width,
                     height,
                     totalTime / 1000.0,
@@ -532,7 +532,7 @@ public class CaptureManager
     {
         cancellationToken.ThrowIfCancellationRequested();
         double scaleFactorValue = GetScaleFactorValue(useHalfScale);
-        Stopwatch sw2 = Stopwatch.StartNew();
+        Stopwatch stopwatch = Stopwatch.StartNew();
 
         DisplayModeDescription displayMode = DisplayModeDescription.GetDisplayMode(displayModeId);
 
@@ -560,7 +560,7 @@ public class CaptureManager
         // a skipped stage. DoCapture then returns false.
         if (capturedBitmap == null)
         {
-            sw2.Stop();
+            stopwatch.Stop();
             // Check if cancellation was requested (e.g., user pressed ESC during technical rendering)
             if (cancellationToken.IsCancellationRequested)
             {
@@ -604,11 +604,11 @@ public class CaptureManager
             resized.Height
         );
         
-        sw2.Stop();
+        stopwatch.Stop();
 
         log?.LogTrace(
             "CaptureManager.CaptureViewWithDisplayMode() completed in {ElapsedSeconds:F3}s.",
-            sw2.ElapsedMilliseconds / 1000.0
+            stopwatch.ElapsedMilliseconds / 1000.0
         );
         return resized;
     }

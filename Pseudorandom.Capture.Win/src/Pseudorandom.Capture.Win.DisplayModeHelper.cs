@@ -89,8 +89,7 @@ namespace Pseudorandom.Capture.Win
 
             // If the import fails, the id returned here may not match the fixed id, and that
             // mismatch is passed on to callers.
-            guid = CreateHiddenDisplayMode();
-            return guid;
+            return CreateHiddenDisplayMode();
         }
 
         static Guid CreateHiddenDisplayMode()

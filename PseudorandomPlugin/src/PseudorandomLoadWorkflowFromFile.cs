@@ -37,11 +37,10 @@ namespace Pseudorandom.Plugin.Commands
                 string filePath = openFileDialog.FileName;
                 // The manager reports failure through the returned flag, and only a true flag lets
                 // the loaded workflow be read.
-                var (success, loadedWorkflow) = BaseManagerSingleton<WorkflowManager>.Instance.LoadWorkflowSchemeFromJSONFile(filePath);
+                var (success, workflow) = BaseManagerSingleton<WorkflowManager>.Instance.LoadWorkflowSchemeFromJSONFile(filePath);
 
                 if (success)
                 {
-                    Workflow workflow = loadedWorkflow;
                     RhinoApp.WriteLine($"Workflow '{workflow.Name}' loaded.");
                     // The count comes from the loaded workflow itself and reports how many
                     // variables the scheme exposes.

@@ -23,9 +23,9 @@ namespace Pseudorandom.Plugin.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            PromptManager promptMgnr = PseudorandomPlugin.Instance.GetPromptManager();
+            PromptManager promptManager = PseudorandomPlugin.Instance.GetPromptManager();
             // Shows the current values first, so the user can see what the new text will replace.
-            RhinoApp.WriteLine("scene: '" + promptMgnr.ScenePrompt + "'  style: '" + promptMgnr.StylePrompt + "'  negative: '" + promptMgnr.NegativePrompt + "'");
+            RhinoApp.WriteLine("scene: '" + promptManager.ScenePrompt + "'  style: '" + promptManager.StylePrompt + "'  negative: '" + promptManager.NegativePrompt + "'");
             // Prompt the user for input
             string userInput = string.Empty;
             // If entry is cancelled or the text is empty, the command returns Cancel and leaves
@@ -38,9 +38,9 @@ namespace Pseudorandom.Plugin.Commands
 
             // Scene, style and negative prompts all receive the same text. No prompt keeps its old
             // value.
-            promptMgnr.ScenePrompt =  userInput;
-            promptMgnr.StylePrompt =  userInput;
-            promptMgnr.NegativePrompt =  userInput;
+            promptManager.ScenePrompt =  userInput;
+            promptManager.StylePrompt =  userInput;
+            promptManager.NegativePrompt =  userInput;
             RhinoApp.WriteLine("All envrionmental prompts set to: " + userInput);
             return Result.Success;
         }
