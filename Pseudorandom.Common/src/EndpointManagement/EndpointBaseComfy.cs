@@ -314,8 +314,8 @@ namespace Pseudorandom.Common.EndpointManagement
             _log.LogTrace($"PrepareEndpointPayload initiated.");
 
             // Each subclass returns a different reference here: the local one returns a directory
-            // path, the custom one returns an uploaded URL or throws when the upload fails. The workflow template receives
-            // whichever it is.
+            // path, the custom one returns an uploaded URL or throws when the upload fails. The
+            // workflow template receives whichever it is.
             var spatialPackageExportPath = await ExportSpatialPackage(spatialPackage);
 
             var parsedJsonStr = workflow.ToWorkflowJsonString(spatialPackageExportPath, seed);
