@@ -51,11 +51,14 @@ namespace Pseudorandom.UI.RenderUI
         internal override void OnPseudorandomModelPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Each health or workflow change builds a new Button with no click handlers, so
-            // CheckAndUpdateStatus must run afterwards to attach one.
+            // CheckAndUpdateStatus must run afterwards to attach one. Both run on the UI thread.
             if (e.PropertyName == "HealthOfWorkflow" || e.PropertyName == "HealthOfServer" || e.PropertyName == "CurrentWorkflow")
             {
-                Content = MainLayout();
-                CheckAndUpdateStatus();
+                RhinoApp.InvokeOnUiThread(new Action(() =>
+                {
+                    Content = MainLayout();
+                    CheckAndUpdateStatus();
+                }));
             }
         }
 

@@ -64,11 +64,11 @@ namespace Pseudorandom.UI.RenderUI
                 {
                     isRunning = true;
                 }
-                // The layout is rebuilt on whatever thread raised the event, and only the repaint
-                // is marshalled to the UI thread.
-                Content = MainLayout();
+                // The layout is rebuilt and repainted on the UI thread, whichever thread raised the
+                // event.
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
+                    Content = MainLayout();
                     Content.Invalidate();
                 }));
             }

@@ -45,9 +45,9 @@ namespace Pseudorandom.UI.RenderUI
                 || e.PropertyName == "Job.Status"
                 )
             {
-                Content = MainLayout();
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
+                    Content = MainLayout();
                     Content.Invalidate();
                 }));
             }

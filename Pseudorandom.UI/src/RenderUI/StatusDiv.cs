@@ -4,6 +4,7 @@ using Eto.Drawing;
 using Pseudorandom.UI.Util;
 using Pseudorandom.Common.EndpointManagement;
 using System.ComponentModel;
+using Rhino;
 using Rhino.Display;
 using Pseudorandom.Common.WorkflowManagement;
 
@@ -57,9 +58,12 @@ namespace Pseudorandom.UI.RenderUI
             if (e.PropertyName == "HealthOfWorkflow" || e.PropertyName == "HealthOfServer" || e.PropertyName == "CurrentWorkflow")
             {
                 // This call updates the labels of the previous layout, and MainLayout then creates
-                // new labels and checks the status again for those.
-                CheckAndUpdateStatus();
-                Content = WrapLayout(MainLayout());
+                // new labels and checks the status again for those, on the UI thread.
+                RhinoApp.InvokeOnUiThread(new Action(() =>
+                {
+                    CheckAndUpdateStatus();
+                    Content = WrapLayout(MainLayout());
+                }));
             }
         }
 
