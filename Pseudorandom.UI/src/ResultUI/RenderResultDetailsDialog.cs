@@ -153,16 +153,15 @@ namespace Pseudorandom.UI.ResultUI
         }
         /// <summary>
         /// Loads the current result and rebuilds the whole layout on the UI thread. A call made
-        /// while a load is running is dropped, and currentIndex may already point elsewhere by
-        /// then.
+        /// while a load is running is dropped.
         /// </summary>
         async void UpdateResult()
         {
-            // The guard is checked before PrepareResult is awaited, but isLoading is only set
-            // afterwards, so quick key presses during that await can start overlapping loads.
+            // isLoading is set before PrepareResult is awaited, so quick key presses during that
+            // await cannot start overlapping loads.
             if (isLoading) return;
-            await PrepareResult(currentIndex);
             isLoading = true;
+            await PrepareResult(currentIndex);
             spinner.Visible = true;
             DisableControls();
             RenderResult res = _resultManager.RenderResultsList[currentIndex];
@@ -170,11 +169,18 @@ namespace Pseudorandom.UI.ResultUI
             // back through Application.Instance.Invoke.
             await Task.Run(() =>
             {
-                // If the image is missing, the method returns before the Invoke, so isLoading
-                // stays true and the spinner stays visible; later calls then return at the guard.
+                // If the image is missing, no image is shown and the loading state is cleared, so
+                // the dialog can still be navigated.
                 if (res.Img == null)
                 {
                     Rhino.RhinoApp.WriteLine("error: Render result image is null");
+                    Application.Instance.Invoke(() =>
+                    {
+                        imageView.Image = null;
+                        EnableControls();
+                        spinner.Visible = false;
+                        isLoading = false;
+                    });
                     return;
                 }
                 Image etoBitmap = Util.ImageUtil.SkBitmapToEtoImage(res.Img);
@@ -206,6 +212,8 @@ namespace Pseudorandom.UI.ResultUI
         }
         void NextResult()
         {
+            // While a result loads, the index stays, so it always names the result shown.
+            if (isLoading) return;
             // Wraps from the last entry to index 0. With a single result the index stays at 0 and
             // the same entry reloads.
             if (currentIndex >= _resultManager.RenderResultsList.Count - 1)
@@ -220,6 +228,7 @@ namespace Pseudorandom.UI.ResultUI
         }
         void PrevResult()
         {
+            if (isLoading) return;
             // Wraps from 0 to Count - 1. With an empty list this gives -1, and the later list
             // access fails.
             if (currentIndex <= 0)

@@ -33,7 +33,13 @@ namespace Pseudorandom.Tests.UI
             var workflow = WorkflowManager.Instance.Workflows.Single(w => w.Name == "SDXL Depth Render");
             var steps = workflow.GetAllVariables().Single(v => v.Name == "Steps");
             steps.IntValue = 42;
-            var seeds = new Dictionary<string, int>();
+            // The oldest result's image can't be read (its size is zeroed); its metadata can.
+            var unreadable = results.SaveEndpointResults(new SKBitmap(64, 64), snapshot, workflow, 333).Path;
+            var bytes = File.ReadAllBytes(unreadable);
+            Array.Clear(bytes, 16, 8);
+            File.WriteAllBytes(unreadable, bytes);
+            Thread.Sleep(5);
+            var seeds = new Dictionary<string, int> { [unreadable] = 333 };
             foreach (var seed in new[] { 111, 222 })
             {
                 seeds[results.SaveEndpointResults(new SKBitmap(64, 64), snapshot, workflow, seed).Path] = seed;
@@ -44,8 +50,8 @@ namespace Pseudorandom.Tests.UI
             var list = UiFixture.Open<RenderPanel>().Children.OfType<ResultImageListSubDiv>().Single();
             var thumbnails = list.Children.OfType<ResultThumbnailControl>().ToList();
             Assert.Equal(seeds.Keys.OrderBy(p => p), results.RenderResultsList.Select(r => r.Path).OrderBy(p => p));
-            Assert.Equal(2, thumbnails.Count);
-            Assert.Contains(list.Children.OfType<Label>(), l => l.Text == "1-2 of 2");
+            Assert.Equal(3, thumbnails.Count);
+            Assert.Contains(list.Children.OfType<Label>(), l => l.Text == "1-3 of 3");
 
             // A click on the first thumbnail opens its details dialog, as a native mouse press would.
             var thumbnail = thumbnails[0].Children.OfType<ImageView>().Single();
@@ -68,6 +74,33 @@ namespace Pseudorandom.Tests.UI
             Assert.Equal(workflow.UniqueId, WorkflowManager.Instance.CurrentWorkflow.UniqueId);
             Assert.Equal(42, WorkflowManager.Instance.CurrentWorkflow.GetAllVariables().Single(v => v.Name == "Steps").IntValue);
             Assert.True(Panels.IsPanelVisible(typeof(SnapshotPanel)));
+
+            // Prev from the first result goes round to the unreadable one: the dialog shows no
+            // image and no spinner, and stays ready for the next step.
+            // The dialog reads the images of its neighbours once the first result is shown.
+            var neighbourRead = new ManualResetEventSlim();
+            results.RenderResultsList[2].PropertyChanged += (s, e) => neighbourRead.Set();
+            created = UiFixture.Created(() =>
+                ((Control.ICallback)((ICallbackSource)thumbnail).Callback).OnMouseDown(thumbnail, new MouseEventArgs(MouseButtons.Primary, Keys.None, PointF.Empty)));
+            dialog = created.OfType<RenderResultDetailsDialog>().Single();
+            spinner = created.OfType<Spinner>().Single();
+            Assert.True(neighbourRead.Wait(TimeSpan.FromSeconds(20)));
+            var output = new StringWriter();
+            var synced = TextWriter.Synchronized(output);
+            var console = Console.Out;
+            Console.SetOut(synced);
+            try
+            {
+                UiFixture.ButtonWithText(dialog, "Prev").PerformClick();
+                Assert.True(SpinWait.SpinUntil(() => { lock (synced) return output.ToString().Contains("error: Render result image is null"); }, TimeSpan.FromSeconds(20)));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            SpinWait.SpinUntil(() => !spinner.Visible, TimeSpan.FromSeconds(20));
+            Assert.False(spinner.Visible);
+            Assert.Null(dialog.Children.OfType<ImageView>().First().Image);
         }
     }
 }
