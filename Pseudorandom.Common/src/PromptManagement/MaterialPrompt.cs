@@ -72,17 +72,17 @@ namespace Pseudorandom.Common.PromptManagement
 
                 // The processed bitmap is stored, never the caller's bitmap, so the stored image
                 // is always a square whose sides are derived from a 256-pixel minimum dimension.
-                _imagePrompt = ProcessImagePrompt(value);
-                // ProcessImagePrompt turns every failure into null, so by this point the field
-                // already holds null; the exception therefore leaves the prompt with no image and
-                // without raising a property change.
-                if (_imagePrompt == null)
+                var processedImage = ProcessImagePrompt(value);
+                // ProcessImagePrompt turns every failure into null; the exception then leaves the
+                // image the prompt already holds.
+                if (processedImage == null)
                 {
                     // The message names only the size rule, but any processing failure ends up
                     // here.
                     throw new ArgumentException("Failed to process image prompt - minimum dimension must be at least 256 pixels");
                 }
 
+                _imagePrompt = processedImage;
                 OnPropertyChanged(nameof(ImagePrompt));
             }
         }

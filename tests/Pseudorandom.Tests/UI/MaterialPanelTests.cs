@@ -8,6 +8,7 @@ using Pseudorandom.UI.PseudorandomPanel;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using SkiaSharp;
 using Xunit;
 
 namespace Pseudorandom.Tests.UI
@@ -55,6 +56,14 @@ namespace Pseudorandom.Tests.UI
             Assert.All(ids, id => Assert.Equal(materialId, doc.Objects.Find(id).RenderMaterial?.Id));
             Assert.Single(assignment.Children.OfType<MaterialPromptAssignmentSubDivC>());
             doc.Objects.UnselectAll();
+
+            // An image below the minimum size is refused, and the prompt keeps the image it holds.
+            var prompt = PromptManager.Instance.MaterialPrompts[promptId];
+            prompt.ImagePrompt = new SKBitmap(300, 300);
+            var image = prompt.ImagePrompt;
+            Assert.Throws<ArgumentException>(() => prompt.ImagePrompt = new SKBitmap(100, 100));
+            Assert.Same(image, prompt.ImagePrompt);
+            prompt.ImagePrompt = null;
         }
     }
 }
