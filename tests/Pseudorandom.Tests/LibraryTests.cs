@@ -131,6 +131,7 @@ namespace Pseudorandom.Tests
         public void RefreshCurrentLibraryDownloadsItAgainAndReloadsTheWorkflows()
         {
             var before = LibraryManager.Instance.CurrentLibrary;
+            WorkflowManager.Instance.CurrentWorkflowName = "SDXL Depth Render";
             int requests = _host.Services.State.GitHubRequests;
             var (result, output) = RunAndWaitForReloads(1, "PseudorandomRefreshCurrentLibrary");
             Assert.Equal(Result.Success, result);
@@ -138,6 +139,9 @@ namespace Pseudorandom.Tests
             Assert.True(_host.Services.State.GitHubRequests > requests);
             Assert.True(LibraryManager.Instance.CurrentLibrary.LastDownload > before.LastDownload);
             Assert.Equal(Essential, WorkflowNames);
+            // The chosen workflow stays chosen, and saved for the next start.
+            Assert.Equal("SDXL Depth Render", WorkflowManager.Instance.CurrentWorkflowName);
+            Assert.Equal("pt-library-essential.sdxl_depth_render", LibraryConfiguration.Load().CurrentWorkflowId);
         }
 
         [Fact]

@@ -302,11 +302,11 @@ namespace Pseudorandom.Common.WorkflowManagement
         {
             try
             {
-                // Clear existing workflows
+                // Clear existing workflows. The reloaded ones are collected in a dictionary of this
+                // call's own and swapped in whole, so a concurrent reload or a reader never meets
+                // a dictionary that is being written.
                 _workflows = new Dictionary<string, Workflow>();
-                // Clearing here also saves a null selection to the library, which is why callers
-                // restore the saved selection again after a reload.
-                CurrentWorkflow = null;
+                var workflows = new Dictionary<string, Workflow>();
                 OnPropertyChanged(nameof(Workflows));
 
                 int loadedCount = 0;
@@ -332,7 +332,7 @@ namespace Pseudorandom.Common.WorkflowManagement
                         
                         // A duplicate UniqueId overwrites the earlier entry, but loadedCount still
                         // counts both.
-                        _workflows[workflow.UniqueId] = workflow;
+                        workflows[workflow.UniqueId] = workflow;
                         // Saved user values are applied after each workflow is stored. A failure
                         // here skips only this workflow, although it is already in the dictionary.
                         ApplySavedVariablesToWorkflow(workflow);
@@ -345,6 +345,17 @@ namespace Pseudorandom.Common.WorkflowManagement
                 }
 
                 _log.LogDebug($"{loadedCount} workflows loaded from '{currentLibrary}'.");
+                _workflows = workflows;
+                // The selection stays on the reloaded workflow with its id. Without one, it is
+                // cleared, and the setter saves that to the library.
+                if (CurrentWorkflow == null)
+                {
+                    CurrentWorkflow = null;
+                }
+                else
+                {
+                    OnPropertyChanged(nameof(CurrentWorkflow));
+                }
                 OnPropertyChanged(nameof(Workflows));
             }
             catch (Exception ex)
