@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using Pseudorandom.Common.LibraryManagement;
 using Pseudorandom.Common.WorkflowManagement;
 using Rhino.Commands;
@@ -33,7 +35,7 @@ namespace Pseudorandom.Tests
         }
 
         [Fact]
-        public void WorkflowFileThatIsNotValidJsonIsNotLoaded()
+        public void WorkflowFileThatIsNotValidJsonIsNotLoadedAndBoolOptionsMatchTheirDefaultInAnyCase()
         {
             var file = Path.Combine(HostFixture.Home, "broken_workflow.json");
             File.WriteAllText(file, "{ \"name\": \"Broken\", \"variables\": [");
@@ -45,6 +47,22 @@ namespace Pseudorandom.Tests
             Assert.Contains("Failed to load workflow.", output);
             Assert.Equal(count, WorkflowManager.Instance.Workflows.Count);
             Assert.Equal("SDXL Depth Render", WorkflowManager.Instance.CurrentWorkflowName);
+
+            // A Bool variable whose options are keyed in lower case, as JSON writes true and false.
+            var scheme = JObject.Parse(File.ReadAllText(Path.Combine(LibraryManager.Instance.CurrentLibrary.LocalPath, "sd15_edge_sketch.json")));
+            scheme["name"] = "Edge Sketch With Options";
+            scheme["variables"].Single(v => (string)v["type"] == "bool")["enum_options"] = new JObject { ["true"] = "white on black", ["false"] = "black on white" };
+            File.WriteAllText(file, scheme.ToString());
+            try
+            {
+                Assert.Equal(Result.Success, HostFixture.Run("PseudorandomLoadWorkflowFromFile", file).result);
+                Assert.Equal("Edge Sketch With Options", WorkflowManager.Instance.CurrentWorkflowName);
+            }
+            finally
+            {
+                WorkflowManager.Instance.LoadWorkflowsFromCurrentLibrary();
+                WorkflowManager.Instance.CurrentWorkflowName = "SDXL Depth Render";
+            }
         }
     }
 }

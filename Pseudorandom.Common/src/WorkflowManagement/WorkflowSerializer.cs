@@ -600,9 +600,10 @@ namespace Pseudorandom.Common.WorkflowManagement
                 string stringDefault = (variable.defaultValue as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? variable.defaultValue?.ToString();
                 // The default is matched by its ToString form, so the option keys must be written
                 // the same way. For example, a float default of 1.5 matches the key "1.5" but not
-                // "1.50". ContainsKey throws if stringDefault is null, and that can only happen if
-                // defaultValue was never set.
-                if (!variable.enum_options.ContainsKey(stringDefault))
+                // "1.50". A Bool default matches its key in any case, as bool.TryParse reads the
+                // keys in ValidateEnumOptions: true matches "true". Equals throws if
+                // stringDefault is null, and that can only happen if defaultValue was never set.
+                if (!variable.enum_options.Keys.Any(key => stringDefault.Equals(key, variable.type == VariableType.Bool ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)))
                 {
                     throw new ArgumentException($"Default value '{stringDefault}' is not found in enum_options for variable '{variable.name}'");
                 }
